@@ -1,0 +1,50 @@
+using System;
+using System.Diagnostics;
+using System.Windows.Forms;
+using Excel=Microsoft.Office.Interop.Excel;
+using XLRaterUI.Panels;
+using XLRaterUI.Forms;
+using XLRaterContracts.Models.Sql;
+using XLRater.Orchestrators;
+
+namespace XLRater.TaskPanes{
+    public static partial class DuckDbQueryPaneHost{
+        private static AdvancedSqlForm _form;
+
+        // ── public ──
+        public static void Show(){
+            var app = Globals.ThisAddIn.Application;
+            EnsureCreated(app);
+            // rehydrate from sheet if one is selected
+            var ws = app.ActiveSheet as Excel.Worksheet;
+            if(ws?.Name == "XL_AdvSQL"){
+                var q = AdvancedSqlOrchestrator.ReadFromActiveCursor(app);
+                if(q!=null) _form.Preload(q);
+            }
+            _form.Show(new WindowWrapper(System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle));
+        }
+
+        public static void Hide(){ _form?.Hide(); }
+
+        // ── internal ──
+        private static void EnsureCreated(Excel.Application app){
+            if(_form!=null && !_form.IsDisposed) { _form.BringToFront(); return; }
+            _panel=new DuckDbQueryPanel(DuckDbFactory.CreateForm(app),app);
+            _panel.SaveRequested=(query,rowCount,status)=>{
+                AdvancedSqlOrchestrator.EnsureSheet(app);
+                AdvancedSqlOrchestrator.SaveQuery(app,query,rowCount,status);
+            };
+            _form=new AdvancedSqlForm(_panel);
+            _form.FormClosed+=(s,e)=>{ _panel=null;_form=null; };
+        }
+
+        public static void Dispose(){ _form?.Dispose();_form=null;_panel=null; }
+
+        // Win32 owner for modeless dialog
+        private sealed class WindowWrapper:IWin32Window{
+            private readonly IntPtr _handle;
+            public WindowWrapper(IntPtr h){_handle=h;}
+            public IntPtr Handle=>_handle;
+        }
+    }
+}

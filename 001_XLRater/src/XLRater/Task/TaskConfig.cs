@@ -1,0 +1,18 @@
+using System.Collections.Generic;
+
+namespace XLRater.Task
+{
+    public class TaskConfig
+    {
+        public string Name { get; set; }
+        public List<string> TaskList { get; set; }
+        public bool TaskSelected { get; set; }
+
+        public TaskConfig(string name, List<string> taskList)
+        {
+            Name = name;
+            TaskList = taskList;
+            TaskSelected = false;
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace XLRater.Task
+{
+    public class SchedulerSetting
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace XLRaterContracts.Models.Cleaning
+{
+    public enum CleaningMode
+    {
+        Preview,
+        Apply,
+    }
+}

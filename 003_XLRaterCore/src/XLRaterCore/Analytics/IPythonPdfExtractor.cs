@@ -1,0 +1,7 @@
+namespace XLRaterCore.Analytics
+{
+    public interface IPythonPdfExtractor
+    {
+        string ExtractText(string pdfPath);
+    }
+}

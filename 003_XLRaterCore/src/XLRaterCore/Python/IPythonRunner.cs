@@ -1,0 +1,7 @@
+namespace XLRaterCore.Python
+{
+    public interface IPythonRunner
+    {
+        string Execute(string scriptName, string inputJson);
+    }
+}

@@ -1,0 +1,11 @@
+namespace XLRaterUI.Forms
+{
+    /// <summary>
+    /// One entry of the agent log: a severity level and the message text.
+    /// </summary>
+    internal class AgentLogEntry
+    {
+        public AgentLogLevel Level { get; set; }
+        public string Message { get; set; }
+    }
+}

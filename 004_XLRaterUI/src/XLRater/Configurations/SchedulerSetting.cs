@@ -1,0 +1,9 @@
+namespace XLRaterUI.Configs
+{
+    public class SchedulerSetting
+    {
+        public SchedulerSetting()
+        {
+        }
+    }
+}

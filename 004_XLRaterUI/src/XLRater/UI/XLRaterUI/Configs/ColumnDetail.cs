@@ -1,0 +1,11 @@
+using System;
+
+namespace XLRaterUI.Configs
+{
+    public class ColumnDetail
+    {
+        public String ColumnName { get; set; }
+        public String DataType { get; set; }
+        public ColumnDetail() { }
+    }
+}

@@ -1,0 +1,9 @@
+namespace XLRaterUI.Configs
+{
+    public class ReloadConfig
+    {
+        public bool Reload { get; set; }
+        public string JsonConfig { get; set; }
+        public ReloadConfig() { }
+    }
+}
