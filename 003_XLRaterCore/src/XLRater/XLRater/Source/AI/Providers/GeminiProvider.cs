@@ -1,0 +1,96 @@
+using System;
+using System.Net.Http;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+
+namespace XLRaterCore.AI.Providers
+{
+    /// <summary>
+    /// Google Gemini generateContent provider (gemini-2.5-flash).
+    /// </summary>
+    public sealed class GeminiProvider : IAiProvider
+    {
+        private const string ApiUrl = "https://generativelanguage.googleapis.com/v1beta/models/gemini-2.5-flash:generateContent";
+
+        // Shared HttpClient – do not dispose.
+        private static readonly HttpClient _http = new HttpClient
+        {
+            Timeout = TimeSpan.FromSeconds(120)
+        };
+
+        private readonly string _apiKey;
+
+        public string Name => "Gemini (Google)";
+
+        public GeminiProvider(string apiKey)
+        {
+            if (string.IsNullOrWhiteSpace(apiKey))
+                throw new ArgumentException("Gemini API key is required.", nameof(apiKey));
+            _apiKey = apiKey;
+
+            // Ensure TLS 1.2 is used
+            System.Net.ServicePointManager.SecurityProtocol =
+                System.Net.SecurityProtocolType.Tls12;
+        }
+
+        /// <inheritdoc />
+        public async Task<string> CompleteAsync(
+            string systemPrompt,
+            string userPrompt,
+            CancellationToken cancellationToken = default)
+        {
+            if (string.IsNullOrWhiteSpace(userPrompt))
+                throw new ArgumentException("User prompt cannot be empty.", nameof(userPrompt));
+
+            // ---- Build request body (Gemini takes one text part) -------------
+            string fullPrompt = string.IsNullOrWhiteSpace(systemPrompt)
+                ? userPrompt
+                : systemPrompt + "\n\n" + userPrompt;
+
+            var requestBody = new
+            {
+                contents = new[] { new { parts = new[] { new { text = fullPrompt } } } }
+            };
+
+            // Gemini takes the key as a query parameter
+            var httpRequest = new HttpRequestMessage(HttpMethod.Post, ApiUrl + "?key=" + _apiKey)
+            {
+                Content = new StringContent(JsonConvert.SerializeObject(requestBody), Encoding.UTF8, "application/json")
+            };
+
+            // ---- Send request ------------------------------------------------
+            HttpResponseMessage response;
+            try
+            {
+                response = await _http.SendAsync(httpRequest, cancellationToken)
+                                      .ConfigureAwait(false);
+            }
+            catch (TaskCanceledException)
+            {
+                throw new TimeoutException("Gemini API request timed out.");
+            }
+
+            var responseBody = await response.Content.ReadAsStringAsync()
+                                                     .ConfigureAwait(false);
+
+            if (!response.IsSuccessStatusCode)
+            {
+                throw new Exception(
+                    $"Gemini error {(int)response.StatusCode}: {responseBody}");
+            }
+
+            // ---- Parse response ----------------------------------------------
+            dynamic? result = JsonConvert.DeserializeObject(responseBody);
+
+            // Response shape: { "candidates": [ { "content": { "parts": [ { "text": "..." } ] } } ] }
+            string? text = result?.candidates?[0]?.content?.parts?[0]?.text?.ToString();
+
+            if (string.IsNullOrWhiteSpace(text))
+                throw new Exception("Gemini returned an empty response.");
+
+            return text.Trim();
+        }
+    }
+}
