@@ -1,0 +1,134 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using XLRaterContracts.Models.Cleaning;
+using XLRaterContracts.Models.Profiler;
+using XLRaterCore.Python;
+using XLRaterCore.Recommendations;
+
+namespace XLRaterCore.Cleaning
+{
+    /// <summary>
+    /// Runs the selected cleaning actions: DuckDB strategies first (DuckDbCleaningEngine),
+    /// then Python strategies (PythonCleaningService) on DuckDB's output, as routed by
+    /// CleaningStrategyRouter. Returns one result: a preview of the changes or the cleaned data.
+    /// </summary>
+    public sealed class CleaningOrchestrator
+    {
+        private readonly IPythonRunner _runner;
+
+        public CleaningOrchestrator(IPythonRunner runner)
+        {
+            _runner = runner;
+        }
+
+        public Task<CleaningResult> RunAsync(
+            List<Dictionary<string, object>> rows,
+            List<ColumnCleaningRecommendation> actions,
+            DataProfileResult profile,
+            CleaningMode mode)
+        {
+            return Task.Run(() => Run(rows, actions, profile, mode));
+        }
+
+        private CleaningResult Run(
+            List<Dictionary<string, object>> rows,
+            List<ColumnCleaningRecommendation> actions,
+            DataProfileResult profile,
+            CleaningMode mode)
+        {
+            if (rows == null || rows.Count == 0) return Error("No data rows supplied.");
+
+            var selected = actions.Where(a => a.IsSelected).ToList();
+            bool needsPython = selected.Any(a =>
+                a.EffectiveStrategy.HasValue && CleaningStrategyRouter.IsPythonStrategy(a.EffectiveStrategy.Value));
+            if (needsPython && _runner == null)
+                return Error("A selected strategy needs Python, but no Python runtime is available.");
+
+            var current = rows;
+
+            // DuckDB phase (fill, encoding, IQR, Z-Score, Winsorize)
+            using (var engine = new DuckDbCleaningEngine())
+            {
+                var duck = engine.Execute(current, selected, CleaningMode.Apply);
+                if (duck.IsError) return duck;
+                current = ToRows(duck.CleanedData) ?? current;
+            }
+
+            // Python phase (AI imputation, Isolation Forest, LOF)
+            if (needsPython)
+            {
+                var py = new PythonCleaningService(_runner).Execute(current, selected, profile, CleaningMode.Apply);
+                if (py.IsError) return py;
+                current = ToRows(py.CleanedData) ?? current;
+            }
+
+            if (mode == CleaningMode.Preview)
+                return new CleaningResult { Status = "ok", Preview = BuildPreview(rows, current) };
+
+            return new CleaningResult
+            {
+                Status = "ok",
+                CleanedData = new CleanedData
+                {
+                    Columns = current[0].Keys.ToList(),
+                    Rows = current.Select(r => r.Values.ToList()).ToList()
+                },
+                Metrics = new CleaningMetrics
+                {
+                    MissingBefore = MissingPct(rows),
+                    MissingAfter = MissingPct(current)
+                }
+            };
+        }
+
+        // Rows of a stage's output, or null when the stage had nothing to do.
+        private static List<Dictionary<string, object>> ToRows(CleanedData data)
+        {
+            if (data?.Columns == null || data.Columns.Count == 0 || data.Rows == null || data.Rows.Count == 0)
+                return null;
+            return data.Rows.Select(r =>
+            {
+                var d = new Dictionary<string, object>();
+                for (int i = 0; i < data.Columns.Count; i++)
+                    d[data.Columns[i]] = i < r.Count ? r[i] : null;
+                return d;
+            }).ToList();
+        }
+
+        private static CleaningPreview BuildPreview(
+            List<Dictionary<string, object>> before,
+            List<Dictionary<string, object>> after)
+        {
+            var preview = new CleaningPreview { ColumnsChanged = new List<string>() };
+            for (int r = 0; r < Math.Min(before.Count, after.Count); r++)
+            {
+                var sample = new CleaningPreviewSample { Row = r + 2 };
+                foreach (var kv in after[r])
+                {
+                    before[r].TryGetValue(kv.Key, out var old);
+                    if (Text(old) == Text(kv.Value)) continue;
+                    sample.Changes[kv.Key] = new CellChange { Before = old, After = kv.Value };
+                    if (!preview.ColumnsChanged.Contains(kv.Key)) preview.ColumnsChanged.Add(kv.Key);
+                }
+                if (sample.Changes.Count > 0) { preview.Samples.Add(sample); preview.RowsChanged++; }
+            }
+            return preview;
+        }
+
+        private static string Text(object v) =>
+            v is double d ? d.ToString("R", System.Globalization.CultureInfo.InvariantCulture) : v?.ToString() ?? "";
+
+        private static double MissingPct(List<Dictionary<string, object>> rows)
+        {
+            int total = 0, missing = 0;
+            foreach (var row in rows)
+                foreach (var v in row.Values)
+                { total++; if (v == null || string.IsNullOrWhiteSpace(v.ToString())) missing++; }
+            return total > 0 ? 100.0 * missing / total : 0;
+        }
+
+        private static CleaningResult Error(string msg) => new CleaningResult { Status = "error", Error = msg };
+    }
+}
