@@ -293,7 +293,7 @@ namespace XLRaterUI.Forms
         { foreach (var vm in _items) vm.Action = DuplicateAction.DeleteB; }
 
         private void BtnSelectAllMoveA_Click(object sender, RoutedEventArgs e)
-        { foreach (var vm in _items) vm.Action = DuplicateAction.MoveA; }
+        { foreach (var vm in _items) vm.Action = DuplicateAction.MoveAToSheet; }
 
         private void BtnIgnoreAll_Click(object sender, RoutedEventArgs e)
         { foreach (var vm in _items) vm.Action = DuplicateAction.Ignore; }
