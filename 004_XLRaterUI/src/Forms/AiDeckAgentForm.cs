@@ -515,7 +515,7 @@ namespace XLRaterUI.Forms
                 try
                 {
                     // Prime a single executor with ALL tables — eliminates per-query reload
-                    using (var executor = new NativeDuckDbExecutor(null))
+                    using (var executor = new NativeDuckDbExecutor((string)null))
                     {
                         filteredRegistry.PrimeIntoExecutor(executor);
 

@@ -21,7 +21,7 @@ namespace XLRaterUI
     /// </summary>
     public static class ProcessForm
     {
-        private static Process _process;
+        private static ProcessWindow _process;
         private static XLRaterUI.Configs.ProcessConfig _config;
         private static List<XLRaterUI.Configs.ProcessConfig> _configs;
         private static string _activeFilePath;
@@ -35,7 +35,7 @@ namespace XLRaterUI
             {
                 _excelApplication = app;
                 _activeFilePath   = filePath;
-                _process          = new Process();
+                _process          = new ProcessWindow();
                 _configs          = JsonConvert.DeserializeObject<List<XLRaterUI.Configs.ProcessConfig>>(json);
 
                 if (_configs == null || _configs.Count == 0)

@@ -21,7 +21,11 @@ namespace XLRaterUI.ChartBuilders
         /// </summary>
         public static void ApplyBaseStyle(Excel.Chart chart, string title,
             ChartColourOptions colours,
-            bool showCategoryAxis = true, bool showValueAxis = true)
+            bool showCategoryAxis = true, bool showValueAxis = true,
+            bool? showLegend = null, bool? hasLegend = null,
+            bool? showMajorGridlines = null, bool? showGridLines = null,
+            bool isHorizontal = false, bool useCategoryAsX = false,
+            bool hasDataLabels = false, bool greyscale = false)
         {
             try
             {
@@ -75,6 +79,9 @@ namespace XLRaterUI.ChartBuilders
                         catAxis.TickLabels.Font.Color = HexToOle(colours.NeutralHex);
                         catAxis.Format.Line.ForeColor.RGB = HexToOle("D4E0DB");
                         catAxis.Format.Line.Weight = 0.75f;
+                        // horizontal bars: the category axis stands at the left, drawn without a line
+                        if (isHorizontal) catAxis.Format.Line.Visible = Core.MsoTriState.msoFalse;
+                        if (useCategoryAsX) catAxis.TickLabels.Orientation = Excel.XlTickLabelOrientation.xlTickLabelOrientationHorizontal;
                         catAxis.MajorTickMark = Excel.XlTickMark.xlTickMarkNone;
                     }
                     else
@@ -92,12 +99,15 @@ namespace XLRaterUI.ChartBuilders
                         valAxis.TickLabels.Font.Name  = "Segoe UI";
                         valAxis.TickLabels.Font.Size  = 9.5f;
                         valAxis.TickLabels.Font.Color = HexToOle(colours.NeutralHex);
-                        valAxis.Format.Line.Visible = Core.MsoTriState.msoFalse;
+                        valAxis.Format.Line.Visible = isHorizontal ? Core.MsoTriState.msoTrue : Core.MsoTriState.msoFalse;
                         valAxis.MajorTickMark = Excel.XlTickMark.xlTickMarkNone;
-                        valAxis.HasMajorGridlines = true;
-                        valAxis.MajorGridlines.Format.Line.ForeColor.RGB = HexToOle("EEF2F0");
-                        valAxis.MajorGridlines.Format.Line.Weight = 0.5f;
-                        valAxis.MajorGridlines.Format.Line.DashStyle = Core.MsoLineDashStyle.msoLineSolid;
+                        valAxis.HasMajorGridlines = showMajorGridlines ?? showGridLines ?? true;
+                        if (valAxis.HasMajorGridlines)
+                        {
+                            valAxis.MajorGridlines.Format.Line.ForeColor.RGB = HexToOle("EEF2F0");
+                            valAxis.MajorGridlines.Format.Line.Weight = 0.5f;
+                            valAxis.MajorGridlines.Format.Line.DashStyle = Core.MsoLineDashStyle.msoLineSolid;
+                        }
                     }
                     else
                     {
@@ -106,9 +116,30 @@ namespace XLRaterUI.ChartBuilders
                 }
                 catch { }
 
+                // Series: data labels, greyscale fills
+                try
+                {
+                    var seriesCollection = (Excel.SeriesCollection)chart.SeriesCollection(Type.Missing);
+                    int count = seriesCollection.Count;
+                    for (int i = 1; i <= count; i++)
+                    {
+                        Excel.Series series = seriesCollection.Item(i);
+                        if (hasDataLabels) StyleDataLabels(series, colours);
+                        if (greyscale)
+                        {
+                            int level = count > 1 ? 0x40 + (i - 1) * 0x80 / (count - 1) : 0x80;
+                            series.Format.Fill.ForeColor.RGB = Drawing.ColorTranslator.ToOle(Drawing.Color.FromArgb(level, level, level));
+                            series.Format.Line.ForeColor.RGB = series.Format.Fill.ForeColor.RGB;
+                        }
+                    }
+                }
+                catch { }
+
                 // Legend font
                 try
                 {
+                    bool? legend = showLegend ?? hasLegend;
+                    if (legend.HasValue) chart.HasLegend = legend.Value;
                     if (chart.HasLegend)
                     {
                         chart.Legend.Font.Name  = "Segoe UI";

@@ -17,7 +17,7 @@ namespace XLRaterUI
 {
     public static class ChartForm
     {
-        private static Chart _chart;
+        private static ChartWindow _chart;
         private static ChartConfig _config;
         private static Application _excelApplication;
         private static Workbook _workbook;
@@ -33,7 +33,7 @@ namespace XLRaterUI
         public static void PopulateForm(string json, Application app, List<string> sheets)
         {
             _sheets = sheets;
-            _chart = new Chart(app);
+            _chart = new ChartWindow(app);
             EnableEvent = false;
             _config = JsonConvert.DeserializeObject<ChartConfig>(json);
 

@@ -8,7 +8,7 @@ namespace XLRaterUI
 {
     public static class TaskForm
     {
-        private static Task _task;
+        private static TaskWindow _task;
         private static TaskConfig _config;
         private static List<TaskConfig> _configs;
 
@@ -16,7 +16,7 @@ namespace XLRaterUI
         
         public static string PopulateForm(string importJson, string databaseImportJson, string processJson,string dashboardJson, string excelExportJson, string powerpointJson,string mailJson, string taskConfigJson, string sharePointConfigJson, List<string> sheets)
         {
-            _task = new Task
+            _task = new TaskWindow
             {
                 
             };

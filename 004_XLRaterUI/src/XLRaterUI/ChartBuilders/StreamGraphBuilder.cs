@@ -1,5 +1,4 @@
 using System;
-using XLRaterUI.Sessions;
 using Excel = Microsoft.Office.Interop.Excel;
 
 namespace XLRaterUI.ChartBuilders

@@ -391,7 +391,7 @@ namespace XLRaterUI.Forms
 
         private void OnBrowseOutput(object sender, EventArgs e)
         {
-            using (var dlg = new SaveFileDialog())
+            using (var dlg = new System.Windows.Forms.SaveFileDialog())
             {
                 dlg.Title = "Save AI-Generated PowerPoint";
                 dlg.Filter = "PowerPoint Files (*.pptx)|*.pptx";

@@ -10,9 +10,9 @@ using XLRaterUI.Utilities;
 
 namespace XLRaterUI
 {
-    public partial class Task : Window
+    public partial class TaskWindow : Window
     {
-        public Task()
+        public TaskWindow()
         {
             ResourceLoader.LoadColorsDictionary(this);
             InitializeComponent();

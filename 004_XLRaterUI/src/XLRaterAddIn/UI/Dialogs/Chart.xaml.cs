@@ -9,11 +9,11 @@ using Button = System.Windows.Controls.Button;
 
 namespace XLRaterUI
 {
-    public partial class Chart : Window
+    public partial class ChartWindow : Window
     {
         private Button _selectedSwatch;
         private readonly Microsoft.Office.Interop.Excel.Application _xlApp;
-        public Chart(Microsoft.Office.Interop.Excel.Application xlApp)
+        public ChartWindow(Microsoft.Office.Interop.Excel.Application xlApp)
         {
             _xlApp = xlApp;
             ResourceLoader.LoadColorsDictionary(this);

@@ -9,9 +9,9 @@ namespace XLRaterUI
     /// <summary>
     /// Interaction logic for Process.xaml
     /// </summary>
-    public partial class Process
+    public partial class ProcessWindow
     {
-        public Process()
+        public ProcessWindow()
         {
             Utilities.ResourceLoader.LoadColorsDictionary(this);
 
