@@ -280,7 +280,7 @@ namespace XLRater.Import
             string query,
             string outputSheet,
             string errorLog,
-            string errorLogAddress,
+            string errorLogCellAddress,
             bool import = true)
         {
             this.Id = id;
@@ -291,7 +291,7 @@ namespace XLRater.Import
             this.Header = parameters.Header;
             this.Delimiter = parameters.Delimiter;
 
-            this.ImportAsText = false;
+            this.ImportAsText = parameters.ImportAsText;
             this.TotalColumnsToImportAsText = 0;
 
             this.DataSource = dataSource;
@@ -309,7 +309,7 @@ namespace XLRater.Import
             this.AppendData = appendData;
             
             this.ErrorLog = errorLog;
-            this.ErrorLogCellAddress = errorLogAddress;
+            this.ErrorLogCellAddress = errorLogCellAddress;
             this.Import = import;
         }
 
@@ -331,7 +331,8 @@ namespace XLRater.Import
                 {
                     FileType = deserializedParameters[0].FileType,
                     Header = deserializedParameters[0].Header,
-                    Delimiter = deserializedParameters[0].Delimiter
+                    Delimiter = deserializedParameters[0].Delimiter,
+                    ImportAsText = deserializedParameters[0].ImportAsText
                 };
             }
 
@@ -350,6 +351,8 @@ namespace XLRater.Import
             public string Header { get; set; }
 
             public string Delimiter { get; set; }
+
+            public bool ImportAsText { get; set; }
         }
     }
 }

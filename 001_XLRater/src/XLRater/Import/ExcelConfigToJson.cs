@@ -251,7 +251,8 @@ namespace XLRater.Import
             {
                 FileType = config.DataBase,
                 Header = config.Header,
-                Delimiter = config.Delimiter
+                Delimiter = config.Delimiter,
+                ImportAsText = config.ImportAsText
             };
 
             string txtHeaderToRemove = ",\"Header\":null";

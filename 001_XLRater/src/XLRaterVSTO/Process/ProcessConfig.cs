@@ -2,7 +2,7 @@ using XLRater.Common;
 
 namespace XLRater.Process {
     public class ProcessConfig {
-        public ProcessConfig(int id, string dataSheetName, string query, string refreshMethod, string clearMethod, string errorLogAddress) {
+        public ProcessConfig(int id, string dataSheetName, string query, string refreshMethod, string clearMethod, string errorLogCellAddress) {
             Id = id;
             DataSheetName = dataSheetName;
             Query = query;
@@ -13,7 +13,7 @@ namespace XLRater.Process {
             NumberOfRowsColumnsToBeRefreshed = refreshMethodParameters.NumberOfRowsColumnsToBeRefreshed;
 
             ClearMethod = clearMethod;
-            ErrorLogCellAddress = errorLogAddress;
+            ErrorLogCellAddress = errorLogCellAddress;
         }
 
         public int Id { get; set; }

@@ -172,7 +172,8 @@ namespace XLRater.Export
                     MailConfig.SendMailParameter m = new MailConfig.SendMailParameter()
                     {
                         SendMail = sendMail ,
-                        SendIndividualMail = sendIndMail
+                        SendIndividualMail = sendIndMail,
+                        BodyFormat = mailConfig.IsHtmlBody ? "html" : "text"
                     };
                     string mString = JsonConvert.SerializeObject(m, Formatting.None);
                     range.Offset[count, 7].Value = "[ " + mString + " ]";

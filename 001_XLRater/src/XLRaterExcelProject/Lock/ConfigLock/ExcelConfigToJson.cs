@@ -15,6 +15,7 @@ namespace XLRater.Lock
             var config = new LockConfig
             {
                 UserName = sheet.Range["A1"].Value2 ?? string.Empty,
+                Password = DecryptPassword(storedPassword),
                 IsLocked = !string.IsNullOrWhiteSpace(storedPassword),
                 UpdatedTime = DateTime.FromOADate(Convert.ToDouble(sheet.Range["A3"].Value2)),
             };
@@ -125,7 +126,7 @@ namespace XLRater.Lock
 
                 sheet.Range["A1"].Value2 = string.Empty;
                 sheet.Range["A2"].Value2 = string.Empty;//empty lock password once unlocked
-                sheet.Range["A3"].Value2 = string.Empty;
+                sheet.Range["A3"].Value2 = null;//empty time cell, read back as 0 by GetLockConfigs
                 
             }
 

@@ -28,13 +28,13 @@ namespace XLRater.Import
         public string ErrorLogCellAddress { get; set; }
         public bool Import { get; set; }
 
-        public InputConfig(int id, string filePath, string sheetName, string range, string columns, string condition,
-            string uniqueKey, string outputSheet, string errorLog, string errorLogAddress, bool import = true)
+        public InputConfig(int id, string filePath, string sheetName, string range, string columns, string conditions,
+            string uniqueKey, string outputSheet, string errorLog, string errorLogCellAddress, bool import = true)
         {            
             Id = id;
             FilePath = filePath;
             var sheetNameParams = DecodeSheetNameParameters(sheetName);
-            var conditionParams = DecodeConditionParameters(condition);
+            var conditionParams = DecodeConditionParameters(conditions);
             var rangeParams = DecodeRangeParameters(range);
             SheetName = sheetNameParams.SheetName;
             Header = sheetNameParams.Header;
@@ -51,7 +51,7 @@ namespace XLRater.Import
             OutputSheet = outputSheet;
             AppendData = appendData;
             ErrorLog = errorLog;
-            ErrorLogCellAddress = errorLogAddress;
+            ErrorLogCellAddress = errorLogCellAddress;
             Import = import;
             
         }

@@ -35,7 +35,7 @@ namespace XLRaterUI.Configs
             Columns = "";
             Conditions = "";
             Where = "";
-            GroupBy = null;
+            GroupBy = new List<string>();
             UniqueKey = "";
             OutputSheet = "";
             AppendData = false;
