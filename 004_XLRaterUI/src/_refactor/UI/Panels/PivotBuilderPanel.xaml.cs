@@ -73,6 +73,12 @@ namespace XLRaterUI.Panels
                     OnSaveTemplateClicked?.Invoke(dlg.TemplateName.Trim());
             }
         }
+        private void DeleteTemplate_Click(object sender, RoutedEventArgs e)
+        {
+            var dlg = new TemplateNameDialog { Title = "Delete Template" };
+            if (dlg.ShowDialog() == true && !string.IsNullOrWhiteSpace(dlg.TemplateName))
+                OnDeleteTemplateClicked?.Invoke(dlg.TemplateName.Trim());
+        }
         // ── History ───────────────────────────────────────────────────────────────
         private void ShowHistory_Click(object sender, RoutedEventArgs e) => OnShowHistoryClicked?.Invoke();
         // ── Prev / Next navigation ────────────────────────────────────────────────
