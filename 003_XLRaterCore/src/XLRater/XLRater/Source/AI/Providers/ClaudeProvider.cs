@@ -50,13 +50,14 @@ namespace XLRaterCore.AI.Providers
             {
                 model = Model,
                 max_tokens = 4000,
-                system = systemPrompt ?? "",
+                system = string.IsNullOrWhiteSpace(systemPrompt) ? null : systemPrompt,
                 messages = new[] { new { role = "user", content = userPrompt } }
             };
 
             var httpRequest = new HttpRequestMessage(HttpMethod.Post, ApiUrl)
             {
-                Content = new StringContent(JsonConvert.SerializeObject(requestBody), Encoding.UTF8, "application/json")
+                Content = new StringContent(JsonConvert.SerializeObject(requestBody,
+                    new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore }), Encoding.UTF8, "application/json")
             };
 
             // Anthropic expects the key in x-api-key plus a version header

@@ -9,12 +9,13 @@ namespace XLRaterCore.AI.Providers
 {
     /// <summary>
     /// Offline provider: Ollama's OpenAI-compatible chat completions on
-    /// localhost:11434 (llama3). No key, nothing leaves the machine.
+    /// localhost:11434, with the model that Offline AI Setup pulls
+    /// (LocalAiRuntime.ModelName). No key, nothing leaves the machine.
     /// </summary>
     public sealed class LocalLlmProvider : IAiProvider
     {
         private const string ApiUrl = "http://localhost:11434/v1/chat/completions";
-        private const string Model = "llama3";
+        private const string Model = LocalAiRuntime.ModelName;
 
         // Shared HttpClient – do not dispose.
         private static readonly HttpClient _http = new HttpClient
