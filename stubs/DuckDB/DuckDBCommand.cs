@@ -3,7 +3,6 @@
 using System;
 using System.Data;
 using System.Data.Common;
-using System.Runtime.InteropServices;
 
 namespace DuckDB.NET.Data
 {
@@ -29,32 +28,31 @@ namespace DuckDB.NET.Data
         protected override DbParameter CreateDbParameter() =>
             throw new NotSupportedException("Parameters are not part of this stand-in.");
 
-        // Runs the SQL and returns the unmanaged duckdb_result; the caller destroys it.
-        internal IntPtr Run()
+        // Runs the SQL; the caller destroys the result.
+        private DuckDBResult Run()
         {
             if (Connection == null) throw new InvalidOperationException("Command has no connection.");
-            IntPtr result = Marshal.AllocHGlobal(NativeMethods.ResultSize);
-            if (NativeMethods.duckdb_query(Connection.Handle, NativeMethods.Utf8Z(CommandText), result) == 0)
+            if (NativeMethods.duckdb_query(Connection.Handle, NativeMethods.Utf8Z(CommandText), out var result) == 0)
                 return result;
-            string error = NativeMethods.Utf8(NativeMethods.duckdb_result_error(result));
-            Free(result);
+            string error = NativeMethods.Utf8(NativeMethods.duckdb_result_error(ref result));
+            NativeMethods.duckdb_destroy_result(ref result);
             throw new DuckDBException(error ?? "DuckDB query failed.");
         }
 
-        internal static void Free(IntPtr result)
+        public new DuckDBDataReader ExecuteReader()
         {
-            NativeMethods.duckdb_destroy_result(result);
-            Marshal.FreeHGlobal(result);
+            var result = Run();
+            try { return new DuckDBDataReader(ref result); }
+            finally { NativeMethods.duckdb_destroy_result(ref result); }
         }
 
-        public new DuckDBDataReader ExecuteReader() => new DuckDBDataReader(Run());
         protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior) => ExecuteReader();
 
         public override int ExecuteNonQuery()
         {
-            IntPtr result = Run();
-            try { return (int)NativeMethods.duckdb_rows_changed(result); }
-            finally { Free(result); }
+            var result = Run();
+            try { return (int)NativeMethods.duckdb_rows_changed(ref result); }
+            finally { NativeMethods.duckdb_destroy_result(ref result); }
         }
 
         public override object ExecuteScalar()

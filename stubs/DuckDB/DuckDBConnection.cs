@@ -9,6 +9,10 @@ namespace DuckDB.NET.Data
 {
     public class DuckDBConnection : DbConnection
     {
+        // connections to the same file share one database in the process, as with DuckDB.NET;
+        // every ":memory:" connection gets its own
+        private static readonly IntPtr Instances = NativeMethods.duckdb_create_instance_cache();
+
         private IntPtr _db, _conn;
         private ConnectionState _state = ConnectionState.Closed;
 
@@ -39,8 +43,8 @@ namespace DuckDB.NET.Data
             if (_state == ConnectionState.Open) throw new InvalidOperationException("Connection is already open.");
             string path = DataSource.Trim();
             byte[] p = path == "" || path == ":memory:" ? null : NativeMethods.Utf8Z(path);
-            if (NativeMethods.duckdb_open(p, out _db) != 0)
-                throw new DuckDBException($"Could not open DuckDB database '{path}'.");
+            if (NativeMethods.duckdb_get_or_create_from_cache(Instances, p, out _db, IntPtr.Zero, out IntPtr error) != 0)
+                throw new DuckDBException(NativeMethods.Utf8Free(error) ?? $"Could not open DuckDB database '{path}'.");
             if (NativeMethods.duckdb_connect(_db, out _conn) != 0)
             {
                 NativeMethods.duckdb_close(ref _db);
