@@ -1,4 +1,11 @@
 namespace XLRaterCore.AI
 {
-    public delegate void AgentLogHandler(AgentLogEntry entry);
+    /// <summary>
+    /// One entry of the agent log: a severity level and the message text.
+    /// </summary>
+    public class AgentLogEntry
+    {
+        public AgentLogLevel Level { get; set; }
+        public string Message { get; set; }
+    }
 }

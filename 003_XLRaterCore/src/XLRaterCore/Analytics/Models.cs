@@ -19,12 +19,4 @@ namespace XLRaterCore.Analytics
         MoveBToSheet,
         Ignore
     }
-
-    public struct ExcelTableArea
-    {
-        public int Top;
-        public int Left;
-        public int Bottom;
-        public int Right;
-    }
 }

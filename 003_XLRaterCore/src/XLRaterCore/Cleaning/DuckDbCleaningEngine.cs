@@ -81,13 +81,13 @@ namespace XLRaterCore.Cleaning
             var col = action.ColumnName;
             switch (action.EffectiveStrategy!.Value)
             {
-                case CleaningStrategy.MeanFill: FillAggregate(col, "AVG"); break;
-                case CleaningStrategy.MedianFill: FillMedian(col); break;
-                case CleaningStrategy.ModeFill: FillMode(col); break;
+                case CleaningStrategy.Mean: FillAggregate(col, "AVG"); break;
+                case CleaningStrategy.Median: FillMedian(col); break;
+                case CleaningStrategy.Mode: FillMode(col); break;
                 case CleaningStrategy.ForwardFill: FillForward(col); break;
                 case CleaningStrategy.BackwardFill: FillBackward(col); break;
                 case CleaningStrategy.LinearInterpolation: FillLinear(col); break;
-                case CleaningStrategy.ConstantFill:
+                case CleaningStrategy.Constant:
                     FillConstant(col, action.ConstantValue ?? ""); break;
                 case CleaningStrategy.TextClean: CleanText(col); break;
                 case CleaningStrategy.BinaryEncoding: EncodeBinary(col); break;
@@ -103,18 +103,18 @@ namespace XLRaterCore.Cleaning
             var col = action.ColumnName;
             switch (action.EffectiveOutlierStrategy!.Value)
             {
-                case CleaningStrategy.IqrReplace_Mean: OutlierIqrReplace(col, "mean"); break;
-                case CleaningStrategy.IqrReplace_Median: OutlierIqrReplace(col, "median"); break;
-                case CleaningStrategy.IqrReplace_Mode: OutlierIqrReplace(col, "mode"); break;
-                case CleaningStrategy.IqrReplace_Ffill: OutlierIqrReplace(col, "ffill"); break;
-                case CleaningStrategy.IqrReplace_Bfill: OutlierIqrReplace(col, "bfill"); break;
+                case CleaningStrategy.IqrReplaceMean: OutlierIqrReplace(col, "mean"); break;
+                case CleaningStrategy.IqrReplaceMedian: OutlierIqrReplace(col, "median"); break;
+                case CleaningStrategy.IqrReplaceMode: OutlierIqrReplace(col, "mode"); break;
+                case CleaningStrategy.IqrReplaceForwardFill: OutlierIqrReplace(col, "ffill"); break;
+                case CleaningStrategy.IqrReplaceBackwardFill: OutlierIqrReplace(col, "bfill"); break;
                 case CleaningStrategy.IqrClip: OutlierIqrClip(col); break;
                 case CleaningStrategy.IqrRemove: OutlierIqrRemove(col); break;
-                case CleaningStrategy.ZScoreReplace_Mean: OutlierZScoreReplace(col, "mean"); break;
-                case CleaningStrategy.ZScoreReplace_Median: OutlierZScoreReplace(col, "median"); break;
-                case CleaningStrategy.ZScoreReplace_Mode: OutlierZScoreReplace(col, "mode"); break;
+                case CleaningStrategy.ZScoreReplaceMean: OutlierZScoreReplace(col, "mean"); break;
+                case CleaningStrategy.ZScoreReplaceMedian: OutlierZScoreReplace(col, "median"); break;
+                case CleaningStrategy.ZScoreReplaceMode: OutlierZScoreReplace(col, "mode"); break;
                 case CleaningStrategy.ZScoreClip: OutlierZScoreClip(col); break;
-                case CleaningStrategy.Winsorization: OutlierWinsorize(col); break;
+                case CleaningStrategy.Winsorize: OutlierWinsorize(col); break;
             }
         }
 

@@ -46,18 +46,15 @@ namespace XLRaterCore.Recommendations
                     rec.RecommendedStrategy = RecommendNumeric(col);
                     rec.AvailableStrategies = new List<CleaningStrategy>
                     {
-                        CleaningStrategy.DropRows,
-                        CleaningStrategy.FillMedian,
-                        CleaningStrategy.FillMode,
+                        CleaningStrategy.Median,
+                        CleaningStrategy.Mode,
                         CleaningStrategy.ForwardFill,
                         CleaningStrategy.BackwardFill,
-                        CleaningStrategy.FillMean,
-                        CleaningStrategy.ConstantFill,
-                        CleaningStrategy.FillMissingIndicatorChar,
-                        CleaningStrategy.FillMissingIndicatorText,
-                        CleaningStrategy.MLImputeMissing,
-                        CleaningStrategy.Interpolate,
-                        CleaningStrategy.KnnImpute
+                        CleaningStrategy.Mean,
+                        CleaningStrategy.Constant,
+                        CleaningStrategy.IterativeImputation,
+                        CleaningStrategy.LinearInterpolation,
+                        CleaningStrategy.KnnImputation
                     };
                     rec.Reason = BuildNumericReason(col);
 
@@ -69,33 +66,26 @@ namespace XLRaterCore.Recommendations
                 }
                 else if (col.IsCategorical() && IsLowCardinality(col))
                 {
-                    rec.RecommendedStrategy = CleaningStrategy.FillMode;
+                    rec.RecommendedStrategy = CleaningStrategy.Mode;
                     rec.AvailableStrategies = new List<CleaningStrategy>
                     {
-                        CleaningStrategy.FillMode,
-                        CleaningStrategy.ConstantFill,
+                        CleaningStrategy.Mode,
+                        CleaningStrategy.Constant,
                         CleaningStrategy.ForwardFill,
                         CleaningStrategy.BackwardFill,
-                        CleaningStrategy.TrimWhitespace,
-                        CleaningStrategy.NormaliseCase,
-                        CleaningStrategy.StandardiseNullTokens,
-                        CleaningStrategy.FillMissingIndicatorChar,
-                        CleaningStrategy.Interpolate
+                        CleaningStrategy.TextClean
                     };
                     rec.Reason = $"Categorical ({col.DistinctCount} categories) — mode fill recommended";
                 }
                 else if (col.IsCategorical())
                 {
-                    rec.RecommendedStrategy = CleaningStrategy.FillMode;
+                    rec.RecommendedStrategy = CleaningStrategy.Mode;
                     rec.AvailableStrategies = new List<CleaningStrategy>
                     {
-                        CleaningStrategy.FillMode,
-                        CleaningStrategy.ConstantFill,
+                        CleaningStrategy.Mode,
+                        CleaningStrategy.Constant,
                         CleaningStrategy.ForwardFill,
-                        CleaningStrategy.BackwardFill,
-                        CleaningStrategy.FillUnknownCategory,
-                        CleaningStrategy.FillMissingIndicatorChar,
-                        CleaningStrategy.Interpolate
+                        CleaningStrategy.BackwardFill
                     };
                     rec.Reason = "Text column — mode fill recommended";
                 }
@@ -106,17 +96,17 @@ namespace XLRaterCore.Recommendations
                     {
                         CleaningStrategy.ForwardFill,
                         CleaningStrategy.BackwardFill,
-                        CleaningStrategy.ConstantFill
+                        CleaningStrategy.Constant
                     };
                     rec.Reason = "Date column — forward fill recommended";
                 }
                 else
                 {
-                    rec.RecommendedStrategy = CleaningStrategy.FillMode;
+                    rec.RecommendedStrategy = CleaningStrategy.Mode;
                     rec.AvailableStrategies = new List<CleaningStrategy>
                     {
-                        CleaningStrategy.FillMode,
-                        CleaningStrategy.ConstantFill,
+                        CleaningStrategy.Mode,
+                        CleaningStrategy.Constant,
                         CleaningStrategy.ForwardFill,
                         CleaningStrategy.BackwardFill
                     };
@@ -136,43 +126,43 @@ namespace XLRaterCore.Recommendations
         {
             // High skew (|skew| > 1) → median is safer than mean
             if (col.Skew.HasValue && Math.Abs(col.Skew.Value) > 1.0)
-                return CleaningStrategy.FillMedian;
+                return CleaningStrategy.Median;
 
             // High outlier rate (>5% of rows) → median is safer than mean
             if (col.OutliersIQR.HasValue && col.RowCount > 0)
             {
                 double outlierRate = (double)col.OutliersIQR.Value / col.RowCount;
                 if (outlierRate > 0.05)
-                    return CleaningStrategy.FillMedian;
+                    return CleaningStrategy.Median;
             }
 
-            // Low missing rate (<5%) → drop is safe
+            // Low missing rate (<5%) → the mean of an unskewed column is safe
             if (col.MissingPct < 5.0)
-                return CleaningStrategy.DropRows;
+                return CleaningStrategy.Mean;
 
-            // Moderate–high missing → fill missing indicator first
+            // Moderate–high missing → impute from the nearest rows
             if (col.MissingPct < 30.0)
-                return CleaningStrategy.FillMissingIndicatorChar;
+                return CleaningStrategy.KnnImputation;
 
             // Very high missing → ML impute is the best option
-            return CleaningStrategy.MLImputeMissing;
+            return CleaningStrategy.IterativeImputation;
         }
 
         private static CleaningStrategy RecommendOutlier(ColumnProfile col)
         {
             // Very skewed distribution → log transform to reduce skew
             if (col.Skew.HasValue && Math.Abs(col.Skew.Value) > 2.0)
-                return CleaningStrategy.LogTransformFill;
+                return CleaningStrategy.IqrReplaceMedian;
 
             // High outlier rate → winsorize
             if (col.OutliersIQR.HasValue && col.RowCount > 0)
             {
                 double rate = (double)col.OutliersIQR.Value / col.RowCount;
-                if (rate > 0.10) return CleaningStrategy.FillOutliersWinsorized;
+                if (rate > 0.10) return CleaningStrategy.Winsorize;
             }
 
             // Default: clamp
-            return CleaningStrategy.FillOutliersClamped;
+            return CleaningStrategy.IqrClip;
         }
 
         private static string BuildNumericReason(ColumnProfile col)
@@ -231,7 +221,7 @@ namespace XLRaterCore.Recommendations
 
         /// <summary>Whether the effective strategy is ConstantFill.</summary>
         public bool IsConstantStrategy =>
-            EffectiveStrategy == CleaningStrategy.ConstantFill;
+            EffectiveStrategy == CleaningStrategy.Constant;
 
         /// <summary>Effective strategy — SelectedStrategy if set, else RecommendedStrategy.</summary>
         public CleaningStrategy? EffectiveStrategy =>
@@ -252,38 +242,38 @@ namespace XLRaterCore.Recommendations
     {
         public static List<CleaningStrategy> All() => new()
         {
-            CleaningStrategy.DeleteOutlierRows,
-            CleaningStrategy.FillOutliersWinsorized,
-            CleaningStrategy.DetectOutliersZScore,
-            CleaningStrategy.DetectOutliersModifiedZScore,
-            CleaningStrategy.DetectOutliersMahalanobis,
-            CleaningStrategy.FillOutliersClamped,
-            CleaningStrategy.DetectOutliersIQR,
-            CleaningStrategy.FillOutliersWithMedian,
-            CleaningStrategy.FillOutliersWithMean,
-            CleaningStrategy.FillOutliersWithMode,
-            CleaningStrategy.FlagOutliers,
-            CleaningStrategy.LogTransformFill,
-            CleaningStrategy.TransformOutliers,
-            CleaningStrategy.ReplaceOutliers,
-            CleaningStrategy.FillOutliersIQR,
-            CleaningStrategy.FillOutliersForwardFill,
-            CleaningStrategy.FillOutliersInterpolate,
-            CleaningStrategy.RobustScaleOutliers,
-            CleaningStrategy.StdScaleWinsorize,
-            CleaningStrategy.MinMaxClampOutliers
+            CleaningStrategy.IqrRemove,
+            CleaningStrategy.Winsorize,
+            CleaningStrategy.ZScoreClip,
+            CleaningStrategy.ZScoreReplaceMedian,
+            CleaningStrategy.IsolationForestClip,
+            CleaningStrategy.IqrClip,
+            CleaningStrategy.LofClip,
+            CleaningStrategy.IqrReplaceMedian,
+            CleaningStrategy.IqrReplaceMean,
+            CleaningStrategy.IqrReplaceMode,
+            CleaningStrategy.ZScoreReplaceMean,
+            CleaningStrategy.ZScoreReplaceMode,
+            CleaningStrategy.IqrReplaceForwardFill,
+            CleaningStrategy.IqrReplaceBackwardFill,
+            CleaningStrategy.IsolationForestReplaceMedian,
+            CleaningStrategy.IsolationForestReplaceMean,
+            CleaningStrategy.IsolationForestReplaceMode,
+            CleaningStrategy.LofReplaceMedian,
+            CleaningStrategy.LofReplaceMean,
+            CleaningStrategy.LofReplaceMode
         };
 
         public static CleaningStrategy Recommend(ColumnProfile col)
         {
             if (col.Skew.HasValue && Math.Abs(col.Skew.Value) > 2.0)
-                return CleaningStrategy.LogTransformFill;
+                return CleaningStrategy.IqrReplaceMedian;
             if (col.OutliersIQR.HasValue && col.RowCount > 0)
             {
                 double rate = (double)col.OutliersIQR.Value / col.RowCount;
-                if (rate > 0.10) return CleaningStrategy.FillOutliersWinsorized;
+                if (rate > 0.10) return CleaningStrategy.Winsorize;
             }
-            return CleaningStrategy.FillOutliersClamped;
+            return CleaningStrategy.IqrClip;
         }
     }
 }

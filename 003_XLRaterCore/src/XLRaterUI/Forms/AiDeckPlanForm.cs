@@ -300,7 +300,7 @@ namespace XLRaterUI.Forms
         // ── Helpers ───────────────────────────────────────────────────────────
         private static string SlideLabel(AiSlideSpec sl)
         {
-            string icon = sl.Type == SlideType.TitleSummary    ? "🎬" :
+            string icon = sl.Type == SlideType.Title           ? "🎬" :
                           sl.Type == SlideType.ExecutiveSummary? "★"  :
                           sl.Type == SlideType.KpiDashboard    ? "📊" :
                           sl.Type == SlideType.Chart           ? "📈" :

@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using XLRaterCore.AI.Providers;
 using XLRaterCore.Profiling;
+using XLRaterContracts.Models.Profiler;
 
 namespace XLRaterCore.AI.Email
 {

@@ -1,0 +1,4 @@
+namespace XLRaterCore.AI
+{
+    public delegate void AgentLogHandler(AgentLogEntry entry);
+}
