@@ -63,9 +63,6 @@ namespace DuckDB.NET.Data
             }
         }
 
-        // reader for a logical type the caller owns
-        internal static VectorReader For(IntPtr type) => new VectorReader(type);
-
         // reader for a logical type handed to us; destroys it
         internal static VectorReader Own(IntPtr type)
         {
