@@ -10,6 +10,7 @@ using XLRater.Orchestrators;
 namespace XLRater.TaskPanes{
     public static partial class DuckDbQueryPaneHost{
         private static AdvancedSqlForm _form;
+        private static DuckDbQueryPanel _panel;
 
         // ── public ──
         public static void Show(){

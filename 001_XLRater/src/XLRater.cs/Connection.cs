@@ -12,6 +12,7 @@ namespace XLRater.Import
     using Common;
     using Newtonsoft.Json;
     using Npgsql;
+    using XLRaterUI;
 
     internal class Connection
     {

@@ -79,7 +79,7 @@ namespace XLRater.Process
             if (dataSheetWks.ProtectContents)
             {
                 isSheetProtected = true;
-                ExcelConfigToJson.UnlockDataSheet(config.DataSheetName);
+                Lock.ExcelConfigToJson.UnlockDataSheet(config.DataSheetName);
             }
 
             if (dataSheetWks.AutoFilterMode)
@@ -96,7 +96,7 @@ namespace XLRater.Process
 
             if (isSheetProtected)
             {
-                ExcelConfigToJson.LockDataSheet(config.DataSheetName);
+                Lock.ExcelConfigToJson.LockDataSheet(config.DataSheetName);
             }
         }
 

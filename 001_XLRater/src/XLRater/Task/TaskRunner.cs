@@ -12,7 +12,6 @@ using XLRater.ExcelVba;
 using XLRater.Import;
 using XLRater.Process;
 using XLRater.SharePoint;
-using XLRater.UI.ViewModels;
 using ExcelMethods = XLRater.Common.ExcelMethods;
 
 namespace XLRater.Task

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Windows.Forms.Integration;
 using Microsoft.Office.Tools;
-using XLRater.ML.Windows.PSI;
 using XLRater.Orchestrators;
 using XLRaterContracts.Models.Profiler;
 using XLRaterCore.Stores;
@@ -15,6 +14,8 @@ using XLRaterUI;
 
 namespace XLRater.ML
 {
+    using Task = System.Threading.Tasks.Task;
+
     public static partial class TaskPaneManager
     {
         private static DataProfile _profileForm;
@@ -24,6 +25,7 @@ namespace XLRater.ML
         private static XLRaterUI.Forms.PivotBuilderForm _pivotForm;
         private static XLRaterUI.Forms.DataCleanerForm _cleanerForm;
         private static XLRaterUI.Forms.AgentForm _agentForm;
+        private static XLRaterUI.Forms.ChartBuilderForm _chartForm;
 
         // join state — stored so Save can include it
         private static string _joinTable1;

@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using Microsoft.Office.Interop.Excel;
 using Newtonsoft.Json;
 using XLRater.Common;
-using XLRater.Connection;
 
 namespace XLRater.Import
 {
@@ -134,12 +133,12 @@ namespace XLRater.Import
 
             if (fileType.Contains("xls"))
             {
-                dt = Connection.Connection.GetDataFromExcelFile(config.FilePath, query, hasHeader);
+                dt = Connection.GetDataFromExcelFile(config.FilePath, query, hasHeader);
             }
             else if (fileType.Contains("txt") || fileType.Contains("csv"))
             {
                 string sheetName = config.SheetName;
-                dt = Connection.Connection.GetDataFromTextFile(config.FilePath, query, sheetName, config.ImportAsText, config.TotalColumnsToImportAsText, hasHeader);
+                dt = Connection.GetDataFromTextFile(config.FilePath, query, sheetName, config.ImportAsText, config.TotalColumnsToImportAsText, hasHeader);
             }
 
             return dt;
