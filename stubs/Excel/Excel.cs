@@ -228,27 +228,27 @@ namespace Microsoft.Office.Interop.Excel
         public Range(Worksheet sheet, int top, int left, int bottom, int right, RangeKind kind = RangeKind.Cells)
         {
             Worksheet = sheet;
-            Top = top; Left = left; Bottom = bottom; Right = right;
+            TopRow = top; LeftCol = left; BottomRow = bottom; RightCol = right;
             Kind = kind;
         }
 
         public Worksheet Worksheet { get; }
         public dynamic Parent => Worksheet;
         public Application Application => Worksheet.Application;
-        internal int Top, Left, Bottom, Right;
+        internal int TopRow, LeftCol, BottomRow, RightCol;
         internal RangeKind Kind;
 
-        public int Row => Top;
-        public int Column => Left;
-        public Range Cells => new Range(Worksheet, Top, Left, Bottom, Right);
-        public Range Rows => new Range(Worksheet, Top, Left, Bottom, Right, RangeKind.Rows);
-        public Range Columns => new Range(Worksheet, Top, Left, Bottom, Right, RangeKind.Columns);
-        public Range EntireRow => new Range(Worksheet, Top, 1, Bottom, XLHelper.MaxColumnNumber, RangeKind.Rows);
-        public Range EntireColumn => new Range(Worksheet, 1, Left, XLHelper.MaxRowNumber, Right, RangeKind.Columns);
+        public int Row => TopRow;
+        public int Column => LeftCol;
+        public Range Cells => new Range(Worksheet, TopRow, LeftCol, BottomRow, RightCol);
+        public Range Rows => new Range(Worksheet, TopRow, LeftCol, BottomRow, RightCol, RangeKind.Rows);
+        public Range Columns => new Range(Worksheet, TopRow, LeftCol, BottomRow, RightCol, RangeKind.Columns);
+        public Range EntireRow => new Range(Worksheet, TopRow, 1, BottomRow, XLHelper.MaxColumnNumber, RangeKind.Rows);
+        public Range EntireColumn => new Range(Worksheet, 1, LeftCol, XLHelper.MaxRowNumber, RightCol, RangeKind.Columns);
 
-        public int Count => Kind == RangeKind.Rows ? Bottom - Top + 1
-            : Kind == RangeKind.Columns ? Right - Left + 1
-            : (Bottom - Top + 1) * (Right - Left + 1);
+        public int Count => Kind == RangeKind.Rows ? BottomRow - TopRow + 1
+            : Kind == RangeKind.Columns ? RightCol - LeftCol + 1
+            : (BottomRow - TopRow + 1) * (RightCol - LeftCol + 1);
 
         /// <summary>Cells[r, c] (relative, 1-based), Rows[i], Columns[i], or the i-th cell.</summary>
         public dynamic this[object RowIndex, object ColumnIndex = null]
@@ -259,23 +259,23 @@ namespace Microsoft.Office.Interop.Excel
                 int i = Convert.ToInt32(RowIndex);
                 bool noColumn = ColumnIndex == null || ColumnIndex == Type.Missing;
                 if (Kind == RangeKind.Rows && noColumn)
-                    return new Range(Worksheet, Top + i - 1, Left, Top + i - 1, Right, RangeKind.Rows);
+                    return new Range(Worksheet, TopRow + i - 1, LeftCol, TopRow + i - 1, RightCol, RangeKind.Rows);
                 if (Kind == RangeKind.Columns && noColumn)
-                    return new Range(Worksheet, Top, Left + i - 1, Bottom, Left + i - 1, RangeKind.Columns);
+                    return new Range(Worksheet, TopRow, LeftCol + i - 1, BottomRow, LeftCol + i - 1, RangeKind.Columns);
                 if (noColumn)
                 {
-                    int width = Right - Left + 1;
-                    return Cell(Top + (i - 1) / width, Left + (i - 1) % width);
+                    int width = RightCol - LeftCol + 1;
+                    return Cell(TopRow + (i - 1) / width, LeftCol + (i - 1) % width);
                 }
-                return Cell(Top + i - 1, Left + Convert.ToInt32(ColumnIndex) - 1);
+                return Cell(TopRow + i - 1, LeftCol + Convert.ToInt32(ColumnIndex) - 1);
             }
         }
 
         public RangeGetter Offset => new RangeGetter((r, c) => new Range(Worksheet,
-            Top + ToInt(r), Left + ToInt(c), Bottom + ToInt(r), Right + ToInt(c)));
+            TopRow + ToInt(r), LeftCol + ToInt(c), BottomRow + ToInt(r), RightCol + ToInt(c)));
 
-        public RangeGetter Resize => new RangeGetter((r, c) => new Range(Worksheet, Top, Left,
-            IsMissing(r) ? Bottom : Top + ToInt(r) - 1, IsMissing(c) ? Right : Left + ToInt(c) - 1));
+        public RangeGetter Resize => new RangeGetter((r, c) => new Range(Worksheet, TopRow, LeftCol,
+            IsMissing(r) ? BottomRow : TopRow + ToInt(r) - 1, IsMissing(c) ? RightCol : LeftCol + ToInt(c) - 1));
 
         public RangeAddress Address => new RangeAddress(this);
 
@@ -285,16 +285,16 @@ namespace Microsoft.Office.Interop.Excel
         /// <summary>The formula of the first cell ("=..."), else its value as text.</summary>
         public dynamic Formula
         {
-            get { var c = XlCell(Top, Left); return c.HasFormula ? "=" + c.FormulaA1 : c.GetString(); }
+            get { var c = XlCell(TopRow, LeftCol); return c.HasFormula ? "=" + c.FormulaA1 : c.GetString(); }
             set => Write(value);
         }
 
         /// <summary>The displayed text of the first cell.</summary>
-        public dynamic Text => XlCell(Top, Left).GetFormattedString();
+        public dynamic Text => XlCell(TopRow, LeftCol).GetFormattedString();
 
         public dynamic NumberFormat
         {
-            get => FormatOf(XlCell(Top, Left));
+            get => FormatOf(XlCell(TopRow, LeftCol));
             set { foreach (var c in XlRange().Cells()) c.Style.NumberFormat.Format = value?.ToString(); }
         }
 
@@ -304,8 +304,8 @@ namespace Microsoft.Office.Interop.Excel
         /// <summary>Deletes whole rows/columns, or the cells shifting the rest up or left.</summary>
         public dynamic Delete(object Shift = null)
         {
-            if (Left == 1 && Right == XLHelper.MaxColumnNumber) Worksheet.Xl.Rows(Top, Bottom).Delete();
-            else if (Top == 1 && Bottom == XLHelper.MaxRowNumber) Worksheet.Xl.Columns(Left, Right).Delete();
+            if (LeftCol == 1 && RightCol == XLHelper.MaxColumnNumber) Worksheet.Xl.Rows(TopRow, BottomRow).Delete();
+            else if (TopRow == 1 && BottomRow == XLHelper.MaxRowNumber) Worksheet.Xl.Columns(LeftCol, RightCol).Delete();
             else XlRange().Delete(Shift is XlDeleteShiftDirection d && d == XlDeleteShiftDirection.xlShiftToLeft
                 ? XLShiftDeletedCells.ShiftCellsLeft : XLShiftDeletedCells.ShiftCellsUp);
             return true;
@@ -315,12 +315,12 @@ namespace Microsoft.Office.Interop.Excel
         {
             var parts = new List<object>();
             if (Kind == RangeKind.Rows)
-                for (int r = Top; r <= Bottom; r++) parts.Add(new Range(Worksheet, r, Left, r, Right, RangeKind.Rows));
+                for (int r = TopRow; r <= BottomRow; r++) parts.Add(new Range(Worksheet, r, LeftCol, r, RightCol, RangeKind.Rows));
             else if (Kind == RangeKind.Columns)
-                for (int c = Left; c <= Right; c++) parts.Add(new Range(Worksheet, Top, c, Bottom, c, RangeKind.Columns));
+                for (int c = LeftCol; c <= RightCol; c++) parts.Add(new Range(Worksheet, TopRow, c, BottomRow, c, RangeKind.Columns));
             else
-                for (int r = Top; r <= Bottom; r++)
-                    for (int c = Left; c <= Right; c++) parts.Add(Cell(r, c));
+                for (int r = TopRow; r <= BottomRow; r++)
+                    for (int c = LeftCol; c <= RightCol; c++) parts.Add(Cell(r, c));
             return parts.GetEnumerator();
         }
 
@@ -330,7 +330,7 @@ namespace Microsoft.Office.Interop.Excel
 
         internal IXLCell XlCell(int row, int col) => Worksheet.Xl.Cell(row, col);
 
-        internal IXLRange XlRange() => Worksheet.Xl.Range(Top, Left, Bottom, Right);
+        internal IXLRange XlRange() => Worksheet.Xl.Range(TopRow, LeftCol, BottomRow, RightCol);
 
         /// <summary>The range between two corners (addresses or ranges), or one address, relative to this range.</summary>
         internal Range Span(object a, object b)
@@ -338,8 +338,8 @@ namespace Microsoft.Office.Interop.Excel
             Range first = a is Range ra ? ra : Parse(a.ToString());
             if (IsMissing(b)) return first;
             Range second = b is Range rb ? rb : Parse(b.ToString());
-            return new Range(Worksheet, Math.Min(first.Top, second.Top), Math.Min(first.Left, second.Left),
-                Math.Max(first.Bottom, second.Bottom), Math.Max(first.Right, second.Right));
+            return new Range(Worksheet, Math.Min(first.TopRow, second.TopRow), Math.Min(first.LeftCol, second.LeftCol),
+                Math.Max(first.BottomRow, second.BottomRow), Math.Max(first.RightCol, second.RightCol));
         }
 
         private Range Parse(string address)
@@ -355,7 +355,7 @@ namespace Microsoft.Office.Interop.Excel
             var parts = address.Split(':');
             var a = ParseCell(parts[0]);
             var b = parts.Length > 1 ? ParseCell(parts[1]) : a;
-            int rowBase = bang >= 0 ? 1 : Top, colBase = bang >= 0 ? 1 : Left;
+            int rowBase = bang >= 0 ? 1 : TopRow, colBase = bang >= 0 ? 1 : LeftCol;
             int top = a.row == 0 ? 1 : a.row, bottom = b.row == 0 ? XLHelper.MaxRowNumber : b.row;
             int left = a.col == 0 ? 1 : a.col, right = b.col == 0 ? XLHelper.MaxColumnNumber : b.col;
             return new Range(sheet, rowBase + top - 1, colBase + left - 1, rowBase + bottom - 1, colBase + right - 1);
@@ -376,16 +376,16 @@ namespace Microsoft.Office.Interop.Excel
 
         private object Read(bool typed)
         {
-            if (Top == Bottom && Left == Right) return CellValue(XlCell(Top, Left), typed);
-            int bottom = Math.Min(Bottom, Math.Max(Top, Worksheet.Xl.LastRowUsed()?.RowNumber() ?? Top));
-            int right = Math.Min(Right, Math.Max(Left, Worksheet.Xl.LastColumnUsed()?.ColumnNumber() ?? Left));
-            int rows = Bottom == XLHelper.MaxRowNumber ? bottom - Top + 1 : Bottom - Top + 1;
-            int cols = Right == XLHelper.MaxColumnNumber ? right - Left + 1 : Right - Left + 1;
+            if (TopRow == BottomRow && LeftCol == RightCol) return CellValue(XlCell(TopRow, LeftCol), typed);
+            int bottom = Math.Min(BottomRow, Math.Max(TopRow, Worksheet.Xl.LastRowUsed()?.RowNumber() ?? TopRow));
+            int right = Math.Min(RightCol, Math.Max(LeftCol, Worksheet.Xl.LastColumnUsed()?.ColumnNumber() ?? LeftCol));
+            int rows = BottomRow == XLHelper.MaxRowNumber ? bottom - TopRow + 1 : BottomRow - TopRow + 1;
+            int cols = RightCol == XLHelper.MaxColumnNumber ? right - LeftCol + 1 : RightCol - LeftCol + 1;
             var data = (object[,])Array.CreateInstance(typeof(object), new[] { rows, cols }, new[] { 1, 1 });
             for (int r = 1; r <= rows; r++)
                 for (int c = 1; c <= cols; c++)
                 {
-                    var cell = Worksheet.Xl.Cell(Top + r - 1, Left + c - 1);
+                    var cell = Worksheet.Xl.Cell(TopRow + r - 1, LeftCol + c - 1);
                     if (!cell.IsEmpty()) data[r, c] = CellValue(cell, typed);
                 }
             return data;
@@ -428,14 +428,14 @@ namespace Microsoft.Office.Interop.Excel
             if (value is object[,] data)
             {
                 int r0 = data.GetLowerBound(0), c0 = data.GetLowerBound(1);
-                int rows = Math.Min(data.GetLength(0), Bottom - Top + 1), cols = Math.Min(data.GetLength(1), Right - Left + 1);
+                int rows = Math.Min(data.GetLength(0), BottomRow - TopRow + 1), cols = Math.Min(data.GetLength(1), RightCol - LeftCol + 1);
                 for (int r = 0; r < rows; r++)
-                    for (int c = 0; c < cols; c++) SetCell(XlCell(Top + r, Left + c), data[r0 + r, c0 + c]);
+                    for (int c = 0; c < cols; c++) SetCell(XlCell(TopRow + r, LeftCol + c), data[r0 + r, c0 + c]);
                 return;
             }
             if (value is Range other) value = other.Value2;
-            for (int r = Top; r <= Bottom; r++)
-                for (int c = Left; c <= Right; c++) SetCell(XlCell(r, c), value);
+            for (int r = TopRow; r <= BottomRow; r++)
+                for (int c = LeftCol; c <= RightCol; c++) SetCell(XlCell(r, c), value);
         }
 
         /// <summary>Stores a value as Excel does when a value is assigned: "=..." is a formula, numeric text a number.</summary>
@@ -481,7 +481,7 @@ namespace Microsoft.Office.Interop.Excel
         {
             string Cell(int r, int c) => (colAbsolute ? "$" : "") + XLHelper.GetColumnLetterFromNumber(c)
                 + (rowAbsolute ? "$" : "") + r;
-            return Top == Bottom && Left == Right ? Cell(Top, Left) : Cell(Top, Left) + ":" + Cell(Bottom, Right);
+            return TopRow == BottomRow && LeftCol == RightCol ? Cell(TopRow, LeftCol) : Cell(TopRow, LeftCol) + ":" + Cell(BottomRow, RightCol);
         }
     }
 
