@@ -1,0 +1,117 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using DuckDB.NET.Data;
+using Npgsql;
+using OllamaStandIn;
+using XLRaterCore.AI;
+using XLRaterCore.AI.Providers;
+using Xunit;
+
+namespace XLRater.Tests
+{
+    // The Offline provider's jobs against the Ollama stand-in on localhost:11434 (stubs/Ollama),
+    // and PostgreSQL on 127.0.0.1 as .ci/run sets it up (user/password xlrater, database xlrater_test).
+    public class AiTests
+    {
+        [Fact]
+        public async Task AdvancedSqlGenerateWithAi_OfflineQuestionBecomesSqlThatRunsOnDuckDb()
+        {
+            using (OllamaServer.Start(LocalAiRuntime.ModelName))
+            using (var conn = new DuckDBConnection("DataSource=:memory:"))
+            {
+                conn.Open();
+                Exec(conn, "CREATE TABLE sales(region VARCHAR, amount VARCHAR); " +
+                           "INSERT INTO sales VALUES ('North','10'),('South','5'),('North','20')");
+
+                string sql = await new AiSqlOrchestrator(new LocalLlmProvider())
+                    .GenerateSqlAsync(conn, "What is the total amount by region?", CancellationToken.None);
+
+                var rows = new List<string>();
+                using (var cmd = conn.CreateCommand())
+                {
+                    cmd.CommandText = sql;
+                    using (var r = cmd.ExecuteReader())
+                        while (r.Read()) rows.Add(r.GetString(0) + "=" + Convert.ToDouble(r.GetValue(1)));
+                }
+                Assert.Equal(new[] { "North=30", "South=5" }, rows);
+            }
+        }
+
+        [Fact]
+        public async Task DatabaseImportAiQuery_ReadsThePostgresSchemaAndReturnsRunnableSql()
+        {
+            const string db = "Host=127.0.0.1;Port=5432;Database=xlrater_test";
+            using (var con = new NpgsqlConnection(db + ";Username=xlrater;Password=xlrater"))
+            {
+                con.Open();
+                using (var cmd = new NpgsqlCommand(
+                    "DROP TABLE IF EXISTS ai_orders; CREATE TABLE ai_orders(region text, amount numeric); " +
+                    "INSERT INTO ai_orders VALUES ('East', 7), ('West', 2), ('East', 1)", con))
+                    cmd.ExecuteNonQuery();
+
+                using (OllamaServer.Start(LocalAiRuntime.ModelName))
+                {
+                    AiProviderFactory.Set(new LocalLlmProvider());
+                    string sql = await new ExternalDbSqlOrchestrator()
+                        .GenerateSqlForPostgresAsync(db, "xlrater", "xlrater", "total amount per region");
+
+                    var rows = new List<string>();
+                    using (var cmd = new NpgsqlCommand(sql, con))
+                    using (var r = cmd.ExecuteReader())
+                        while (r.Read()) rows.Add(r.GetString(0) + "=" + Convert.ToDouble(r.GetValue(1)));
+                    Assert.Equal(new[] { "East=8", "West=2" }, rows);
+                }
+            }
+        }
+
+        [Fact]
+        public async Task OfflineAiSetup_PullsTheModelTheOfflineProviderNeeds()
+        {
+            using (OllamaServer.Start())
+            {
+                Assert.True(LocalAiRuntime.IsRunning);
+                Assert.False(LocalAiRuntime.IsModelAvailable);
+                await Assert.ThrowsAnyAsync<Exception>(() => new LocalLlmProvider().CompleteAsync("", "hello"));
+
+                var progress = new List<string>();
+                await LocalAiRuntime.PullModelAsync(progress.Add, CancellationToken.None);
+
+                Assert.Equal("success", progress[progress.Count - 1]);
+                Assert.True(LocalAiRuntime.IsModelAvailable);
+                Assert.False(string.IsNullOrWhiteSpace(await new LocalLlmProvider().CompleteAsync("", "hello")));
+            }
+            Assert.False(LocalAiRuntime.IsRunning);
+        }
+
+        [Fact]
+        public void AgentMemory_KeepsConversationsAcrossInstancesAndDropsUnhelpfulAnswers()
+        {
+            string kept = "kept " + Guid.NewGuid(), dropped = "dropped " + Guid.NewGuid();
+            AgentMemoryStore.SaveConversation(kept, "Use Get Data.");
+            AgentMemoryStore.SaveConversation(dropped, "Wrong answer.");
+            AgentMemoryStore.MarkFeedback(kept, true);
+            AgentMemoryStore.MarkFeedback(dropped, false);
+
+            // a fresh AppDomain loads the store anew, as the next Excel session would
+            var domain = AppDomain.CreateDomain("next-session", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.DoCallBack(ReadMemory);
+                string memory = (string)domain.GetData("memory");
+                Assert.Contains("Q: " + kept + "\nA: Use Get Data.  [user found this helpful]", memory.Replace("\r", ""));
+                Assert.DoesNotContain(dropped, memory);
+            }
+            finally { AppDomain.Unload(domain); }
+        }
+
+        private static void ReadMemory() =>
+            AppDomain.CurrentDomain.SetData("memory", AgentMemoryStore.BuildMemoryContext());
+
+        private static void Exec(DuckDBConnection conn, string sql)
+        {
+            using (var cmd = conn.CreateCommand()) { cmd.CommandText = sql; cmd.ExecuteNonQuery(); }
+        }
+    }
+}
