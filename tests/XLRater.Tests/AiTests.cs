@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using DuckDB.NET.Data;
@@ -63,6 +65,34 @@ namespace XLRater.Tests
                         while (r.Read()) rows.Add(r.GetString(0) + "=" + Convert.ToDouble(r.GetValue(1)));
                     Assert.Equal(new[] { "East=8", "West=2" }, rows);
                 }
+            }
+        }
+
+        [Fact]
+        public async Task AiDeckAgent_OfflineToolLoopQueriesTheDataAndReturnsAPlanFromIt()
+        {
+            using (OllamaServer.Start("llama3"))
+            using (var conn = new DuckDBConnection("DataSource=:memory:"))
+            {
+                conn.Open();
+                Exec(conn, "CREATE TABLE Sales_table_1(Region VARCHAR, Revenue DOUBLE); " +
+                           "INSERT INTO Sales_table_1 VALUES ('North',10),('South',5),('North',20)");
+                var schema = new WorkbookSchema { Sheets = { new SheetInfo { SheetName = "Sales_table_1", RowCount = 3,
+                    Columns = { new ColumnInfo { Name = "Region", InferredType = "text" },
+                                new ColumnInfo { Name = "Revenue", InferredType = "number" } } } } };
+                Func<string, DataTable> run = sql =>
+                {
+                    var dt = new DataTable();
+                    using (var cmd = conn.CreateCommand()) { cmd.CommandText = sql; using (var r = cmd.ExecuteReader()) dt.Load(r); }
+                    return dt;
+                };
+
+                var result = await new AiDeckAgent(null, schema, run, e => { }, "Offline")
+                    .RunAsync("Revenue by region", new DeckColourScheme());
+
+                Assert.True(result.Success, result.Error);
+                var chart = result.DeckPlan.Slides.First(s => s.SourceQueryIndex == 0);
+                Assert.Equal(new[] { "North", "30" }, chart.TableRows[0]);
             }
         }
 
