@@ -1,0 +1,130 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using DuckDB.NET.Data;
+using Microsoft.Office.Core;
+using XLRaterCore.Analytics;
+using XLRaterUI.ChartBuilders;
+using XLRaterUI.Forms;
+using XLRaterUI.Panels;
+using Xunit;
+using Excel = Microsoft.Office.Interop.Excel;
+
+namespace XLRater.Tests
+{
+    // XLRaterUI's chart jobs through their non-visual code, on the Excel stand-in (WPF does not run under Mono).
+    public class UiTests
+    {
+        [Fact]
+        public void CustomChartGallery_GanttFromRegistryBuildsStackedBarsOfOffsetsAndDurations()
+        {
+            var app = new Excel.Application();
+            var wb = app.Workbooks.Add();
+            Excel.Worksheet sheet = wb.Worksheets[1];
+            sheet.Range["A1:C3"].Value2 = new object[,]
+            {
+                { "Design", new DateTime(2026, 1, 1), new DateTime(2026, 1, 10) },
+                { "Build", new DateTime(2026, 1, 8), new DateTime(2026, 2, 5) },
+                { "Test", new DateTime(2026, 2, 1), new DateTime(2026, 2, 15) }
+            };
+
+            var builder = ChartBuilderRegistry.FindByName("Gantt Chart");
+            var result = builder.Build(sheet.Range["A1:C3"], sheet, "E2", ChartColourOptions.Default);
+
+            Assert.True(result.Success, result.Error);
+            Assert.Equal(Excel.XlChartType.xlBarStacked, result.Chart.ChartType);
+            var series = ((Excel.SeriesCollection)result.Chart.SeriesCollection()).Cast<Excel.Series>().ToList();
+            Assert.Equal(new[] { "Start Offset", "Duration" }, series.Select(s => s.Name));
+            // last task first, so the first task is drawn at the top
+            Assert.Equal(new object[] { "Test", "Build", "Design" }, (object[])series[1].XValues);
+            Assert.Equal(new object[] { 31.0, 7.0, 0.0 }, (object[])series[0].Values);
+            Assert.Equal(new object[] { 15.0, 29.0, 10.0 }, (object[])series[1].Values);
+            Assert.Equal(MsoTriState.msoFalse, series[0].Format.Fill.Visible);
+
+            Excel.ChartObject frame = sheet.ChartObjects(1);
+            Assert.Same(result.Chart, frame.Chart);
+            Assert.Equal(sheet.Range["E2"].Left, frame.Left);
+            Assert.Equal(sheet.Range["E2"].Top, frame.Top);
+            Excel.Worksheet staging = wb.Worksheets["XLPP_Stg_Gantt"];
+            Assert.Equal(Excel.XlSheetVisibility.xlSheetVeryHidden, staging.Visible);
+        }
+
+        [Fact]
+        public void ChartStyler_HonoursLegendGridlineLabelGreyscaleAndOrientationOptions()
+        {
+            var app = new Excel.Application();
+            var wb = app.Workbooks.Add();
+            Excel.Worksheet sheet = wb.Worksheets[1];
+            sheet.Range["A1:C3"].Value2 = new object[,] { { "Month", "Plan", "Actual" }, { "Jan", 1, 2 }, { "Feb", 3, 4 } };
+            Excel.Chart Chart()
+            {
+                Excel.ChartObjects frames = sheet.ChartObjects();
+                var chart = frames.Add(0, 0, 300, 200).Chart;
+                chart.SetSourceData(sheet.Range["A1:C3"]);
+                return chart;
+            }
+            Excel.Axis Axis(Excel.Chart c, Excel.XlAxisType t) => c.Axes(t, Excel.XlAxisGroup.xlPrimary);
+            List<Excel.Series> Series(Excel.Chart c) => ((Excel.SeriesCollection)c.SeriesCollection()).Cast<Excel.Series>().ToList();
+
+            var styled = Chart();
+            ChartStyler.ApplyBaseStyle(styled, "Styled", ChartColourOptions.Default, showLegend: false,
+                showMajorGridlines: false, hasDataLabels: true, greyscale: true, isHorizontal: true, useCategoryAsX: true);
+
+            Assert.False(styled.HasLegend);
+            Assert.False(Axis(styled, Excel.XlAxisType.xlValue).HasMajorGridlines);
+            Assert.Equal(MsoTriState.msoTrue, Axis(styled, Excel.XlAxisType.xlValue).Format.Line.Visible);
+            Assert.Equal(MsoTriState.msoFalse, Axis(styled, Excel.XlAxisType.xlCategory).Format.Line.Visible);
+            Assert.Equal(Excel.XlTickLabelOrientation.xlTickLabelOrientationHorizontal,
+                Axis(styled, Excel.XlAxisType.xlCategory).TickLabels.Orientation);
+            Assert.All(Series(styled), s => Assert.True(s.HasDataLabels));
+            var greys = Series(styled).Select(s => ColorTranslator.FromOle(s.Format.Fill.ForeColor.RGB)).ToList();
+            Assert.All(greys, c => Assert.True(c.R == c.G && c.G == c.B));
+            Assert.NotEqual(greys[0], greys[1]);
+
+            // without the options the styler keeps the legend, draws gridlines and leaves the series alone
+            var plain = Chart();
+            ChartStyler.ApplyBaseStyle(plain, "Plain", ChartColourOptions.Default);
+            Assert.True(plain.HasLegend);
+            Assert.True(Axis(plain, Excel.XlAxisType.xlValue).HasMajorGridlines);
+            Assert.All(Series(plain), s => Assert.False(s.HasDataLabels));
+            Assert.Equal(0, Series(plain)[0].Format.Fill.ForeColor.RGB);
+        }
+
+        [Fact]
+        public void ChartBuilderPushToExcel_WritesTheDuckDbAggregateAndChartsIt()
+        {
+            var app = new Excel.Application();
+            app.Workbooks.Add();
+            using (var conn = new DuckDBConnection("DataSource=:memory:"))
+            {
+                conn.Open();
+                var executor = new NativeDuckDbExecutor(conn);
+                executor.LoadRows("sales", new List<Dictionary<string, object>>
+                {
+                    new Dictionary<string, object> { ["region"] = "South", ["amount"] = "5" },
+                    new Dictionary<string, object> { ["region"] = "North", ["amount"] = "10" },
+                    new Dictionary<string, object> { ["region"] = "North", ["amount"] = "20" }
+                });
+
+                ExcelChartWriter.Write(app, executor, new ChartConfig
+                {
+                    Table = "sales", ChartType = "line", XColumn = "region", YColumn = "amount"
+                });
+            }
+
+            Excel.Worksheet data = app.ActiveWorkbook.Worksheets["XL_ChartData_Temp"];
+            object[,] cells = data.Range["A1:B3"].Value2;
+            Assert.Equal(new object[] { "region", "amount", "North", 30.0, "South", 5.0 }, cells.Cast<object>());
+            Assert.Equal(Excel.XlSheetVisibility.xlSheetVeryHidden, data.Visible);
+
+            var chart = app.ActiveChart;
+            Assert.Equal("XL_Chart_line", chart.Name);
+            Assert.Equal(Excel.XlChartType.xlLine, chart.ChartType);
+            Assert.Equal("amount by region", chart.ChartTitle.Text);
+            Excel.Series series = chart.SeriesCollection(1);
+            Assert.Equal("amount", series.Name);
+            Assert.Equal(new object[] { 30.0, 5.0 }, (object[])series.Values);
+        }
+    }
+}
