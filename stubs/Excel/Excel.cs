@@ -481,6 +481,10 @@ namespace Microsoft.Office.Interop.Excel
         {
             string Cell(int r, int c) => (colAbsolute ? "$" : "") + XLHelper.GetColumnLetterFromNumber(c)
                 + (rowAbsolute ? "$" : "") + r;
+            string R(int r) => (rowAbsolute ? "$" : "") + r;
+            string C(int c) => (colAbsolute ? "$" : "") + XLHelper.GetColumnLetterFromNumber(c);
+            if (LeftCol == 1 && RightCol == XLHelper.MaxColumnNumber) return R(TopRow) + ":" + R(BottomRow);
+            if (TopRow == 1 && BottomRow == XLHelper.MaxRowNumber) return C(LeftCol) + ":" + C(RightCol);
             return TopRow == BottomRow && LeftCol == RightCol ? Cell(TopRow, LeftCol) : Cell(TopRow, LeftCol) + ":" + Cell(BottomRow, RightCol);
         }
     }
