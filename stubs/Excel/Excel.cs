@@ -269,6 +269,8 @@ namespace Microsoft.Office.Interop.Excel
                 }
                 return Cell(TopRow + i - 1, LeftCol + Convert.ToInt32(ColumnIndex) - 1);
             }
+            // Cells[r, c] = value sets the cell's value, as Excel's default property does
+            set => ((Range)this[RowIndex, ColumnIndex]).Value = value;
         }
 
         public RangeGetter Offset => new RangeGetter((r, c) => new Range(Worksheet,
@@ -344,6 +346,9 @@ namespace Microsoft.Office.Interop.Excel
 
         private Range Parse(string address)
         {
+            var named = Worksheet.Workbook.Names.Cast<Microsoft.Office.Interop.Excel.Name>()
+                .FirstOrDefault(n => string.Equals(n.Name, address, StringComparison.OrdinalIgnoreCase));
+            if (named != null) return named.RefersToRange;
             address = address.Replace("$", "");
             int bang = address.LastIndexOf('!');
             Worksheet sheet = Worksheet;

@@ -3,7 +3,7 @@ using System.IO;
 using System.Reflection;
 using Excel = Microsoft.Office.Interop.Excel;
 using XLRater.Common;
-using XLRater.Task;
+using XLRater.Tasks;
 using System.Runtime.InteropServices;
 using System.Windows;
 

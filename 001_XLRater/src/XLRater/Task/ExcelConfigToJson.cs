@@ -3,7 +3,7 @@ using Microsoft.Office.Interop.Excel;
 using Newtonsoft.Json;
 using XLRater.Common;
 
-namespace XLRater.Task
+namespace XLRater.Tasks
 {
     /// <summary>
     /// Saved tasks on sheet XL_Task: one task a row from row 2, its name in column A and its steps in the next columns.

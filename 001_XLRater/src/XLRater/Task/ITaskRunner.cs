@@ -1,6 +1,6 @@
 using System.Runtime.InteropServices;
 
-namespace XLRater.Task
+namespace XLRater.Tasks
 {
     [ComVisible(true)]
     public interface ITaskRunner

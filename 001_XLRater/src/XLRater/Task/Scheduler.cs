@@ -7,7 +7,7 @@ using Microsoft.Win32.TaskScheduler;
 using Newtonsoft.Json;
 using XLRater.ExcelTemplate;
 
-namespace XLRater.Task
+namespace XLRater.Tasks
 {
     public static class Scheduler
     {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace XLRater.Task
+namespace XLRater.Tasks
 {
     public class SchedulerConfig
     {

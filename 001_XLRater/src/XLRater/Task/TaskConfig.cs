@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace XLRater.Task
+namespace XLRater.Tasks
 {
     public class TaskConfig
     {

@@ -14,7 +14,7 @@ using XLRater.Process;
 using XLRater.SharePoint;
 using ExcelMethods = XLRater.Common.ExcelMethods;
 
-namespace XLRater.Task
+namespace XLRater.Tasks
 {
     [ComVisible(true)]
     [ClassInterface(ClassInterfaceType.None)]

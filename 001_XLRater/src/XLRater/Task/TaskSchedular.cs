@@ -1,4 +1,4 @@
-namespace XLRater.Task
+namespace XLRater.Tasks
 {
     public class SchedulerSetting
     {

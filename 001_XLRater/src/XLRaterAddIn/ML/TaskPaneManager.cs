@@ -14,7 +14,7 @@ using XLRaterUI;
 
 namespace XLRater.ML
 {
-    using Task = System.Threading.Tasks.Task;
+    using Process = System.Diagnostics.Process;
 
     public static partial class TaskPaneManager
     {

@@ -13,8 +13,6 @@ using Xlns = Microsoft.Office.Interop.Excel;
 
 namespace XLRater.Orchestrators
 {
-    using Task = System.Threading.Tasks.Task;
-
     /// <summary>
     /// Runs the data-profile orchestrator on a selected range and persists the result
     /// (sheet JSON + profile sheet + session store + DatasetRegistry).

@@ -7,6 +7,8 @@ using XLRaterUI.Forms;
 
 namespace XLRater.Common
 {
+    using Process = System.Diagnostics.Process;
+
     public static class CheckExpiry
     {
         private static bool _cachedResult;
