@@ -81,6 +81,24 @@ namespace XLRater.Tests
             Assert.True(result.IsError);
         }
 
+        [Fact]
+        public void Ingest_preprocessor_turns_a_csv_into_parquet()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "xlr_ingest_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var csv = Path.Combine(dir, "sales.csv");
+            File.WriteAllText(csv, "Region,Units\nNorth,10\nSouth,7\n");
+
+            var parquet = new PythonIngestionPreprocessor(Python(), Path.Combine(dir, "cache")).PreprocessCsv(csv);
+
+            using var con = new DuckDB.NET.Data.DuckDBConnection("DataSource=:memory:");
+            con.Open();
+            using var cmd = con.CreateCommand();
+            cmd.CommandText = $"SELECT CAST(SUM(Units) AS BIGINT) FROM read_parquet('{parquet}')";
+            Assert.Equal(17L, Convert.ToInt64(cmd.ExecuteScalar()));
+            Directory.Delete(dir, true);
+        }
+
         private static object[,] Names(params string[] names)
         {
             var data = new object[names.Length + 1, 2];
