@@ -1,0 +1,128 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using ClosedXML.Excel;
+using Newtonsoft.Json;
+using XLRater;
+using XLRater.Common;
+using XLRater.Export;
+using XLRater.ExcelTemplate;
+using XLRater.Lock;
+using XLRater.SharePoint;
+using Xunit;
+using Excel = Microsoft.Office.Interop.Excel;
+
+namespace XLRater.Tests
+{
+    /// <summary>Tests that start the add-in (Globals.ThisAddIn is one per process) run one at a time.</summary>
+    [CollectionDefinition("XLRater add-in")]
+    public class AddInCollection
+    {
+    }
+
+    [Collection("XLRater add-in")]
+    public class AddInTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "xlrater-addin-" + Guid.NewGuid().ToString("N"));
+        private readonly Excel.Application _app = new Excel.Application();
+        private readonly Excel.Workbook _wb;
+
+        public AddInTests()
+        {
+            Directory.CreateDirectory(_dir);
+            new ThisAddIn(_app).OnStartup();
+            _wb = _app.Workbooks.Add();
+        }
+
+        public void Dispose() => Directory.Delete(_dir, true);
+
+        /// <summary>A config sheet copied from the embedded template, its named range on the first header cell
+        /// (what InsertConfigTemplate.Export() etc. do).</summary>
+        private Excel.Worksheet ConfigSheet(string sheetName, string rangeName)
+        {
+            Excel.Workbook template = InsertConfigTemplate.GetTemplateWorkbook();
+            ((Excel.Worksheet)template.Worksheets[sheetName]).Copy(After: _wb.Worksheets[_wb.Worksheets.Count]);
+            template.Close(false);
+            Excel.Worksheet sheet = _wb.Worksheets[sheetName];
+            sheet.Range["A2"].Name = rangeName;
+            return sheet;
+        }
+
+        [Fact]
+        public void ExportConfig_WrittenToItsSheet_ReadsBackTheSame()
+        {
+            Excel.Worksheet sheet = ConfigSheet(GlobalConstants.ExportConfig, GlobalConstants.RangeExport);
+            var config = new ExcelConfig(0, "Y", Path.Combine(_dir, "out.xlsx"), "Out", "B2", "Data", "A1:B3", "");
+
+            Export.ExcelConfigToJson.JsonToExcelExportConfig(JsonConvert.SerializeObject(new[] { config }));
+            var read = JsonConvert.DeserializeObject<List<ExcelConfig>>(Export.ExcelConfigToJson.GetExportExcelConfigInJson());
+
+            Assert.Equal("Create File (Y/N)", sheet.Range["A2"].Value2);
+            var row = Assert.Single(read);
+            Assert.Equal((1, true, config.OutputFullFileName, "Out", "B2", "Data", "A1:B3", "$G$3"),
+                (row.Id, row.CreateFile, row.OutputFullFileName, row.OutputSheetName, row.OutputRangeName,
+                 row.SourceSheetName, row.SourceRangeName, row.ErrorLogCellAddress));
+        }
+
+        [Fact]
+        public void ExportToExcel_WritesTheSourceCellsToANewXlsx()
+        {
+            Excel.Worksheet data = _wb.Worksheets[1];
+            data.Name = "Data";
+            data.Range["A1:B3"].Value2 = new object[,] { { "Item", "Qty" }, { "pen", 3 }, { "ink", 7 } };
+            string file = Path.Combine(_dir, "export.xlsx");
+            var config = new ExcelConfig(1, "Y", file, "Out", "", "Data", "", "");
+
+            ExportData.ToExcel(JsonConvert.SerializeObject(new[] { config }));
+
+            using (var written = new XLWorkbook(file))
+            {
+                var sheet = written.Worksheet("Out");
+                Assert.Equal(new object[] { "Item", "Qty", "pen", 3.0, "ink", 7.0 },
+                    new object[] { sheet.Cell("A1").GetString(), sheet.Cell("B1").GetString(), sheet.Cell("A2").GetString(),
+                        sheet.Cell("B2").GetDouble(), sheet.Cell("A3").GetString(), sheet.Cell("B3").GetDouble() });
+                Assert.Equal(1, written.Worksheets.Count);
+            }
+        }
+
+        [Fact]
+        public void SharePointUpload_PutsTheFileIntoTheLibraryFolder_AndLogsSuccess()
+        {
+            Environment.SetEnvironmentVariable("SHAREPOINT_STANDIN_ROOT", Path.Combine(_dir, "sp"));
+            string library = Path.Combine(_dir, "sp", "localhost", "sites", "team", "Documents", "Reports");
+            Directory.CreateDirectory(library);
+            string file = Path.Combine(_dir, "report.csv");
+            File.WriteAllText(file, "a,b\n1,2\n");
+            Excel.Worksheet sheet = ConfigSheet(GlobalConstants.SharePointConfig, GlobalConstants.RangeSharePoint);
+            var config = new SharePointConfig(1, file, "http://localhost/sites/team", "Documents/Reports", "", "D3");
+
+            Upload.UploadFile(JsonConvert.SerializeObject(new[] { config }));
+
+            Assert.StartsWith("SUCCESS", (string)sheet.Range["D3"].Value2);
+            Assert.Equal("a,b\n1,2\n", File.ReadAllText(Path.Combine(library, "report.csv")));
+        }
+
+        [Fact]
+        public void LockedConfigSheet_StaysLockedForAWrongPassword_AndUnlocksWithTheRightOne()
+        {
+            Excel.Worksheet input = ConfigSheet(GlobalConstants.InputConfig, GlobalConstants.RangeInputConfig);
+            Lock.ExcelConfigToJson.UpdateLockConfigs(JsonConvert.SerializeObject(
+                new LockConfig { UserName = "ann", EnteredPassword = "s3cret", UpdatedTime = DateTime.Now }));
+            ConfigSheets.LockInput("s3cret");
+            Assert.True(input.ProtectContents);
+            Assert.True(input.Range["G3"].Locked);
+            Assert.False(input.Range["H3"].Locked);
+
+            Lock.ExcelConfigToJson.UnlockConfigSheets("wrong");
+
+            Assert.True(input.ProtectContents);
+            Assert.True(Lock.ExcelConfigToJson.IsConfigLocked());
+
+            // UnlockConfigSheets with the right password goes on to UnProtectConfigSheets, which ends in WPF's
+            // MessageBox (not under Mono); it unlocks each sheet with ConfigSheets.Unlock...(password):
+            ConfigSheets.UnlockInput("s3cret");
+
+            Assert.False(input.ProtectContents);
+        }
+    }
+}
