@@ -65,7 +65,7 @@ namespace XLRaterCore.Cleaning
             }
 
             if (mode == CleaningMode.Preview)
-                return new CleaningResult { Status = "ok", Preview = BuildPreview(rows, current) };
+                return new CleaningResult { Status = "ok", Preview = BuildPreview(rows, current, selected.Select(a => a.ColumnName).ToList()) };
 
             return new CleaningResult
             {
@@ -99,13 +99,14 @@ namespace XLRaterCore.Cleaning
 
         private static CleaningPreview BuildPreview(
             List<Dictionary<string, object>> before,
-            List<Dictionary<string, object>> after)
+            List<Dictionary<string, object>> after,
+            List<string> columns)
         {
             var preview = new CleaningPreview { ColumnsChanged = new List<string>() };
             for (int r = 0; r < Math.Min(before.Count, after.Count); r++)
             {
                 var sample = new CleaningPreviewSample { Row = r + 2 };
-                foreach (var kv in after[r])
+                foreach (var kv in after[r].Where(kv => columns.Contains(kv.Key)))
                 {
                     before[r].TryGetValue(kv.Key, out var old);
                     if (Text(old) == Text(kv.Value)) continue;
