@@ -5,7 +5,7 @@ using Excel = Microsoft.Office.Interop.Excel;
 
 namespace XLRater
 {
-    public sealed partial class ThisAddIn
+    public sealed partial class ThisAddIn : Microsoft.Office.Tools.AddInBase
     {
         internal Microsoft.Office.Tools.CustomTaskPaneCollection CustomTaskPanes;
         internal Excel.Application Application;

@@ -1,5 +1,11 @@
 using System;
+using XLRater.Common;
+using XLRater.ML;
+using XLRater.Tasks;
+using XLRater.TaskPanes;
+using XLRaterCore.Runtime;
 using Excel = Microsoft.Office.Interop.Excel;
+using Office = Microsoft.Office.Core;
 
 namespace XLRater
 {
@@ -33,12 +39,31 @@ namespace XLRater
             GC.WaitForPendingFinalizers();
         }
 
+        private TaskRunner _taskRunner;
+
         private void ThisAddIn_Startup(object sender, EventArgs e)
         {
+            LicenseWatchdog.Start();
+            DuckDbRuntime.Init(null);
         }
 
         private void ThisAddIn_Shutdown(object sender, EventArgs e)
         {
+            TaskPaneManager.DisposeAll();
+            DuckDbQueryPaneHost.Dispose();
+            DuckDbRuntime.Dispose();
+            LicenseWatchdog.Stop();
+        }
+
+        protected override Office.IRibbonExtensibility CreateRibbonExtensibilityObject()
+        {
+            return new Ribbon();
+        }
+
+        // The scheduled task's workbook (RunTask.xlsm) reaches TaskRunner through COMAddIns("XLRater").Object
+        protected override object RequestComAddInAutomationService()
+        {
+            return _taskRunner ?? (_taskRunner = new TaskRunner());
         }
 
         #region VSTO generated code
