@@ -141,7 +141,7 @@ namespace XLRater.Tests
             ExcelAutoRegistrar.RegisterWorkbook(app, registry);
 
             var table = Assert.Single(registry.Tables);
-            Assert.Equal("tbl1_Q1_Sales", table.Name);
+            Assert.Equal("Q1_Sales_table_1", table.Name);
             var rows = (List<Dictionary<string, object>>)table.Source;
             Assert.Equal(3, rows.Count);
             Assert.Equal(new object[] { 10.0, -2.5, 1200.0 }, rows.Select(r => r["Amount"]).ToArray());

@@ -171,9 +171,25 @@ namespace XLRaterCore.Analytics
                             }
                             break;
                         case TableSourceType.PdfText:
+                            {
+                                var path = t.Source as string;
+                                if (!string.IsNullOrWhiteSpace(path) &&
+                                    System.IO.File.Exists(path))
+                                {
+                                    string dir = AppDomain.CurrentDomain.BaseDirectory;
+                                    string text = new PythonPdfTextExtractor(
+                                        System.IO.Path.Combine(dir, "python-embed", "python.exe"),
+                                        System.IO.Path.Combine(dir, "python-scripts", "pdf_text.py")).ExtractText(path);
+                                    int line = 0;
+                                    executor.InvalidateTable(t.Name);
+                                    executor.LoadRows(t.Name, text.Split('\n').Select(l => new Dictionary<string, object>
+                                        { { "line_number", ++line }, { "line_text", l.TrimEnd('\r') } }).ToList());
+                                }
+                            }
+                            break;
                         case TableSourceType.PdfTable:
                         case TableSourceType.DuckDbTable:
-                            // PDF extraction and raw DuckDB references live elsewhere
+                            // PDF table extraction and raw DuckDB references live elsewhere
                             // (handled by sources that build their own tables).
                             break;
                     }

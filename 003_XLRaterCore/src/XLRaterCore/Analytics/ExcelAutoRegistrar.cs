@@ -6,7 +6,7 @@ namespace XLRaterCore.Analytics
 {
     /// <summary>
     /// Walks the active Excel workbook and registers every table detected on a
-    /// visible worksheet as a DuckDB table named <c>tbl{N}_{Sanitize(sheetName)}</c>,
+    /// visible worksheet as a DuckDB table named <c>{Sanitize(sheetName)}_table_{N}</c>,
     /// so the user can query it without any manual registration step.
     /// </summary>
     public static class ExcelAutoRegistrar
@@ -56,8 +56,8 @@ namespace XLRaterCore.Analytics
                      var rows = ExcelRangeConverter.ToRows(range);
                      if (rows == null || rows.Count == 0) continue;
 
-                     // tbl1_, tbl2_, tbl3_ ... for multiple tables on one sheet
-                     string name = $"tbl{tableIndex}_{Sanitize(sheet.Name)}";
+                     // _table_1, _table_2, _table_3 ... for multiple tables on one sheet
+                     string name = $"{Sanitize(sheet.Name)}_table_{tableIndex}";
                      registry.RegisterExcel(name, rows);
 
                      tableIndex++;

@@ -26,10 +26,15 @@ namespace XLRaterCore.AI
             string user = "User prompt: " + userPrompt + "\n\nColumn headers: " +
                           string.Join(", ", headers) + "\n\nData summary:\n" + summary;
             var raw = await CallAiAsync(system, user, provider, apiKey);
+            return ParseDeckPlan(raw);
+        }
+
+        public static AiDeckPlan ParseDeckPlan(string raw)
+        {
             raw = raw.Replace("```json", "").Replace("```", "").Trim();
             var plan = new AiDeckPlan();
             var root = System.Text.Json.JsonDocument.Parse(raw).RootElement;
-            var options = new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true };
+            var options = new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true, Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() } };
             if (root.TryGetProperty("DeckTitle", out var dt)) plan.DeckTitle = dt.GetString();
             if (root.TryGetProperty("DeckSubtitle", out var ds)) plan.DeckSubtitle = ds.GetString();
             if (root.TryGetProperty("Slides", out var slides))
@@ -65,6 +70,8 @@ namespace XLRaterCore.AI
             SynthesisResult synthesis = null,
             List<string> executedSqlQueries = null)
         {
+            DeckEnhancementOrchestrator.ApplyAll(plan, scheme, headers, profile, synthesis, executedSqlQueries);
+
             using (var doc = PresentationDocument.Create(outputPath, PresentationDocumentType.Presentation))
             {
                 var pp = doc.AddPresentationPart();
@@ -84,8 +91,6 @@ namespace XLRaterCore.AI
                     sldIdList.Append(new APres.SlideId { Id = id++, RelationshipId = titlePartId });
                 }
                 pp.Presentation.Save();
-
-                DeckEnhancementOrchestrator.ApplyAll(plan, scheme, headers, profile, synthesis, executedSqlQueries);
             }
         }
 

@@ -1,0 +1,123 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using DocumentFormat.OpenXml.Packaging;
+using DuckDB.NET.Data;
+using Xunit;
+using XLRaterCore.AI;
+using XLRaterCore.Analytics;
+using Excel = Microsoft.Office.Interop.Excel;
+
+namespace XLRater.Tests
+{
+    /// <summary>Issue 11: the ML Tool Box and AI jobs hand their parts on and meet each other's names.</summary>
+    public class MlJoinTests
+    {
+        [Fact]
+        public void AiDeckAgent_reads_the_table_names_the_workbook_registers()
+        {
+            var app = new Excel.Application();
+            var wb = app.Workbooks.Add();
+            Excel.Worksheet sheet = wb.Worksheets[1];
+            sheet.Name = "Q1 Sales";
+            sheet.Range["A1", "B3"].Value2 = new object[,] { { "Region", "Amount" }, { "North", 10.0 }, { "South", 5.0 } };
+
+            var registry = new DuckDbTableRegistry();
+            ExcelAutoRegistrar.RegisterWorkbook(app, registry);
+            var names = registry.Tables.Select(t => t.Name).ToList();
+
+            // AiDeckAgentPrompt tells the model "SheetName_table_N"; WorkbookContextBuilder maps such names back to sheets.
+            Assert.Equal(new[] { "Q1_Sales_table_1" }, names);
+            var schema = WorkbookContextBuilder.BuildFromTableNames(app, names);
+            Assert.Equal(new[] { "Q1 Sales" }, schema.Sheets.Select(s => s.SheetName));
+        }
+
+        [Fact]
+        public void AiDeck_plan_parses_the_slide_types_the_prompt_asks_for()
+        {
+            var plan = AiDeckService.ParseDeckPlan("```json\n{\"DeckTitle\":\"North leads\",\"Slides\":[" +
+                "{\"Type\":\"Title\",\"Title\":\"North leads\"}," +
+                "{\"Type\":\"KpiDashboard\",\"Title\":\"KPIs\",\"Kpis\":[{\"Label\":\"Revenue\",\"Value\":\"$2.1M\"}]}]}\n```");
+
+            Assert.Equal("North leads", plan.DeckTitle);
+            Assert.Equal(new[] { SlideType.Title, SlideType.KpiDashboard }, plan.Slides.Select(s => s.Type).ToArray());
+            Assert.Equal("$2.1M", plan.Slides[1].Kpis.Single().Value);
+        }
+
+        [Fact]
+        public void AiDeck_saved_pptx_holds_the_enhancements()
+        {
+            var plan = new AiDeckPlan { DeckTitle = "Sales" };
+            plan.Slides.Add(new AiSlideSpec { Type = SlideType.Title, Title = "Sales" });
+            plan.Slides.Add(new AiSlideSpec { Type = SlideType.Appendix, Title = "Appendix" });
+            string path = Path.Combine(Path.GetTempPath(), "MlJoinTests_" + Guid.NewGuid().ToString("N") + ".pptx");
+            try
+            {
+                // "Target" in the headers makes TargetSlideEnforcer add a Comparison slide before the appendix.
+                AiDeckService.BuildDeck(plan, new string[,] { { "North", "10", "12" } }, new[] { "Region", "Sales", "Target" },
+                    path, DeckColourScheme.All[0]);
+
+                using (var doc = PresentationDocument.Open(path, false))
+                {
+                    var slides = doc.PresentationPart.Presentation.SlideIdList.Elements<DocumentFormat.OpenXml.Presentation.SlideId>()
+                        .Select(id => ((SlidePart)doc.PresentationPart.GetPartById(id.RelationshipId)).Slide.InnerText).ToList();
+                    Assert.Equal(3, slides.Count);
+                    Assert.Contains("Actual vs Target", slides[1]);
+                    Assert.Contains("DATA SOURCES", slides[2]);   // SmartAppendixBuilder's methodology text
+                }
+            }
+            finally { File.Delete(path); }
+        }
+
+        [Fact]
+        public void AdvancedSql_pdf_source_is_primed_into_duckdb_as_text_lines()
+        {
+            string pdf = Path.Combine(Path.GetTempPath(), "MlJoinTests_" + Guid.NewGuid().ToString("N") + ".pdf");
+            try
+            {
+                File.WriteAllBytes(pdf, OnePagePdf("Invoice total 42"));
+                var registry = new DuckDbTableRegistry();
+                registry.RegisterPdfText("invoice", pdf);
+
+                using (var conn = new DuckDBConnection("DataSource=:memory:"))
+                {
+                    conn.Open();
+                    var executor = new NativeDuckDbExecutor(conn);
+                    registry.PrimeIntoExecutor(executor);
+                    var r = executor.Execute("SELECT line_text FROM \"invoice\" WHERE line_text <> '' ORDER BY line_number");
+                    Assert.True(r.IsSuccess, r.Error);
+                    Assert.Equal("Invoice total 42", r.Table.Rows[0][0]);
+                }
+            }
+            finally { File.Delete(pdf); }
+        }
+
+        // A one-page PDF showing one line of Helvetica text, with a correct xref table.
+        private static byte[] OnePagePdf(string text)
+        {
+            string stream = "BT /F1 12 Tf 72 720 Td (" + text + ") Tj ET";
+            var objects = new[]
+            {
+                "<< /Type /Catalog /Pages 2 0 R >>",
+                "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+                "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Contents 4 0 R /Resources << /Font << /F1 5 0 R >> >> >>",
+                "<< /Length " + stream.Length + " >>\nstream\n" + stream + "\nendstream",
+                "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>"
+            };
+            var sb = new StringBuilder("%PDF-1.4\n");
+            var offsets = new List<int>();
+            for (int i = 0; i < objects.Length; i++)
+            {
+                offsets.Add(sb.Length);
+                sb.Append(i + 1).Append(" 0 obj\n").Append(objects[i]).Append("\nendobj\n");
+            }
+            int xref = sb.Length;
+            sb.Append("xref\n0 ").Append(objects.Length + 1).Append("\n0000000000 65535 f \n");
+            foreach (int o in offsets) sb.Append(o.ToString("D10")).Append(" 00000 n \n");
+            sb.Append("trailer\n<< /Size ").Append(objects.Length + 1).Append(" /Root 1 0 R >>\nstartxref\n").Append(xref).Append("\n%%EOF\n");
+            return Encoding.ASCII.GetBytes(sb.ToString());
+        }
+    }
+}
