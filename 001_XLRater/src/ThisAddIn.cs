@@ -49,10 +49,10 @@ namespace XLRater
 
         private void ThisAddIn_Shutdown(object sender, EventArgs e)
         {
-            TaskPaneManager.DisposeAll();
-            DuckDbQueryPaneHost.Dispose();
-            DuckDbRuntime.Dispose();
             LicenseWatchdog.Stop();
+            DuckDbRuntime.Dispose();
+            DuckDbQueryPaneHost.Dispose();
+            TaskPaneManager.DisposeAll();
         }
 
         protected override Office.IRibbonExtensibility CreateRibbonExtensibilityObject()
