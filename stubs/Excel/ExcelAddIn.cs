@@ -559,6 +559,9 @@ namespace Microsoft.Office.Interop.Excel
     {
         public dynamic NumberFormatLocal { get => NumberFormat; set => NumberFormat = value; }
 
+        /// <summary>Value as a late-bound caller may spell it: COM's IDispatch finds members whatever their case.</summary>
+        public dynamic value { get => Value; set => Value = value; }
+
         public dynamic IndentLevel
         {
             get => XlCell(TopRow, LeftCol).Style.Alignment.Indent;
