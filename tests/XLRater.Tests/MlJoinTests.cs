@@ -6,6 +6,9 @@ using System.Text;
 using DocumentFormat.OpenXml.Packaging;
 using DuckDB.NET.Data;
 using Xunit;
+using XLRater.Orchestrators;
+using XLRaterContracts.Models.Profiler;
+using XLRaterCore.Stores;
 using XLRaterCore.AI;
 using XLRaterCore.Analytics;
 using Excel = Microsoft.Office.Interop.Excel;
@@ -15,6 +18,30 @@ namespace XLRater.Tests
     /// <summary>Issue 11: the ML Tool Box and AI jobs hand their parts on and meet each other's names.</summary>
     public class MlJoinTests
     {
+        [Fact]
+        public async System.Threading.Tasks.Task Profiler_open_cleaner_reads_the_profiled_sheet_and_range()
+        {
+            var app = new Excel.Application();
+            var wb = app.Workbooks.Add();
+            Excel.Worksheet sheet = wb.Worksheets[1];
+            sheet.Name = "Sales";
+            sheet.Range["A1", "B4"].Value2 = new object[,] { { "Region", "Amount" }, { "North", 10.0 }, { "South", null }, { "East", 7.0 } };
+            SessionStore<DataProfileResult>.Current.Clear();
+
+            await DataProfileExecutionOrchestrator.RunDataProfile(app, "'Sales'!$A$1:$B$4");
+            for (int i = 0; i < 100 && !SessionStore<DataProfileResult>.Current.HasData; i++)
+                await System.Threading.Tasks.Task.Delay(100);   // the profile is stored from a posted callback
+            ((Excel.Worksheet)wb.Worksheets.Add(After: sheet)).Activate();   // the cleaner is opened from another sheet
+
+            var rows = DataProfileExecutionOrchestrator.ReadProfiledRange(app, SessionStore<DataProfileResult>.Current.Get(),
+                out string sheetName, out string rangeAddress);
+
+            Assert.Equal("Sales", sheetName);
+            Assert.Equal("Sales!$A$1:$B$4", rangeAddress);
+            Assert.Equal(new object[] { "North", "South", "East" }, rows.Select(r => r["Region"]).ToArray());
+            Assert.Null(rows[1]["Amount"]);
+        }
+
         [Fact]
         public void AiDeckAgent_reads_the_table_names_the_workbook_registers()
         {

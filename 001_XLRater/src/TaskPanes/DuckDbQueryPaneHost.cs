@@ -35,8 +35,20 @@ namespace XLRater.TaskPanes{
                 AdvancedSqlOrchestrator.EnsureSheet(app);
                 AdvancedSqlOrchestrator.SaveQuery(app,query,rowCount,status);
             };
+            _panel.OnPrevQuery=()=>Step(app,-1);
+            _panel.OnNextQuery=()=>Step(app,1);
             _form=new AdvancedSqlForm(_panel);
             _form.FormClosed+=(s,e)=>{ _panel=null;_form=null; };
+        }
+
+        // ◀ / ▶ load the saved query on the XL_AdvSQL row above / below the cursor (the first query is on row 3)
+        private static void Step(Excel.Application app,int delta){
+            var ws=AdvancedSqlOrchestrator.EnsureSheet(app);
+            ws.Activate();
+            var from=app.ActiveCell;
+            ((Excel.Range)ws.Cells[Math.Max(from.Row+delta,3),1]).Select();
+            var q=AdvancedSqlOrchestrator.ReadFromActiveCursor(app);
+            if(q!=null) _form.Preload(q); else from.Select();
         }
 
         public static void Dispose(){ _form?.Dispose();_form=null;_panel=null; }

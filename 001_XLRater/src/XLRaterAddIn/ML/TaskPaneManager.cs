@@ -75,7 +75,9 @@ namespace XLRater.ML
                 OpenCleanerRequested = () =>
                 {
                     var currentProfile = SessionStore<DataProfileResult>.Current.Get();
-                    ShowDataCleanerPane(currentProfile, null);
+                    var rows = DataProfileExecutionOrchestrator.ReadProfiledRange(app, currentProfile, out var sheetName, out var rangeAddress);
+                    if (rows != null) { _activeSheetName = sheetName; _activeRangeAddress = rangeAddress; }
+                    ShowDataCleanerPane(currentProfile, rows);
                 }
             };
 
@@ -1197,6 +1199,10 @@ private static string FixCalcExpression(
             ShowDataProfileAndOpenCleaner(app, rangeAddress);
         },
         OnOpenPivotBuilder = () => ShowPivotBuilderForm(),
+        OnOpenAdvancedSql = () => XLRater.TaskPanes.DuckDbQueryPaneHost.Show(),
+        OnOpenChartBuilder = () => ShowChartBuilderForm(),
+        OnOpenAiDeck = () => new XLRaterUI.Forms.AiDeckAgentForm(app).Show(),
+        OnOpenRemoveDupes = () => ShowDeduplicatePane(),
         OnOpenAiSettings = () => { using (var f = new XLRaterUI.Forms.AiSettingsForm()) { f.ShowDialog(); } },
         OnOpenOllamaSetup = () => { using (var f = new XLRaterUI.Forms.OllamaSetupForm()) { f.ShowDialog(); } }
     };

@@ -70,6 +70,21 @@ namespace XLRater.Orchestrators
             });
         }
 
+        /// <summary>
+        /// The sheet and range a profile ran on (its source "Sheet!A1:C9", as RunDataProfile names it)
+        /// and that range's rows; null when the profile names no range.
+        /// </summary>
+        public static List<Dictionary<string, object>> ReadProfiledRange(
+            Xlns.Application app, DataProfileResult profile, out string sheetName, out string rangeAddress)
+        {
+            rangeAddress = profile?.Dataset?.Source;
+            int bang = rangeAddress?.LastIndexOf('!') ?? -1;
+            sheetName = bang > 0 ? rangeAddress.Substring(0, bang) : null;
+            if (sheetName == null) return null;
+            var ws = (Worksheet)app.ActiveWorkbook.Worksheets[sheetName];
+            return ExcelRangeConverter.ToRows(ws.Range[rangeAddress.Substring(bang + 1)]);
+        }
+
         private static void PersistAndRender(
             Xlns.Application app,
             string           wbFullName,
