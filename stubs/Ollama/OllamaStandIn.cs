@@ -327,7 +327,8 @@ namespace OllamaStandIn
             if (schema == null)
                 return Call("get_schema", new JObject());
             if (result == null)
-                return Call("run_query", new JObject { ["sql"] = Query(JObject.Parse(schema), request, toolResults.Count(c => c.StartsWith("{\"error\""))) });
+                return Call("run_query", new JObject { ["sql"] = Query(JObject.Parse(schema), request, toolResults.Count(c => c.StartsWith("{\"error\"")),
+                    messages.Any(m => (string)m["role"] == "system" && ((string)m["content"] ?? "").Contains("registered as a DuckDB table named SheetName_table_N"))) });
             return Call("finish_deck", new JObject { ["plan_json"] = DeckPlan(JObject.Parse(result)).ToString(Formatting.None) });
         }
 
@@ -347,14 +348,16 @@ namespace OllamaStandIn
         };
 
         // One breakdown: the request's group/measure columns when it names them, else the first text and number columns.
-        private static string Query(JObject schema, string request, int failures)
+        // sheetTables: the system prompt says each sheet is queried as the table SheetName_table_N
+        private static string Query(JObject schema, string request, int failures, bool sheetTables)
         {
             var ask = new Ask { Question = request };
             foreach (JObject s in schema["sheets"] as JArray ?? new JArray())
             {
                 var cols = (s["columns"] as JArray ?? new JArray()).Select(c => (string)c).ToList();
                 var types = (s["types"] as JArray ?? new JArray()).Select(c => (string)c).ToList();
-                ask.Tables.Add(((string)s["name"], cols.Select((c, i) => (c, i < types.Count ? types[i] : "")).ToList()));
+                string name = sheetTables ? Regex.Replace((string)s["name"], "[^a-zA-Z0-9_]", "_") + "_table_1" : (string)s["name"];
+                ask.Tables.Add((name, cols.Select((c, i) => (c, i < types.Count ? types[i] : "")).ToList()));
             }
             var p = ask.Interpret();
             string Q(string x) => "\"" + x.Replace("\"", "\"\"") + "\"";

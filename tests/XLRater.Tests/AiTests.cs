@@ -77,7 +77,7 @@ namespace XLRater.Tests
                 conn.Open();
                 Exec(conn, "CREATE TABLE Sales_table_1(Region VARCHAR, Revenue DOUBLE); " +
                            "INSERT INTO Sales_table_1 VALUES ('North',10),('South',5),('North',20)");
-                var schema = new WorkbookSchema { Sheets = { new SheetInfo { SheetName = "Sales_table_1", RowCount = 3,
+                var schema = new WorkbookSchema { Sheets = { new SheetInfo { SheetName = "Sales", RowCount = 3,
                     Columns = { new ColumnInfo { Name = "Region", InferredType = "text" },
                                 new ColumnInfo { Name = "Revenue", InferredType = "number" } } } } };
                 Func<string, DataTable> run = sql =>
