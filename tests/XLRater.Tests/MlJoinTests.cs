@@ -19,7 +19,7 @@ namespace XLRater.Tests
     public class MlJoinTests
     {
         [Fact]
-        public async System.Threading.Tasks.Task Profiler_open_cleaner_reads_the_profiled_sheet_and_range()
+        public void Profiler_open_cleaner_reads_the_profiled_sheet_and_range()
         {
             var app = new Excel.Application();
             var wb = app.Workbooks.Add();
@@ -28,9 +28,11 @@ namespace XLRater.Tests
             sheet.Range["A1", "B4"].Value2 = new object[,] { { "Region", "Amount" }, { "North", 10.0 }, { "South", null }, { "East", 7.0 } };
             SessionStore<DataProfileResult>.Current.Clear();
 
-            await DataProfileExecutionOrchestrator.RunDataProfile(app, "'Sales'!$A$1:$B$4");
-            for (int i = 0; i < 100 && !SessionStore<DataProfileResult>.Current.HasData; i++)
-                await System.Threading.Tasks.Task.Delay(100);   // the profile is stored from a posted callback
+            var excelThread = new PostedCallbacks();   // the profile is stored from a callback posted to Excel's thread
+            System.Threading.SynchronizationContext.SetSynchronizationContext(excelThread);
+            try { DataProfileExecutionOrchestrator.RunDataProfile(app, "'Sales'!$A$1:$B$4").Wait(); }
+            finally { System.Threading.SynchronizationContext.SetSynchronizationContext(null); }
+            excelThread.Run();
             ((Excel.Worksheet)wb.Worksheets.Add(After: sheet)).Activate();   // the cleaner is opened from another sheet
 
             var rows = DataProfileExecutionOrchestrator.ReadProfiledRange(app, SessionStore<DataProfileResult>.Current.Get(),
@@ -145,6 +147,13 @@ namespace XLRater.Tests
             foreach (int o in offsets) sb.Append(o.ToString("D10")).Append(" 00000 n \n");
             sb.Append("trailer\n<< /Size ").Append(objects.Length + 1).Append(" /Root 1 0 R >>\nstartxref\n").Append(xref).Append("\n%%EOF\n");
             return Encoding.ASCII.GetBytes(sb.ToString());
+        }
+
+        private sealed class PostedCallbacks : System.Threading.SynchronizationContext
+        {
+            private readonly List<(System.Threading.SendOrPostCallback, object)> _posted = new List<(System.Threading.SendOrPostCallback, object)>();
+            public override void Post(System.Threading.SendOrPostCallback d, object state) { lock (_posted) _posted.Add((d, state)); }
+            public void Run() { foreach (var (d, state) in _posted) d(state); }
         }
     }
 }
