@@ -339,7 +339,7 @@ namespace XLRater.Process
         public static void ClearDataSheet(ProcessConfig config)
         {
 
-            var deleteRow = config.RefreshMethod.ToLower().StartsWith("d");
+            var deleteRow = config.ClearMethod.ToLower().StartsWith("d");
 
 
             var dataSheetNumber = GetDataSheetNumber(config.DataSheetName);
