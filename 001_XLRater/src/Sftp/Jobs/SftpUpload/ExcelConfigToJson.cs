@@ -19,7 +19,7 @@ namespace XLRater.Sftp
                                                          rangeName.Offset[counter, 0].Value ?? string.Empty,
                                                          rangeName.Offset[counter, 1].Value ?? string.Empty, 
                                                          rangeName.Offset[counter, 2].Value ?? string.Empty, 
-                                                         rangeName.Offset[counter, 3].Value ?? string.Empty, 
+                                                         System.Convert.ToString(rangeName.Offset[counter, 3].Value ?? string.Empty), // a port typed in is a number
                                                          rangeName.Offset[counter, 4].Value ?? string.Empty,
                                                          rangeName.Offset[counter, 5].Value ?? string.Empty,
                                                          rangeName.Offset[counter, 6].Value ?? string.Empty,
