@@ -95,7 +95,7 @@ namespace Microsoft.Office.Interop.Excel
         public string Name => System.IO.Path.GetFileName(FullName);
         public string Path => System.IO.Path.GetDirectoryName(FullName) ?? "";
         public Sheets Worksheets => new Sheets(this);
-        public Sheets Sheets => Worksheets;
+        public Sheets Sheets => new Sheets(this, withCharts: true);   // as Excel's: the worksheets, then the chart sheets
 
         public dynamic ActiveSheet
         {
@@ -143,14 +143,24 @@ namespace Microsoft.Office.Interop.Excel
     public partial class Sheets : IEnumerable
     {
         private readonly Workbook _wb;
+        private readonly bool _withCharts;
 
-        internal Sheets(Workbook wb) { _wb = wb; }
+        internal Sheets(Workbook wb, bool withCharts = false) { _wb = wb; _withCharts = withCharts; }
 
-        public int Count => _wb.Xl.Worksheets.Count;
+        public int Count => _wb.Xl.Worksheets.Count + (_withCharts ? _wb.Charts.Count : 0);
 
-        public dynamic this[object index] => index is string name
-            ? _wb.Wrap(_wb.Xl.Worksheet(name))
-            : _wb.Wrap(_wb.Xl.Worksheet(Convert.ToInt32(index)));
+        public dynamic this[object index]
+        {
+            get
+            {
+                int n = _wb.Xl.Worksheets.Count;
+                if (index is string name)
+                    return _withCharts && !_wb.Xl.Worksheets.Contains(name)
+                        ? _wb.Charts.Cast<Chart>().First(c => c.Name == name) : (object)_wb.Wrap(_wb.Xl.Worksheet(name));
+                int i = Convert.ToInt32(index);
+                return _withCharts && i > n ? _wb.Charts.Cast<object>().ElementAt(i - n - 1) : _wb.Wrap(_wb.Xl.Worksheet(i));
+            }
+        }
 
         public dynamic Add(object Before = null, object After = null, object Count = null, object Type = null)
         {
@@ -164,7 +174,8 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         public IEnumerator GetEnumerator() =>
-            _wb.Xl.Worksheets.OrderBy(w => w.Position).Select(w => (object)_wb.Wrap(w)).ToList().GetEnumerator();
+            _wb.Xl.Worksheets.OrderBy(w => w.Position).Select(w => (object)_wb.Wrap(w))
+                .Concat(_withCharts ? _wb.Charts.Cast<object>() : Enumerable.Empty<object>()).ToList().GetEnumerator();
     }
 
     public partial class Worksheet
@@ -511,6 +522,8 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         public override string ToString() => this[null];
+        public override bool Equals(object obj) => obj != null && ToString() == obj.ToString();   // compares as Excel's string does
+        public override int GetHashCode() => ToString().GetHashCode();
         public static implicit operator string(RangeAddress a) => a?.ToString();
     }
 

@@ -107,10 +107,11 @@ namespace XLRater.Tests
                     new Dictionary<string, object> { ["region"] = "North", ["amount"] = "20" }
                 });
 
-                ExcelChartWriter.Write(app, executor, new ChartConfig
-                {
-                    Table = "sales", ChartType = "line", XColumn = "region", YColumn = "amount"
-                });
+                for (int push = 0; push < 2; push++)   // pushed twice: the chart sheet of that name is reused
+                    ExcelChartWriter.Write(app, executor, new ChartConfig
+                    {
+                        Table = "sales", ChartType = "line", XColumn = "region", YColumn = "amount"
+                    });
             }
 
             Excel.Worksheet data = app.ActiveWorkbook.Worksheets["XL_ChartData_Temp"];
@@ -119,6 +120,7 @@ namespace XLRater.Tests
             Assert.Equal(Excel.XlSheetVisibility.xlSheetVeryHidden, data.Visible);
 
             var chart = app.ActiveChart;
+            Assert.Equal(1, app.ActiveWorkbook.Charts.Count);
             Assert.Equal("XL_Chart_line", chart.Name);
             Assert.Equal(Excel.XlChartType.xlLine, chart.ChartType);
             Assert.Equal("amount by region", chart.ChartTitle.Text);
