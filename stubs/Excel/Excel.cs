@@ -460,6 +460,7 @@ namespace Microsoft.Office.Interop.Excel
             switch (value)
             {
                 case null: cell.Value = Blank.Value; break;
+                case string s when s.Length == 0: cell.Value = Blank.Value; break;   // "" leaves the cell empty
                 case string s when s.StartsWith("=") && s.Length > 1: cell.FormulaA1 = s.Substring(1); break;
                 case string s when s.StartsWith("'"): cell.Value = s.Substring(1); break;
                 case string s when double.TryParse(s, NumberStyles.Float, CultureInfo.CurrentCulture, out var d): cell.Value = d; break;
