@@ -58,6 +58,18 @@ namespace XLRater.Tests
         }
 
         [Fact]
+        public async System.Threading.Tasks.Task Orchestrator_sends_a_python_outlier_strategy_to_the_imputer()
+        {
+            var lof = new ColumnCleaningRecommendation { ColumnName = "Price", IsSelected = true,
+                SelectedOutlierStrategy = CleaningStrategy.LofClip };
+            var result = await new CleaningOrchestrator(Python())
+                .RunAsync(Rows(), new List<ColumnCleaningRecommendation> { lof }, null, CleaningMode.Apply);
+
+            Assert.True(result.IsSuccess, result.Error);
+            Assert.Equal(16.0, Convert.ToDouble(result.CleanedData.Rows[7][result.CleanedData.Columns.IndexOf("Price")]));
+        }
+
+        [Fact]
         public async System.Threading.Tasks.Task Orchestrator_applies_duckdb_then_python_strategies()
         {
             var result = await new CleaningOrchestrator(Python())

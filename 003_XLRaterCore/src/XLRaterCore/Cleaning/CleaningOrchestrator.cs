@@ -41,8 +41,12 @@ namespace XLRaterCore.Cleaning
             if (rows == null || rows.Count == 0) return Error("No data rows supplied.");
 
             var selected = actions.Where(a => a.IsSelected).ToList();
-            bool needsPython = selected.Any(a =>
-                a.EffectiveStrategy.HasValue && CleaningStrategyRouter.IsPythonStrategy(a.EffectiveStrategy.Value));
+            // a Python outlier strategy (Isolation Forest, LOF) goes to the imputer as that column's strategy
+            var pythonActions = selected.Where(a => IsPython(a.EffectiveStrategy))
+                .Concat(selected.Where(a => IsPython(a.EffectiveOutlierStrategy)).Select(a => new ColumnCleaningRecommendation
+                    { ColumnName = a.ColumnName, IsSelected = true, SelectedStrategy = a.EffectiveOutlierStrategy }))
+                .ToList();
+            bool needsPython = pythonActions.Count > 0;
             if (needsPython && _runner == null)
                 return Error("A selected strategy needs Python, but no Python runtime is available.");
 
@@ -59,7 +63,7 @@ namespace XLRaterCore.Cleaning
             // Python phase (AI imputation, Isolation Forest, LOF)
             if (needsPython)
             {
-                var py = new PythonCleaningService(_runner).Execute(current, selected, profile, CleaningMode.Apply);
+                var py = new PythonCleaningService(_runner).Execute(current, pythonActions, profile, CleaningMode.Apply);
                 if (py.IsError) return py;
                 current = ToRows(py.CleanedData) ?? current;
             }
@@ -129,6 +133,8 @@ namespace XLRaterCore.Cleaning
                 { total++; if (v == null || string.IsNullOrWhiteSpace(v.ToString())) missing++; }
             return total > 0 ? 100.0 * missing / total : 0;
         }
+
+        private static bool IsPython(CleaningStrategy? s) => s.HasValue && CleaningStrategyRouter.IsPythonStrategy(s.Value);
 
         private static CleaningResult Error(string msg) => new CleaningResult { Status = "error", Error = msg };
     }
