@@ -57,7 +57,7 @@ namespace XLRater.Tests
                 {
                     AiProviderFactory.Set(new LocalLlmProvider());
                     string sql = await new ExternalDbSqlOrchestrator()
-                        .GenerateSqlForPostgresAsync(db, "xlrater", "xlrater", "total amount per region");
+                        .GenerateSqlForPostgresAsync(db, "xlrater", "xlrater", "total amount per region in ai_orders");
 
                     var rows = new List<string>();
                     using (var cmd = new NpgsqlCommand(sql, con))

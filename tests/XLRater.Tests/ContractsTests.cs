@@ -39,8 +39,10 @@ namespace XLRater.Tests
         {
             var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "XL++", "license.json");
             Directory.CreateDirectory(Path.GetDirectoryName(path));
+            string installed = File.Exists(path) ? File.ReadAllText(path) : null;   // a real licence is put back afterwards
             try
             {
+                File.Delete(path);
                 Assert.False(LicenseValidator.Validate());
                 var cert = new { product = "XL++", firstname = "A", lastname = "B", email = "a@b.c", empid = "1",
                     machineid = "OTHERMACHINE00000000", expiry = "2099-12-31",
@@ -48,7 +50,11 @@ namespace XLRater.Tests
                 File.WriteAllText(path, JsonConvert.SerializeObject(cert));
                 Assert.False(LicenseValidator.Validate());
             }
-            finally { File.Delete(path); }
+            finally
+            {
+                File.Delete(path);
+                if (installed != null) File.WriteAllText(path, installed);
+            }
         }
     }
 }

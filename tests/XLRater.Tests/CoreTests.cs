@@ -74,7 +74,7 @@ namespace XLRater.Tests
         [Fact]
         public void Pivot_spreads_the_column_field_and_sums_per_row_field()
         {
-            using (var executor = new NativeDuckDbExecutor())
+            using (var executor = new NativeDuckDbExecutor(":memory:"))
             {
                 var rows = SalesRows();
                 executor.LoadRows("sales", rows);
@@ -112,7 +112,7 @@ namespace XLRater.Tests
                 registry.RegisterCsv("PRICES", second);
                 Assert.Single(registry.Tables);
 
-                using (var executor = new NativeDuckDbExecutor())
+                using (var executor = new NativeDuckDbExecutor(":memory:"))
                 {
                     registry.PrimeIntoExecutor(executor);
                     var result = executor.Execute("SELECT SUM(amount) AS total, COUNT(*) AS n FROM prices");
@@ -145,6 +145,9 @@ namespace XLRater.Tests
             var rows = (List<Dictionary<string, object>>)table.Source;
             Assert.Equal(3, rows.Count);
             Assert.Equal(new object[] { 10.0, -2.5, 1200.0 }, rows.Select(r => r["Amount"]).ToArray());
+            // the AI deck agent's prompt names tables SheetName_table_N; WorkbookContextBuilder maps them back to sheets
+            var schema = XLRaterCore.AI.WorkbookContextBuilder.BuildFromTableNames(app, new List<string> { table.Name });
+            Assert.Equal(new[] { "Q1 Sales" }, schema.Sheets.Select(s => s.SheetName));
         }
     }
 }

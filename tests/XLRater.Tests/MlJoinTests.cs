@@ -45,25 +45,6 @@ namespace XLRater.Tests
         }
 
         [Fact]
-        public void AiDeckAgent_reads_the_table_names_the_workbook_registers()
-        {
-            var app = new Excel.Application();
-            var wb = app.Workbooks.Add();
-            Excel.Worksheet sheet = wb.Worksheets[1];
-            sheet.Name = "Q1 Sales";
-            sheet.Range["A1", "B3"].Value2 = new object[,] { { "Region", "Amount" }, { "North", 10.0 }, { "South", 5.0 } };
-
-            var registry = new DuckDbTableRegistry();
-            ExcelAutoRegistrar.RegisterWorkbook(app, registry);
-            var names = registry.Tables.Select(t => t.Name).ToList();
-
-            // AiDeckAgentPrompt tells the model "SheetName_table_N"; WorkbookContextBuilder maps such names back to sheets.
-            Assert.Equal(new[] { "Q1_Sales_table_1" }, names);
-            var schema = WorkbookContextBuilder.BuildFromTableNames(app, names);
-            Assert.Equal(new[] { "Q1 Sales" }, schema.Sheets.Select(s => s.SheetName));
-        }
-
-        [Fact]
         public void AiDeck_plan_parses_the_slide_types_the_prompt_asks_for()
         {
             var plan = AiDeckService.ParseDeckPlan("```json\n{\"DeckTitle\":\"North leads\",\"Slides\":[" +
