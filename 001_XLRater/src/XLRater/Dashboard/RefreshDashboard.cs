@@ -6,6 +6,7 @@ using System.Data;
 using System.Drawing;
 using System.Linq;
 using XLRater.Common;
+using XLRaterUI;
 using XLRater.Import;
 
 namespace XLRater.Dashboard

@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.IO;
+using Range = Microsoft.Office.Interop.Excel.Range;
 
 namespace XLRaterUI
 {
@@ -41,6 +42,60 @@ namespace XLRaterUI
 				fileWriter.Write(fileWriter.NewLine);
 			}
 			fileWriter.Close();
+		}
+
+		/// <summary>Writes the column names across, starting at the range's first cell.</summary>
+		public static void GetHeadersFromDataTable(this DataTable dataTable, Range range)
+		{
+			var headers = new object[1, dataTable.Columns.Count];
+			for (int c = 0; c < dataTable.Columns.Count; c++)
+			{
+				headers[0, c] = dataTable.Columns[c].ColumnName;
+			}
+			WriteValues(range, headers);
+		}
+
+		/// <summary>Writes the rows (without headers) from the range's first cell down and across.</summary>
+		public static void DataTableToExcel(this DataTable dataTable, Range range)
+		{
+			var values = new object[dataTable.Rows.Count, dataTable.Columns.Count];
+			for (int r = 0; r < dataTable.Rows.Count; r++)
+			{
+				for (int c = 0; c < dataTable.Columns.Count; c++)
+				{
+					values[r, c] = ToExcelValue(dataTable.Rows[r][c]);
+				}
+			}
+			WriteValues(range, values);
+		}
+
+		/// <summary>Writes the rows as columns: each DataTable column becomes one Excel row.</summary>
+		public static void TransposedDataTableToExcel(this DataTable dataTable, Range range)
+		{
+			var values = new object[dataTable.Columns.Count, dataTable.Rows.Count];
+			for (int r = 0; r < dataTable.Rows.Count; r++)
+			{
+				for (int c = 0; c < dataTable.Columns.Count; c++)
+				{
+					values[c, r] = ToExcelValue(dataTable.Rows[r][c]);
+				}
+			}
+			WriteValues(range, values);
+		}
+
+		private static void WriteValues(Range range, object[,] values)
+		{
+			if (values.GetLength(0) == 0 || values.GetLength(1) == 0)
+			{
+				return;
+			}
+			Range firstCell = range.Cells[1, 1];
+			firstCell.Resize[values.GetLength(0), values.GetLength(1)].Value2 = values;
+		}
+
+		private static object ToExcelValue(object value)
+		{
+			return value == DBNull.Value ? null : value;
 		}
 	}
 }

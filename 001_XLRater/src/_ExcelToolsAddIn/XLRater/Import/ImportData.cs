@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using Microsoft.Office.Interop.Excel;
 using Newtonsoft.Json;
 using XLRater.Common;
+using XLRaterUI;
 
 namespace XLRater.Import
 {

@@ -7,6 +7,7 @@ using Newtonsoft.Json;
 using Excel = Microsoft.Office.Interop.Excel;
 using DataTable = System.Data.DataTable;
 using XLRater.Common;
+using XLRaterUI;
 
 namespace XLRater.Import
 {
