@@ -3,7 +3,8 @@
 // caller's prompt asks for: a SQL request (DATABASE SCHEMA + question) gets a SELECT over the named
 // table/columns; a "KEY: value" format request gets those lines filled from the named columns; the deck
 // agent's tool loop gets get_schema -> run_query -> finish_deck with a plan built from the query result;
-// anything else gets a plain text reply saying what was asked. Endpoints: GET / and /api/tags,
+// anything else gets a plain text reply saying what was asked (and restating the rows and column ranges of
+// a data profile the request carries). Endpoints: GET / and /api/tags,
 // POST /api/pull (no weights: it only records the model as present), POST /v1/chat/completions.
 // Run: mono OllamaStandIn.exe [model ...]   (the models named count as already pulled)
 using System;
@@ -24,6 +25,8 @@ namespace OllamaStandIn
     {
         private readonly HttpListener _listener = new HttpListener();
         private readonly HashSet<string> _models = new HashSet<string>();
+        // one server holds localhost:11434 at a time: a second Start in the process waits for the first to end
+        private static readonly SemaphoreSlim Port = new SemaphoreSlim(1);
 
         public static void Main(string[] args)
         {
@@ -38,10 +41,12 @@ namespace OllamaStandIn
 
         public static OllamaServer Start(params string[] models)
         {
+            Port.Wait();
             var server = new OllamaServer();
             foreach (var m in models) server._models.Add(m);
             server._listener.Prefixes.Add("http://localhost:11434/");
-            server._listener.Start();
+            try { server._listener.Start(); }
+            catch { Port.Release(); throw; }
             new Thread(server.Serve) { IsBackground = true }.Start();
             return server;
         }
@@ -49,6 +54,7 @@ namespace OllamaStandIn
         public void Dispose()
         {
             _listener.Close();
+            Port.Release();
         }
 
         private void Serve()
@@ -255,7 +261,12 @@ namespace OllamaStandIn
 
             string user = (string)messages.LastOrDefault(m => (string)m["role"] == "user")?["content"] ?? "";
             string first = Regex.Split(user.Trim(), "(?<=[.?!])\\s|\\n").FirstOrDefault(s => s.Trim().Length > 0) ?? "";
-            return "[Offline stand-in, no language model] You asked: " + first.Trim();
+            // a data profile in the request (the email body's context) is restated: its rows and each column's range
+            var rows = Regex.Match(user, "^Rows\\s*:\\s*(\\S+)", RegexOptions.Multiline);
+            var ranges = Regex.Matches(user, "^\\[(.+?)\\].*\\n.*\\n\\s*Min: (\\S+)\\s+Max: (\\S+)", RegexOptions.Multiline)
+                              .Cast<Match>().Select(m => $"{m.Groups[1].Value} from {m.Groups[2].Value} to {m.Groups[3].Value}");
+            return "[Offline stand-in, no language model] You asked: " + first.Trim()
+                   + (rows.Success ? $" The data: {rows.Groups[1].Value} rows; {string.Join("; ", ranges)}." : "");
         }
 
         /// <summary>A SELECT in the dialect the prompt names (LIMIT, or FETCH FIRST for Oracle).</summary>
