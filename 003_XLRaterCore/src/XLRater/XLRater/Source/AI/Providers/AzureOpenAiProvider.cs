@@ -1,6 +1,4 @@
 using System;
-using System.Net.Http;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -15,12 +13,6 @@ namespace XLRaterCore.AI.Providers
     {
         private const string Deployment = "gpt-4o";
         private const string ApiVersion = "2024-02-01";
-
-        // Shared HttpClient – do not dispose.
-        private static readonly HttpClient _http = new HttpClient
-        {
-            Timeout = TimeSpan.FromSeconds(120)
-        };
 
         private readonly string _apiKey;
         private readonly string _url;
@@ -54,58 +46,27 @@ namespace XLRaterCore.AI.Providers
                 throw new ArgumentException("User prompt cannot be empty.", nameof(userPrompt));
 
             // ---- Build request body ------------------------------------------
-            var messages = string.IsNullOrWhiteSpace(systemPrompt)
-                ? (object)new[] { new { role = "user", content = userPrompt } }
-                : new[]
-                  {
-                      new { role = "system", content = systemPrompt },
-                      new { role = "user",   content = userPrompt   }
-                  };
-
             var requestBody = new
             {
-                messages = messages,
+                messages = ProviderHttp.Messages(systemPrompt, userPrompt),
                 temperature = 0.0,
                 max_tokens = 2048
             };
 
-            var httpRequest = new HttpRequestMessage(HttpMethod.Post, _url)
-            {
-                Content = new StringContent(JsonConvert.SerializeObject(requestBody), Encoding.UTF8, "application/json")
-            };
+            var httpRequest = ProviderHttp.JsonPost(_url, requestBody);
 
             // Azure expects the key in the api-key header
             httpRequest.Headers.Add("api-key", _apiKey);
 
             // ---- Send request ------------------------------------------------
-            HttpResponseMessage response;
-            try
-            {
-                response = await _http.SendAsync(httpRequest, cancellationToken)
-                                      .ConfigureAwait(false);
-            }
-            catch (TaskCanceledException)
-            {
-                throw new TimeoutException("Azure OpenAI API request timed out.");
-            }
-
-            var responseBody = await response.Content.ReadAsStringAsync()
-                                                     .ConfigureAwait(false);
-
-            if (!response.IsSuccessStatusCode)
-            {
-                throw new Exception(
-                    $"Azure OpenAI error {(int)response.StatusCode}: {responseBody}");
-            }
+            var responseBody = await ProviderHttp.SendAsync(httpRequest, "Azure OpenAI", cancellationToken)
+                                                 .ConfigureAwait(false);
 
             // ---- Parse response ----------------------------------------------
             dynamic? result = JsonConvert.DeserializeObject(responseBody);
             string? text = result?.choices?[0]?.message?.content?.ToString();
 
-            if (string.IsNullOrWhiteSpace(text))
-                throw new Exception("Azure OpenAI returned an empty response.");
-
-            return text.Trim();
+            return ProviderHttp.Text(text, "Azure OpenAI");
         }
     }
 }

@@ -1,6 +1,4 @@
 using System;
-using System.Net.Http;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -14,12 +12,6 @@ namespace XLRaterCore.AI.Providers
     {
         private const string ApiUrl = "https://api.anthropic.com/v1/messages";
         private const string Model = "claude-sonnet-4-6";
-
-        // Shared HttpClient – do not dispose.
-        private static readonly HttpClient _http = new HttpClient
-        {
-            Timeout = TimeSpan.FromSeconds(120)
-        };
 
         private readonly string _apiKey;
 
@@ -54,36 +46,16 @@ namespace XLRaterCore.AI.Providers
                 messages = new[] { new { role = "user", content = userPrompt } }
             };
 
-            var httpRequest = new HttpRequestMessage(HttpMethod.Post, ApiUrl)
-            {
-                Content = new StringContent(JsonConvert.SerializeObject(requestBody,
-                    new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore }), Encoding.UTF8, "application/json")
-            };
+            var httpRequest = ProviderHttp.JsonPost(ApiUrl, requestBody,
+                new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
 
             // Anthropic expects the key in x-api-key plus a version header
             httpRequest.Headers.Add("x-api-key", _apiKey);
             httpRequest.Headers.Add("anthropic-version", "2023-06-01");
 
             // ---- Send request ------------------------------------------------
-            HttpResponseMessage response;
-            try
-            {
-                response = await _http.SendAsync(httpRequest, cancellationToken)
-                                      .ConfigureAwait(false);
-            }
-            catch (TaskCanceledException)
-            {
-                throw new TimeoutException("Claude API request timed out.");
-            }
-
-            var responseBody = await response.Content.ReadAsStringAsync()
-                                                     .ConfigureAwait(false);
-
-            if (!response.IsSuccessStatusCode)
-            {
-                throw new Exception(
-                    $"Claude error {(int)response.StatusCode}: {responseBody}");
-            }
+            var responseBody = await ProviderHttp.SendAsync(httpRequest, "Claude", cancellationToken)
+                                                 .ConfigureAwait(false);
 
             // ---- Parse response ----------------------------------------------
             dynamic? result = JsonConvert.DeserializeObject(responseBody);
@@ -91,10 +63,7 @@ namespace XLRaterCore.AI.Providers
             // Response shape: { "content": [ { "type": "text", "text": "..." } ] }
             string? text = result?.content?[0]?.text?.ToString();
 
-            if (string.IsNullOrWhiteSpace(text))
-                throw new Exception("Claude returned an empty response.");
-
-            return text.Trim();
+            return ProviderHttp.Text(text, "Claude");
         }
     }
 }

@@ -1,6 +1,4 @@
 using System;
-using System.Net.Http;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -13,12 +11,6 @@ namespace XLRaterCore.AI.Providers
     public sealed class GeminiProvider : IAiProvider
     {
         private const string ApiUrl = "https://generativelanguage.googleapis.com/v1beta/models/gemini-2.5-flash:generateContent";
-
-        // Shared HttpClient – do not dispose.
-        private static readonly HttpClient _http = new HttpClient
-        {
-            Timeout = TimeSpan.FromSeconds(120)
-        };
 
         private readonly string _apiKey;
 
@@ -55,31 +47,11 @@ namespace XLRaterCore.AI.Providers
             };
 
             // Gemini takes the key as a query parameter
-            var httpRequest = new HttpRequestMessage(HttpMethod.Post, ApiUrl + "?key=" + _apiKey)
-            {
-                Content = new StringContent(JsonConvert.SerializeObject(requestBody), Encoding.UTF8, "application/json")
-            };
+            var httpRequest = ProviderHttp.JsonPost(ApiUrl + "?key=" + _apiKey, requestBody);
 
             // ---- Send request ------------------------------------------------
-            HttpResponseMessage response;
-            try
-            {
-                response = await _http.SendAsync(httpRequest, cancellationToken)
-                                      .ConfigureAwait(false);
-            }
-            catch (TaskCanceledException)
-            {
-                throw new TimeoutException("Gemini API request timed out.");
-            }
-
-            var responseBody = await response.Content.ReadAsStringAsync()
-                                                     .ConfigureAwait(false);
-
-            if (!response.IsSuccessStatusCode)
-            {
-                throw new Exception(
-                    $"Gemini error {(int)response.StatusCode}: {responseBody}");
-            }
+            var responseBody = await ProviderHttp.SendAsync(httpRequest, "Gemini", cancellationToken)
+                                                 .ConfigureAwait(false);
 
             // ---- Parse response ----------------------------------------------
             dynamic? result = JsonConvert.DeserializeObject(responseBody);
@@ -87,10 +59,7 @@ namespace XLRaterCore.AI.Providers
             // Response shape: { "candidates": [ { "content": { "parts": [ { "text": "..." } ] } } ] }
             string? text = result?.candidates?[0]?.content?.parts?[0]?.text?.ToString();
 
-            if (string.IsNullOrWhiteSpace(text))
-                throw new Exception("Gemini returned an empty response.");
-
-            return text.Trim();
+            return ProviderHttp.Text(text, "Gemini");
         }
     }
 }

@@ -1,6 +1,4 @@
 using System;
-using System.Net.Http;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -17,12 +15,6 @@ namespace XLRaterCore.AI.Providers
         private const string ApiUrl = "http://localhost:11434/v1/chat/completions";
         private const string Model = LocalAiRuntime.ModelName;
 
-        // Shared HttpClient – do not dispose.
-        private static readonly HttpClient _http = new HttpClient
-        {
-            Timeout = TimeSpan.FromSeconds(120)
-        };
-
         public string Name => "Offline (Ollama)";
 
         /// <inheritdoc />
@@ -35,53 +27,25 @@ namespace XLRaterCore.AI.Providers
                 throw new ArgumentException("User prompt cannot be empty.", nameof(userPrompt));
 
             // ---- Build request body ------------------------------------------
-            var messages = string.IsNullOrWhiteSpace(systemPrompt)
-                ? (object)new[] { new { role = "user", content = userPrompt } }
-                : new[]
-                  {
-                      new { role = "system", content = systemPrompt },
-                      new { role = "user",   content = userPrompt   }
-                  };
-
             var requestBody = new
             {
                 model = Model,
-                messages = messages,
+                messages = ProviderHttp.Messages(systemPrompt, userPrompt),
                 temperature = 0.0,
                 stream = false
             };
 
-            var httpContent = new StringContent(JsonConvert.SerializeObject(requestBody), Encoding.UTF8, "application/json");
+            var httpRequest = ProviderHttp.JsonPost(ApiUrl, requestBody);
 
             // ---- Send request ------------------------------------------------
-            HttpResponseMessage response;
-            try
-            {
-                response = await _http.PostAsync(ApiUrl, httpContent, cancellationToken)
-                                      .ConfigureAwait(false);
-            }
-            catch (TaskCanceledException)
-            {
-                throw new TimeoutException("Offline AI request timed out.");
-            }
-
-            var responseBody = await response.Content.ReadAsStringAsync()
-                                                     .ConfigureAwait(false);
-
-            if (!response.IsSuccessStatusCode)
-            {
-                throw new Exception(
-                    $"Offline AI error {(int)response.StatusCode}: {responseBody}");
-            }
+            var responseBody = await ProviderHttp.SendAsync(httpRequest, "Offline AI", cancellationToken)
+                                                 .ConfigureAwait(false);
 
             // ---- Parse response ----------------------------------------------
             dynamic? result = JsonConvert.DeserializeObject(responseBody);
             string? text = result?.choices?[0]?.message?.content?.ToString();
 
-            if (string.IsNullOrWhiteSpace(text))
-                throw new Exception("Offline AI returned an empty response.");
-
-            return text.Trim();
+            return ProviderHttp.Text(text, "Offline AI");
         }
     }
 }
