@@ -20,33 +20,45 @@ namespace XLRater.Tests
     {
     }
 
-    [Collection("XLRater add-in")]
-    public class AddInTests : IDisposable
+    /// <summary>The add-in started as Excel starts it, on a new workbook in the Excel stand-in.</summary>
+    public abstract class AddInSession
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "xlrater-addin-" + Guid.NewGuid().ToString("N"));
-        private readonly Excel.Application _app = new Excel.Application();
-        private readonly Excel.Workbook _wb;
+        protected readonly Excel.Application _app = new Excel.Application();
+        protected readonly Excel.Workbook _wb;
 
-        public AddInTests()
+        protected AddInSession()
         {
-            Directory.CreateDirectory(_dir);
             new ThisAddIn(_app).OnStartup();
             _wb = _app.Workbooks.Add();
         }
 
-        public void Dispose() => Directory.Delete(_dir, true);
-
         /// <summary>A config sheet copied from the embedded template, its named range on the first header cell
-        /// (what InsertConfigTemplate.Export() etc. do).</summary>
-        private Excel.Worksheet ConfigSheet(string sheetName, string rangeName)
+        /// and its import-all flag cell named, as InsertConfigTemplate.X() inserts it (InsertTemplate and
+        /// InsertNameRange end in WPF's MessageBox and ReleaseComObject, not under Mono).</summary>
+        protected Excel.Worksheet ConfigSheet(string sheetName, string rangeName, string flagName = null, string flagAddress = null)
         {
             Excel.Workbook template = InsertConfigTemplate.GetTemplateWorkbook();
             ((Excel.Worksheet)template.Worksheets[sheetName]).Copy(After: _wb.Worksheets[_wb.Worksheets.Count]);
             template.Close(false);
             Excel.Worksheet sheet = _wb.Worksheets[sheetName];
             sheet.Range["A2"].Name = rangeName;
+            if (flagName != null)
+                sheet.Range[flagAddress].Name = flagName;
             return sheet;
         }
+    }
+
+    [Collection("XLRater add-in")]
+    public class AddInTests : AddInSession, IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "xlrater-addin-" + Guid.NewGuid().ToString("N"));
+
+        public AddInTests()
+        {
+            Directory.CreateDirectory(_dir);
+        }
+
+        public void Dispose() => Directory.Delete(_dir, true);
 
         [Fact]
         public void ExportConfig_WrittenToItsSheet_ReadsBackTheSame()

@@ -12,30 +12,8 @@ namespace XLRater.Tests
     /// <summary>Issue 10: what a config screen returns is written back by the add-in and read again
     /// (Get...InJson -> screen's JSON -> JsonToExcel... -> Get...InJson), the screen's part played by its config class.</summary>
     [Collection("XLRater add-in")]
-    public class ConfigRoundTripTests
+    public class ConfigRoundTripTests : AddInSession
     {
-        private readonly Excel.Application _app = new Excel.Application();
-        private readonly Excel.Workbook _wb;
-
-        public ConfigRoundTripTests()
-        {
-            new ThisAddIn(_app).OnStartup();
-            _wb = _app.Workbooks.Add();
-        }
-
-        /// <summary>The template's config sheet with its names, as InsertConfigTemplate.X() inserts it
-        /// (InsertTemplate and InsertNameRange end in WPF's MessageBox and ReleaseComObject, not under Mono).</summary>
-        private void ConfigSheet(string sheetName, string rangeName, string flagName = null, string flagAddress = null)
-        {
-            Excel.Workbook template = InsertConfigTemplate.GetTemplateWorkbook();
-            ((Excel.Worksheet)template.Worksheets[sheetName]).Copy(After: _wb.Worksheets[_wb.Worksheets.Count]);
-            template.Close(false);
-            Excel.Worksheet sheet = _wb.Worksheets[sheetName];
-            sheet.Range["A2"].Name = rangeName;
-            if (flagName != null)
-                sheet.Range[flagAddress].Name = flagName;
-        }
-
         [Fact]
         public void Lock_ScreenSeesThePasswordItLockedWith()
         {

@@ -19,16 +19,8 @@ namespace XLRater.Tests
 {
     /// <summary>Jobs 8, 20 and 26 of DESIGN.md through the code the add-in joins them with, on the Excel stand-in.</summary>
     [Collection("XLRater add-in")]
-    public class JobTests
+    public class JobTests : AddInSession
     {
-        private readonly Excel.Application _app = new Excel.Application();
-        private readonly Excel.Workbook _wb;
-
-        public JobTests()
-        {
-            new ThisAddIn(_app).OnStartup();
-            _wb = _app.Workbooks.Add();
-        }
 
         /// <summary>Job 8: the Email screen's Generate with "include range data": the rows come from the reader the
         /// ribbon hands the screen (EmailForm itself does not load under Mono: its static field is the WPF window),

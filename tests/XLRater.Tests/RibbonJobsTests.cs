@@ -21,33 +21,16 @@ namespace XLRater.Tests
     /// check) on a workbook in the Excel stand-in. The config screens are WPF windows, so their rows are written
     /// by the add-in's own write-back or into the config sheet as a user would.</summary>
     [Collection("XLRater add-in")]
-    public class RibbonJobsTests : IDisposable
+    public class RibbonJobsTests : AddInSession, IDisposable
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "xlrater-ribbon-" + Guid.NewGuid().ToString("N"));
-        private readonly Excel.Application _app = new Excel.Application();
-        private readonly Excel.Workbook _wb;
 
         public RibbonJobsTests()
         {
             Directory.CreateDirectory(_dir);
-            new ThisAddIn(_app).OnStartup();
-            _wb = _app.Workbooks.Add();
         }
 
         public void Dispose() => Directory.Delete(_dir, true);
-
-        /// <summary>The template's config sheet with its names, as InsertConfigTemplate.X() inserts it.</summary>
-        private Excel.Worksheet ConfigSheet(string sheetName, string rangeName, string flagName = null, string flagAddress = null)
-        {
-            Excel.Workbook template = InsertConfigTemplate.GetTemplateWorkbook();
-            ((Excel.Worksheet)template.Worksheets[sheetName]).Copy(After: _wb.Worksheets[_wb.Worksheets.Count]);
-            template.Close(false);
-            Excel.Worksheet sheet = _wb.Worksheets[sheetName];
-            sheet.Range["A2"].Name = rangeName;
-            if (flagName != null)
-                sheet.Range[flagAddress].Name = flagName;
-            return sheet;
-        }
 
         private Excel.Worksheet Sheet(string name, object[,] cells)
         {

@@ -11,15 +11,13 @@ namespace XLRater.Tests
     /// <summary>Issue 8: the ML ribbon's jobs that run here (column helpers on the selected column), behind the
     /// licence check, and the ribbon XML's callbacks.</summary>
     [Collection("XLRater add-in")]
-    public class RibbonMlTests
+    public class RibbonMlTests : AddInSession
     {
-        private readonly Excel.Application _app = new Excel.Application();
         private readonly Excel.Worksheet _sheet;
 
         public RibbonMlTests()
         {
-            new ThisAddIn(_app).OnStartup();
-            _sheet = _app.Workbooks.Add().Worksheets[1];
+            _sheet = _wb.Worksheets[1];
         }
 
         /// <summary>Two columns of data; the active cell sits in the second, the one the helper must change.</summary>
