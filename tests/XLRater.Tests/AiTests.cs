@@ -9,7 +9,9 @@ using Npgsql;
 using OllamaStandIn;
 using XLRaterCore.AI;
 using XLRaterCore.AI.Providers;
+using XLRaterUI.Forms;
 using Xunit;
+using Forms = System.Windows.Forms;
 
 namespace XLRater.Tests
 {
@@ -134,6 +136,34 @@ namespace XLRater.Tests
                 Assert.DoesNotContain(dropped, memory);
             }
             finally { AppDomain.Unload(domain); }
+        }
+
+        /// <summary>Job 28: AI Settings' Save of Claude without an Anthropic key is refused; after OK on the warning and
+        /// Cancel, the provider is still the one set before.</summary>
+        [Fact]
+        public void AiSettings_RefusedSave_LeavesTheSettingsAsTheyWere()
+        {
+            string provider = AiProviderSettings.GetProvider();
+            AiProviderSettings.SetProvider("Offline");
+            try
+            {
+                using (var form = new AiSettingsForm())
+                using (var ok = new Forms.Timer { Interval = 100 })
+                {
+                    form.Show();
+                    var inputs = form.Controls.OfType<Forms.Control>().Where(c => c is Forms.ComboBox || c is Forms.TextBox).ToList();
+                    ((Forms.ComboBox)inputs[0]).SelectedItem = "Claude";
+                    inputs[1].Text = "";
+                    // the person's OK on the warning
+                    ok.Tick += (s, e) => Forms.Application.OpenForms.Cast<Forms.Form>().FirstOrDefault(f => f != form)?.Close();
+                    ok.Start();
+                    form.Controls.OfType<Forms.Button>().Single(b => b.Text == "Save").PerformClick();
+                    Assert.True(form.Visible);
+                }
+
+                Assert.Equal("Offline", AiProviderSettings.GetProvider());
+            }
+            finally { AiProviderSettings.SetProvider(provider ?? ""); }
         }
 
         private static void ReadMemory() =>

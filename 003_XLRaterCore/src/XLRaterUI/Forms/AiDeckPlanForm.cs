@@ -159,6 +159,7 @@ namespace XLRaterUI.Forms
             body.Controls.Add(_lblStatus);
 
             Controls.Add(body);
+            body.BringToFront();   // docked last, so the Fill body takes the space the header and footer leave
 
             // ── Footer ────────────────────────────────────────────────────────
             var footer = new Panel { Dock = DockStyle.Bottom, Height = 58, BackColor = Grey };

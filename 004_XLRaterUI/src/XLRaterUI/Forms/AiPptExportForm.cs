@@ -258,6 +258,7 @@ namespace XLRaterUI.Forms
             body.Controls.Add(_lblStatus);
 
             Controls.Add(body);
+            body.BringToFront();   // docked last, so the Fill body takes the space the header and footer leave
         }
 
         private void OnDrawSchemeItem(object sender, DrawItemEventArgs e)

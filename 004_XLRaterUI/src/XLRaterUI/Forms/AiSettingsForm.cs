@@ -67,22 +67,31 @@ namespace XLRaterUI.Forms
 
         private void OnSave(object sender, EventArgs e)
         {
-            AiProviderSettings.SetProvider(_cmbProvider.SelectedItem as string);
-            AiProviderSettings.SetAnthropicKey(_txtAnthropicKey.Text.Trim());
-            AiProviderSettings.SetOpenAiKey(_txtOpenAiKey.Text.Trim());
-            AiProviderSettings.SetGeminiKey(_txtGeminiKey.Text.Trim());
-            AiProviderSettings.SetAzureKey(_txtAzureKey.Text.Trim());
-            AiProviderSettings.SetAzureEndpoint(_txtAzureEndpoint.Text.Trim());
+            var before = new[] { AiProviderSettings.GetProvider() ?? "", AiProviderSettings.GetAnthropicKey(), AiProviderSettings.GetOpenAiKey(),
+                                 AiProviderSettings.GetGeminiKey(), AiProviderSettings.GetAzureKey(), AiProviderSettings.GetAzureEndpoint() };
+            Store(_cmbProvider.SelectedItem as string, _txtAnthropicKey.Text.Trim(), _txtOpenAiKey.Text.Trim(),
+                  _txtGeminiKey.Text.Trim(), _txtAzureKey.Text.Trim(), _txtAzureEndpoint.Text.Trim());
 
             // the next AI call uses the new choice
             try { AiProviderFactory.Reload(); }
             catch (InvalidOperationException ex)
             {
+                Store(before);   // a refused choice leaves the settings as they were
                 MessageBox.Show(ex.Message, "XL++ AI Settings", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
             DialogResult = DialogResult.OK;
             Close();
+        }
+
+        private static void Store(params string[] values)
+        {
+            AiProviderSettings.SetProvider(values[0]);
+            AiProviderSettings.SetAnthropicKey(values[1]);
+            AiProviderSettings.SetOpenAiKey(values[2]);
+            AiProviderSettings.SetGeminiKey(values[3]);
+            AiProviderSettings.SetAzureKey(values[4]);
+            AiProviderSettings.SetAzureEndpoint(values[5]);
         }
     }
 }
