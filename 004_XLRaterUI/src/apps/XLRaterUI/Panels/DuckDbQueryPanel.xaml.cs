@@ -78,7 +78,7 @@ namespace XLRaterUI.Panels
 
             _sources.Clear();
             var datasets = (query.Datasets ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-            var dataPaths = (query.DataPaths ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+            var dataPaths = (query.DataPaths ?? "").Split(',');   // one slot per name, "" for a sheet
 
             for (int i = 0; i < datasets.Length; i++)
             {
@@ -131,10 +131,7 @@ namespace XLRaterUI.Panels
             foreach (var table in _registry.Tables)
             {
                 namesList.Add(table.Name);
-                if (table.Source is string s)
-                {
-                    pathsList.Add(s);
-                }
+                pathsList.Add(table.Source as string ?? "");   // "" for a sheet, so each path stays beside its name
             }
 
             _currentQuery.Datasets = string.Join(", ", namesList);
