@@ -104,6 +104,22 @@ namespace XLRater.Tests
             finally { File.Delete(pdf); }
         }
 
+        [Fact]
+        public void AdvancedSql_second_save_of_a_query_updates_its_row()
+        {
+            var app = new Excel.Application();
+            app.Workbooks.Add();
+            var query = new XLRaterContracts.Models.Sql.SavedQuery { Datasets = "Sales", Sql = "SELECT 1" };
+
+            AdvancedSqlOrchestrator.SaveQuery(app, query, 0, "Saved");
+            query.Sql = "SELECT 2";   // the panel saves its current query again
+            AdvancedSqlOrchestrator.SaveQuery(app, query, 1, "SUCCESS - 1 Row(s)");
+
+            Excel.Worksheet ws = app.ActiveWorkbook.Worksheets["XL_AdvSQL"];
+            Assert.Equal(new object[] { 1.0, null }, ((object[,])ws.Range["A3:A4"].Value2).Cast<object>());   // one row, ID 1
+            Assert.Equal("SELECT 2", (string)ws.Range["E3"].Value2);
+        }
+
         // A one-page PDF showing one line of Helvetica text, with a correct xref table.
         private static byte[] OnePagePdf(string text)
         {

@@ -104,6 +104,7 @@ namespace XLRater.Orchestrators
             var ws = EnsureSheet(app);
 
             int targetRow = query.RowNumber > 0 ? query.RowNumber : NextEmptyRow(ws);
+            query.RowNumber = targetRow;   // a second Save updates this row
 
             // Assign ID if new
             if (query.Id <= 0)
