@@ -165,6 +165,9 @@ public partial class DataCleanerPanel : UserControl
                 else
                 {
                     ApplyRequested?.Invoke(result);
+                    // the applied result becomes the rows a later Apply starts from
+                    _rows = result.CleanedData.Rows.Select(r => result.CleanedData.Columns.Zip(r, (c, v) => (c, v))
+                        .ToDictionary(x => x.c, x => (object?)x.v)).ToList();
                     SetStatus("Cleaning applied successfully.");
                     PreviewGrid.ItemsSource = null;
                 }
