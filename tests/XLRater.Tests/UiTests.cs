@@ -50,6 +50,35 @@ namespace XLRater.Tests
             Assert.Equal(Excel.XlSheetVisibility.xlSheetVeryHidden, staging.Visible);
         }
 
+        [Theory]
+        [InlineData("Variance Chart", "Variance", "Q1,Q2,Q3", "5000,-8000,5000")]
+        [InlineData("Tornado Chart", "2023,2024", "Product C,Product B,Product A", "-5800,-3100,-4200")]
+        [InlineData("Stream Graph", "Product 1,Product 2,Product 3", "1,3,5", "8200,6400,8100")]
+        [InlineData("Bullet Graph", "Zone1_Poor,Zone2_Sat,Zone3_Good,Actual,Target", "Metric", "200")]
+        [InlineData("Progress Circle Chart", "Series1", "Progress,Remainder", "72,28")]
+        public void CustomChartGallery_ChartsEachBuildersExampleLayoutSelectedWithItsHeader(string name, string seriesNames,
+            string firstXValues, string firstValues)
+        {
+            var app = new Excel.Application();
+            Excel.Worksheet sheet = app.Workbooks.Add().Worksheets[1];
+            var builder = ChartBuilderRegistry.FindByName(name);
+            // the example as the screen shows it, typed into the sheet (Progress Circle: its Actual / Target form)
+            var rows = builder.DataRequirement.ExampleLayout.Split(new[] { "— or —\n" }, StringSplitOptions.None).Last()
+                .Split('\n').Select(l => l.Split('|').Select(c => c.Trim()).ToArray()).ToArray();
+            for (int r = 0; r < rows.Length; r++)
+                for (int c = 0; c < rows[r].Length; c++)
+                    sheet.Cells[r + 1, c + 1].Value2 = rows[r][c];
+
+            var result = builder.Build(sheet.Range["A1"].Resize[rows.Length, rows[0].Length], sheet, "H2", ChartColourOptions.Default);
+
+            Assert.True(result.Success, result.Error);
+            var series = ((Excel.SeriesCollection)result.Chart.SeriesCollection()).Cast<Excel.Series>().ToList();
+            string Text(object values) => string.Join(",", ((object[])values).Select(v => Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture)));
+            Assert.Equal(seriesNames, string.Join(",", series.Select(s => s.Name)));
+            Assert.Equal(firstXValues, Text(series[0].XValues));
+            Assert.Equal(firstValues, Text(series[0].Values));
+        }
+
         [Fact]
         public void ChartStyler_HonoursLegendGridlineLabelGreyscaleAndOrientationOptions()
         {

@@ -54,7 +54,7 @@ namespace XLRaterUI.ChartBuilders
                 var chartObj = ((Excel.ChartObjects)destinationSheet.ChartObjects()).Add(50, 50, 500, 120);
                 var chart = chartObj.Chart;
                 chart.ChartType = Excel.XlChartType.xlBarStacked;
-                chart.SetSourceData(dataRange);
+                chart.SetSourceData(dataRange, Excel.XlRowCol.xlColumns);
 
                 var ss = (Excel.SeriesCollection)chart.SeriesCollection();
                 if (ss.Count < 5) return Fail($"Expected 5 series, got {ss.Count}.");

@@ -32,7 +32,7 @@ namespace XLRaterUI.ChartBuilders
                 var chart = (Excel.Chart)chartObj.Chart;
 
                 chart.ChartType = Excel.XlChartType.xlAreaStacked;
-                chart.SetSourceData(sourceRange);
+                chart.SetSourceData(sourceRange.Offset[0, 1].Resize[sourceRange.Rows.Count, sourceRange.Columns.Count - 1]);
 
                 // Apply smooth lines to each series
                 var series = ((dynamic)chart).SeriesCollection();
@@ -43,6 +43,7 @@ namespace XLRaterUI.ChartBuilders
                     {
                         var s   = series.Item(i);
                         string hex = palette[(i - 1) % palette.Length];
+                        s.XValues = sourceRange.Offset[1, 0].Resize[sourceRange.Rows.Count - 1, 1];   // Period column
                         s.Smooth = true;
                         s.HasDataLabels = false;
                         s.Format.Fill.ForeColor.RGB = ChartStyler.HexToOle(hex);

@@ -56,10 +56,10 @@ namespace XLRaterUI.ChartBuilders
 
                 int dataStart = 1;
 
-                // Row 1: check if header (non-numeric value in col 2)
+                // Row 1: check if header (non-numeric value in col 1 or col 2; year headers are numbers)
                 var r1c2 = sourceRange.Cells[1, 2].Value2;
 
-                if (!IsNumeric(r1c2) && sourceRange.Rows.Count >= 2)
+                if ((!IsNumeric(sourceRange.Cells[1, 1].Value2) || !IsNumeric(r1c2)) && sourceRange.Rows.Count >= 2)
                 {
                     leftLabel  = r1c2?.ToString() ?? leftLabel;
                     rightLabel = sourceRange.Cells[1, 3].Value2?.ToString() ?? rightLabel;
@@ -140,10 +140,10 @@ namespace XLRaterUI.ChartBuilders
 
         /// <summary>
         /// Staging layout:
-        ///   Row A (stagingRow)   : Category | leftLabel  | rightLabel
+        ///   Row A (stagingRow)   : (blank)  | leftLabel  | rightLabel
         ///   Rows B..N            : data — left series value is stored as NEGATIVE
         ///   Chart data range     : from A to C, length = categoryCount + 1
-        ///                          (excel auto-treats first row as header)
+        ///                          (excel treats first row as header when its first cell is blank)
         /// </summary>
         private Excel.Range WriteStagingData(
             Excel.Worksheet stagingSheet,
@@ -156,7 +156,6 @@ namespace XLRaterUI.ChartBuilders
             int stagingRow = ChartStaging.FindFreeStagingRow(stagingSheet);
 
             // Header row
-            stagingSheet.Cells[stagingRow, 1].Value2 = "Category";
             stagingSheet.Cells[stagingRow, 2].Value2 = leftLabel;
             stagingSheet.Cells[stagingRow, 3].Value2 = rightLabel;
 

@@ -54,6 +54,7 @@ namespace XLRaterUI.ChartBuilders
                 {
                     string label = sourceRange.Cells[r, 1].Value2?.ToString() ?? "";
                     if (string.IsNullOrWhiteSpace(label)) continue;
+                    if (r == 1 && !(sourceRange.Cells[r, 2].Value2 is double)) continue;   // header row
                     double actual = SafeDouble(sourceRange.Cells[r, 2].Value2);
                     double target = SafeDouble(sourceRange.Cells[r, 3].Value2);
                     labels.Add(label);
