@@ -26,7 +26,7 @@ namespace Microsoft.Office.Interop.Excel
         public Workbooks Workbooks { get; }
         public Workbook ActiveWorkbook => Workbooks.Active;
         public dynamic ActiveSheet => ActiveWorkbook?.ActiveSheet;
-        /// <summary>Application.Range[...]: a range on the active sheet.</summary>
+        /// <summary>Application.Range[...]: a range on the active sheet; Range[cell1, cell2] of two ranges on theirs.</summary>
         public RangeGetter Range => new RangeGetter((a, b) => ((Worksheet)ActiveSheet).Range[a, b]);
     }
 
@@ -351,7 +351,7 @@ namespace Microsoft.Office.Interop.Excel
             Range first = a is Range ra ? ra : Parse(a.ToString());
             if (IsMissing(b)) return first;
             Range second = b is Range rb ? rb : Parse(b.ToString());
-            return new Range(Worksheet, Math.Min(first.TopRow, second.TopRow), Math.Min(first.LeftCol, second.LeftCol),
+            return new Range(first.Worksheet, Math.Min(first.TopRow, second.TopRow), Math.Min(first.LeftCol, second.LeftCol),
                 Math.Max(first.BottomRow, second.BottomRow), Math.Max(first.RightCol, second.RightCol));
         }
 

@@ -40,8 +40,11 @@ namespace XLRater.Tests
             return sheet;
         }
 
+        /// <summary>Run with the config sheet active, into an existing sheet (its Unique Key column on that sheet) and,
+        /// appending, into a new one; a second run (a row added to the table since) skips the rows whose message says
+        /// SUCCESS, "Import all rows" being False.</summary>
         [Fact]
-        public void DatabaseImportRun_WritesThePostgresRowsUnderAUniqueKey_AndLogsSuccessOnTheConfigRow()
+        public void DatabaseImportRun_WritesThePostgresRowsUnderAUniqueKey_AppendsIntoANewSheet_AndSkipsSuccessRowsNextRun()
         {
             const string db = "Host=127.0.0.1;Port=5432;Database=xlrater_test";
             using (var con = new NpgsqlConnection(db + ";Username=xlrater;Password=xlrater"))
@@ -51,18 +54,31 @@ namespace XLRater.Tests
                                                    "INSERT INTO ribbon_orders VALUES ('West', 2), ('East', 7)", con))
                     cmd.ExecuteNonQuery();
             }
+            Excel.Worksheet orders = Sheet("Orders", new object[,] { { "old" } });
             Excel.Worksheet config = ConfigSheet(GlobalConstants.DatabaseConfig, GlobalConstants.RangeDatabaseImport,
                 GlobalConstants.RangeDatabaseImportFlag, "E1");
             var row = new Ui.DatabaseImportConfig(1) { DataBase = "postgres", DataSource = db, UserId = "xlrater", Password = "xlrater",
                 Query = "SELECT region, amount FROM ribbon_orders ORDER BY region", OutputSheet = "Orders" };
-            Import.ExcelConfigToJson.JsonToExcelDatabaseInputConfig(JsonConvert.SerializeObject(new[] { row }));
+            var append = new Ui.DatabaseImportConfig(2) { DataBase = "postgres", DataSource = db, UserId = "xlrater", Password = "xlrater",
+                Query = row.Query, OutputSheet = "NewAppend", AppendData = true };
+            Import.ExcelConfigToJson.JsonToExcelDatabaseInputConfig(JsonConvert.SerializeObject(new[] { row, append }));
+            config.Activate();
 
             new Ribbon().DatabaseImportRun();
+            using (var con = new NpgsqlConnection(db + ";Username=xlrater;Password=xlrater"))
+            {
+                con.Open();
+                using (var cmd = new NpgsqlCommand("INSERT INTO ribbon_orders VALUES ('North', 5)", con))
+                    cmd.ExecuteNonQuery();
+            }
+            new Ribbon().DatabaseImportRun();
 
-            Excel.Worksheet orders = _wb.Worksheets["Orders"];
-            Assert.Equal(new object[] { "Unique Key", "region", "amount", 1.0, "East", 7.0, 2.0, "West", 2.0 },
-                ((object[,])orders.Range["A1:C3"].Value2).Cast<object>().ToArray());
+            Assert.Equal(new object[] { "Unique Key", "region", "amount", 1.0, "East", 7.0, 2.0, "West", 2.0, null, null, null },
+                ((object[,])orders.Range["A1:C4"].Value2).Cast<object>().ToArray());
+            Assert.Equal(new object[] { "Unique Key", null, null, 1.0, "East", 7.0, 2.0, "West", 2.0, null, null, null },
+                ((object[,])((Excel.Worksheet)_wb.Worksheets["NewAppend"]).Range["A1:C4"].Value2).Cast<object>().ToArray());
             Assert.StartsWith("SUCCESS - 2 Row(s) x 2 Column(s)", (string)config.Range["E3"].Value2);
+            Assert.StartsWith("SUCCESS - 2 Row(s) x 2 Column(s)", (string)config.Range["E4"].Value2);
         }
 
         [Fact]

@@ -117,7 +117,7 @@ namespace XLRater.Import
             int i = 1;
             while (rangeDatabaseImportConfig.Offset[i, 0].Value != null)
             {
-                string msg = (string)rangeDatabaseImportConfig.Offset[i, 7].Value ?? string.Empty;
+                string msg = (string)rangeDatabaseImportConfig.Offset[i, 4].Value ?? string.Empty;
 
                 dynamic importFlag = Globals.ThisAddIn.Application.Range[GlobalConstants.RangeDatabaseImportFlag].Value ?? false;
                 bool isImportProcess = importFlag || !msg.ToLower().StartsWith("success");

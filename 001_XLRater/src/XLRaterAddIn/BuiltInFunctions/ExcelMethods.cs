@@ -152,7 +152,7 @@ namespace XLRater.Common
             Range destinationRange = wks.Cells[1, 1];
             if (!appendData) return destinationRange;
             var nextRow = wks.Cells.Find("*", Missing.Value, Missing.Value, Missing.Value,
-                XlSearchOrder.xlByRows, XlSearchDirection.xlPrevious, false, Missing.Value, Missing.Value).Row;
+                XlSearchOrder.xlByRows, XlSearchDirection.xlPrevious, false, Missing.Value, Missing.Value)?.Row ?? 0;
             if (nextRow > 0)
                 destinationRange = wks.Cells[nextRow, 1];
             return destinationRange;
