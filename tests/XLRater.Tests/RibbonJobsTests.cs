@@ -138,11 +138,12 @@ namespace XLRater.Tests
         }
 
         /// <summary>Debian's openssh-server (.ci/run installs it) started for the test on a free port of 127.0.0.1,
-        /// taking the test's key, its SFTP starting in the test's folder.</summary>
+        /// taking the test's key, its SFTP starting in the test's folder; the row's Server Folder is a subfolder of it.</summary>
         [Fact]
-        public void SftpUpload_PutsTheFileOnTheServerWithTheConfiguredKey_AndLogsSuccess()
+        public void SftpUpload_PutsTheFileInTheServerFolderWithTheConfiguredKey_AndLogsSuccess()
         {
             string remote = Directory.CreateDirectory(Path.Combine(_dir, "remote")).FullName;
+            string incoming = Directory.CreateDirectory(Path.Combine(remote, "incoming")).FullName;
             SshKeygen(Path.Combine(_dir, "host"));
             SshKeygen(Path.Combine(_dir, "id"));
             int port = FreePort();
@@ -155,7 +156,7 @@ namespace XLRater.Tests
             File.WriteAllText(file, "item,price\npen,2\n");
             Excel.Worksheet config = ConfigSheet(GlobalConstants.SftpConfig, GlobalConstants.RangeSftp);
             Sftp.ExcelConfigToJson.JsonToExcelSftpConfig(JsonConvert.SerializeObject(new[]
-                { new Ui.SftpConfig(1, file, "/", "127.0.0.1", port.ToString(), Environment.UserName, Path.Combine(_dir, "id"), "", "") }));
+                { new Ui.SftpConfig(1, file, incoming, "127.0.0.1", port.ToString(), Environment.UserName, Path.Combine(_dir, "id"), "", "") }));
 
             using (var sshd = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("/usr/sbin/sshd", $"-D -e -f {_dir}/sshd_config") { UseShellExecute = false, RedirectStandardError = true }))
             {
@@ -171,7 +172,7 @@ namespace XLRater.Tests
             }
 
             Assert.Equal("Success", config.Range["G3"].Value2);
-            Assert.Equal("item,price\npen,2\n", File.ReadAllText(Path.Combine(remote, "prices.csv")));
+            Assert.Equal("item,price\npen,2\n", File.ReadAllText(Path.Combine(incoming, "prices.csv")));
         }
 
         private static void SshKeygen(string keyFile)

@@ -30,6 +30,8 @@ namespace XLRater.Sftp
                 using (var sftpClient = new Renci.SshNet.SftpClient(GetSftpConnection(host, userName, intPort, publicKeyPath)))
                 {
                     sftpClient.Connect();
+                    if (!string.IsNullOrEmpty(serverFolderPath))
+                        sftpClient.ChangeDirectory(serverFolderPath);
                     using (FileStream fileStream = new FileStream(filePath, FileMode.Open))
                     {
                         sftpClient.BufferSize = 1024;
