@@ -6,6 +6,7 @@ using XLRater.ExcelTemplate;
 using Xunit;
 using Excel = Microsoft.Office.Interop.Excel;
 using Ui = XLRaterUI.Configs;
+using TaskScheduler = Microsoft.Win32.TaskScheduler;
 
 namespace XLRater.Tests
 {
@@ -65,6 +66,15 @@ namespace XLRater.Tests
             var read = Assert.Single(JsonConvert.DeserializeObject<List<Import.DatabaseImportConfig>>(Import.ExcelConfigToJson.GetDatabaseInputConfigInJson()));
 
             Assert.Equal(("csv", ",", true), (read.DataBase, read.Delimiter, read.ImportAsText));
+        }
+
+        /// <summary>The Scheduler screen's weekly days and monthly months are its list items' names joined by commas.</summary>
+        [Fact]
+        public void Scheduler_ScreensDayAndMonthNamesBecomeTheTriggersDaysAndMonths()
+        {
+            Assert.Equal((TaskScheduler.DaysOfTheWeek.Monday | TaskScheduler.DaysOfTheWeek.Friday,
+                    TaskScheduler.MonthsOfTheYear.January | TaskScheduler.MonthsOfTheYear.June),
+                (Tasks.Scheduler.ConvertStringToDaysOfTheWeek("Monday,Friday"), Tasks.Scheduler.ConvertStringToMonthsOfTheYear("January,June")));
         }
     }
 }

@@ -230,7 +230,7 @@ namespace XLRater.Tasks
 
             foreach (var day in daysArray)
             {
-                switch (day.ToLower())
+                switch (day.ToLower().Substring(0, 3))
                 {
                     case "mon":
                         daysOfTheWeek += (short)DaysOfTheWeek.Monday;
@@ -267,7 +267,7 @@ namespace XLRater.Tasks
 
             foreach (var month in monthsArray)
             {
-                switch (month.ToLower())
+                switch (month.ToLower().Substring(0, 3))
                 {
                     case "jan":
                         monthsOfTheYear += (short)MonthsOfTheYear.January;
