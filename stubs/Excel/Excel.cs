@@ -365,7 +365,9 @@ namespace Microsoft.Office.Interop.Excel
             Worksheet sheet = Worksheet;
             if (bang >= 0)
             {
-                sheet = Worksheet.Workbook.Wrap(Worksheet.Workbook.Xl.Worksheet(address.Substring(0, bang).Trim('\'')));
+                string name = address.Substring(0, bang);
+                if (name.StartsWith("'") != name.EndsWith("'")) throw new ArgumentException("Bad sheet reference: " + name);  // as Excel refuses Sales'!A1
+                sheet = Worksheet.Workbook.Wrap(Worksheet.Workbook.Xl.Worksheet(name.Trim('\'')));
                 address = address.Substring(bang + 1);
             }
             var parts = address.Split(':');

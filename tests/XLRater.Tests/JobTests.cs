@@ -5,7 +5,9 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using DocumentFormat.OpenXml.Packaging;
+using Newtonsoft.Json;
 using OllamaStandIn;
+using XLRater.Common;
 using XLRater.Orchestrators;
 using XLRaterCore.AI;
 using XLRaterCore.AI.Email;
@@ -14,6 +16,7 @@ using Excel = Microsoft.Office.Interop.Excel;
 using Charts = DocumentFormat.OpenXml.Drawing.Charts;
 using Drawing = DocumentFormat.OpenXml.Drawing;
 using Forms = System.Windows.Forms;
+using Ui = XLRaterUI.Configs;
 
 namespace XLRater.Tests
 {
@@ -24,14 +27,19 @@ namespace XLRater.Tests
 
         /// <summary>Job 8: the Email screen's Generate with "include range data": the rows come from the reader the
         /// ribbon hands the screen (EmailForm itself does not load under Mono: its static field is the WPF window),
-        /// then the call Email.xaml.cs makes; the orchestrator profiles them into the Offline provider's prompt.</summary>
+        /// given the range as read back from the mail row ('Sales'!A1:B4 written, Excel keeping the leading quote as
+        /// the cell's prefix), then the call Email.xaml.cs makes; the orchestrator profiles them into the Offline provider's prompt.</summary>
         [Fact]
         public async Task EmailAiBody_OfflineDraftIsWrittenFromTheMailRangesRows()
         {
             Excel.Worksheet sheet = _wb.Worksheets[1];
             sheet.Name = "Sales";
             sheet.Range["A1:B4"].Value2 = new object[,] { { "Region", "Revenue" }, { "North", 10 }, { "South", 5 }, { "North", 20 } };
-            var rows = Ribbon.ReadRangeRows("'Sales'!A1:B4");
+            ConfigSheet(GlobalConstants.MailConfig, GlobalConstants.RangeMail);
+            Export.ExcelConfigToJson.JsonToExcelMailConfig(JsonConvert.SerializeObject(
+                new[] { new Ui.MailConfig(1) { To = "ann@example.com", RangeNames = "'Sales'!A1:B4" } }));
+            var rows = Ribbon.ReadRangeRows(
+                JsonConvert.DeserializeObject<List<Ui.MailConfig>>(Export.ExcelConfigToJson.GetMailConfigInJson())[0].RangeNames);
 
             using (OllamaServer.Start(LocalAiRuntime.ModelName))
             using (var ai = new AiEmailOrchestrator())

@@ -132,9 +132,13 @@ namespace XLRater
                 Export.ExcelConfigToJson.GetMailConfigInJson(), ActiveRow, App.ActiveWorkbook.GetWorksheetNames()));
         }
 
-        /// <summary>Rows (header -> value) of the first range of the mail's range text ('Sheet'!A1:C9;...).</summary>
-        internal static List<Dictionary<string, object>> ReadRangeRows(string rangeNames) =>
-            ExcelRangeConverter.ToRows(App.Range[rangeNames.Split(';')[0].Trim()]);
+        /// <summary>Rows (header -> value) of the first range of the mail's range text ('Sheet'!A1:C9;...); the sheet's quotes
+        /// are taken off as ToOutlook does (read back from the row, Excel has kept the leading one as the cell's prefix).</summary>
+        internal static List<Dictionary<string, object>> ReadRangeRows(string rangeNames)
+        {
+            string[] splitText = rangeNames.Split(';')[0].Trim().Split('!');
+            return ExcelRangeConverter.ToRows(App.Range[$"'{splitText[0].Trim('\'')}'!{splitText[1]}"]);
+        }
 
         internal void EmailRun() => Export.ToOutlook.Mail(Export.ExcelConfigToJson.GetMailConfigInJson());
 
