@@ -95,8 +95,9 @@ namespace XLRater
         internal void DashboardConfig()
         {
             Globals.ThisAddIn.Initialise();
+            string address = ActiveCellAddress;
             Dashboard.ExcelConfigToJson.JsonToExcelDashboardConfig(XLRaterUI.DashboardForm.PopulateForm(
-                Dashboard.ExcelConfigToJson.GetDashboardConfigs(), ActiveCellAddress, App,
+                Dashboard.ExcelConfigToJson.GetDashboardConfigs(), address, App,
                 Globals.ThisAddIn.ActiveWbk.GetWorksheetNames(), Globals.ThisAddIn.ActiveWbk.FullName));
         }
 
