@@ -70,7 +70,7 @@ namespace XLRater.Process
         {
             var dataSheetWks = ExcelMethods.GetWorksheetByName(Globals.ThisAddIn.ActiveWbk, config.DataSheetName);
 
-            if (dataSheetWks.Equals(null))
+            if (dataSheetWks == null)
             {
                 throw new Exception($"{dataSheetWks} not present");
             }

@@ -18,7 +18,7 @@ namespace XLRater.Process
             Globals.ThisAddIn.Initialise();
             List<ProcessConfig> processConfigObj = new List<ProcessConfig>();
             var processConfigSheet = Common.ExcelMethods.GetWorksheetByName(Globals.ThisAddIn.Application.ActiveWorkbook, Common.GlobalConstants.ProcessConfig);
-            if (processConfigSheet.Equals(null))
+            if (processConfigSheet == null)
             {
                 MessageBox.Show("No process config sheet");
                 return null;
@@ -49,7 +49,7 @@ namespace XLRater.Process
         {
 
             var processConfigSheet = Common.ExcelMethods.GetWorksheetByName(Globals.ThisAddIn.Application.ActiveWorkbook, Common.GlobalConstants.ProcessConfig);
-            if (processConfigSheet.Equals(null))
+            if (processConfigSheet == null)
             {
                 MessageBox.Show("No process config sheet");
                 return;
