@@ -102,7 +102,7 @@ namespace XLRaterCore.Profiling
                         NumberStyles.Any, CultureInfo.InvariantCulture, out double np))
                 {
                     p.MissingPct = np;
-                    p.Nulls = (int)(p.RowCount * np / 100.0);
+                    p.Nulls = (int)Math.Round(p.RowCount * np / 100.0);
                     p.NonNulls = p.RowCount - p.Nulls;
                 }
 
