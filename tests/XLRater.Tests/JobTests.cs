@@ -58,13 +58,13 @@ namespace XLRater.Tests
         /// it runs in an AppDomain of its own, as a fresh Excel session. Its file-backed table is replaced from the
         /// range each run (InvalidateTable + CREATE OR REPLACE), so earlier runs do not count.</summary>
         [Fact]
-        public void RemoveDuplicates_Apply_KeepsOneRowPerKeyWithTheChosenAggregate()
+        public void RemoveDuplicates_Apply_KeepsOneRowPerKeyWithTheChosenAggregateUnderItsOwnHeader()
         {
             var session = AppDomain.CreateDomain("dedupe-session", null, AppDomain.CurrentDomain.SetupInformation);
             try
             {
                 session.DoCallBack(DeduplicateInAFreshSession);
-                Assert.Equal(new object[] { "Customer", "Amount", "ann", 10.0, "bob", 5.0, null, null, "end", null },
+                Assert.Equal(new object[] { "Amount", "Customer", 10.0, "ann", 5.0, "bob", null, null, "end", null },
                     (object[])session.GetData("cells"));
             }
             finally { AppDomain.Unload(session); }
@@ -76,7 +76,7 @@ namespace XLRater.Tests
             new ThisAddIn(app).OnStartup();
             Excel.Worksheet sheet = app.Workbooks.Add().Worksheets[1];
             sheet.Name = "Orders";
-            sheet.Range["A1:B5"].Value2 = new object[,] { { "Customer", "Amount" }, { "bob", 5 }, { "ann", 4 }, { "ann", 6 }, { "bob", null } };
+            sheet.Range["A1:B5"].Value2 = new object[,] { { "Amount", "Customer" }, { 5, "bob" }, { 4, "ann" }, { 6, "ann" }, { null, "bob" } };
             sheet.Range["A7"].Value2 = "end";
             // the person's OK on the "Deduplication complete" message box
             new Thread(() =>

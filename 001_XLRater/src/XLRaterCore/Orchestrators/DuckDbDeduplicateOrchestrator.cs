@@ -64,8 +64,11 @@ namespace XLRater.Orchestrators
             else
             {
                 DuckDbResult applied;
+                string columns;
                 try
                 {
+                    columns = string.Join(", ", executor.Execute("SELECT * FROM " + Q(tableName) + " LIMIT 0").Table.Columns
+                        .Cast<DataColumn>().Select(c => Q(c.ColumnName)));
                     executor.ExecuteNonQuery("CREATE OR REPLACE TABLE " + Q(tableName) + " AS " + sql);
                 }
                 catch (Exception ex)
@@ -73,7 +76,7 @@ namespace XLRater.Orchestrators
                     MessageBox.Show("Deduplication failed: " + ex.Message, "XL++");
                     return;
                 }
-                applied = executor.Execute("SELECT * FROM " + Q(tableName));
+                applied = executor.Execute("SELECT " + columns + " FROM " + Q(tableName));
                 if (!applied.IsSuccess) { MessageBox.Show(applied.Error, "XL++"); return; }
                 WriteToExcel(applied.Table, range, sheet);
                 executor.InvalidateTable(tableName);
