@@ -58,6 +58,7 @@ namespace XLRaterUI.Panels
             CmbTable.SelectedIndex = 0;
         }
 
+        public void RefreshColumns() => CmbTable_SelectionChanged(CmbTable, null!);
 
         private void CmbTable_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {

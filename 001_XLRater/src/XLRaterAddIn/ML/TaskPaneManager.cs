@@ -846,6 +846,7 @@ namespace XLRater.ML
                 if (capturedForm != null && !capturedForm.IsDisposed)
                     capturedForm.Invoke((Action)(() =>
                     {
+                        capturedForm.ViewModel.TableChanged(capturedForm.ViewModel.SelectedTable);
                         if (capturedForm.ViewModel.Status == "Loading sheets...")
                             capturedForm.ViewModel.Status = $"Ready — {capturedSheetData.Count} sheet(s) loaded.";
                     }));
@@ -1076,6 +1077,7 @@ namespace XLRater.ML
 
             // Load data into DuckDB off main thread
             var capturedData = sheetData;
+            var capturedForm = _chartForm;
             Task.Factory.StartNew(() =>
             {
                 foreach (var (name, rows) in capturedData)
@@ -1083,6 +1085,7 @@ namespace XLRater.ML
                     try { executor.InvalidateTable(name); executor.LoadRows(name, rows); }
                     catch { }
                 }
+                if (!capturedForm.IsDisposed) capturedForm.Invoke((Action)capturedForm.RefreshColumns);
             }, System.Threading.CancellationToken.None,
                TaskCreationOptions.LongRunning,
                TaskScheduler.Default);

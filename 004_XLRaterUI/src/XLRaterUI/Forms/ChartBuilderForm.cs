@@ -44,5 +44,7 @@ namespace XLRaterUI.Forms
             var host = new ElementHost { Child = _panel, Dock = DockStyle.Fill };
             Controls.Add(host);
         }
+
+        public void RefreshColumns() => _panel.RefreshColumns();
     }
 }
