@@ -120,6 +120,19 @@ namespace XLRater.Tests
             Assert.Equal("SELECT 2", (string)ws.Range["E3"].Value2);
         }
 
+        [Fact]
+        public void PivotBuilder_rows_and_columns_plus_add_the_field_selected_in_fields()
+        {
+            var vm = new XLRaterUI.ViewModels.PivotBuilderVM { AvailableFields = { "Region", "Product", "Qty" } };
+            vm.SelectedField = "Product";
+            vm.AddRowCommand.Execute(null);
+            vm.SelectedField = "Region";
+            vm.AddColCommand.Execute(null);
+
+            Assert.Equal(new[] { "Product" }, vm.RowFields);
+            Assert.Equal(new[] { "Region" }, vm.ColFields);
+        }
+
         // A one-page PDF showing one line of Helvetica text, with a correct xref table.
         private static byte[] OnePagePdf(string text)
         {

@@ -25,6 +25,7 @@ namespace XLRaterUI.ViewModels
         private string _selectedTable, _outputSheet = "XL_Pivot_1";
         private string _aiPrompt, _filterExpression, _orderByExpression;
         public string SelectedTable { get => _selectedTable; set { _selectedTable = value; N(nameof(SelectedTable)); TableChanged?.Invoke(value); } }
+        public string SelectedField { get; set; }
         public string AiPrompt { get => _aiPrompt; set { _aiPrompt = value; N(nameof(AiPrompt)); } }
         public string FilterExpression { get => _filterExpression; set { _filterExpression = value; N(nameof(FilterExpression)); } }
         public string OrderByExpression { get => _orderByExpression; set { _orderByExpression = value; N(nameof(OrderByExpression)); } }
@@ -100,9 +101,9 @@ namespace XLRaterUI.ViewModels
             RunCommand = new RelayCommand(_ => RunRequested?.Invoke());
             SaveCommand = new RelayCommand(_ => SaveRequested?.Invoke());
             SelectRangeCommand = new RelayCommand(_ => SelectRange?.Invoke());
-            AddRowCommand = new RelayCommand(_ => { var field = AvailableFields.FirstOrDefault(); if (field != null) RowFields.Add(field); });
+            AddRowCommand = new RelayCommand(_ => { var field = SelectedField ?? AvailableFields.FirstOrDefault(); if (field != null) RowFields.Add(field); });
             RemoveRowCommand = new RelayCommand(p => { if (p is string s) RowFields.Remove(s); });
-            AddColCommand = new RelayCommand(_ => { var field = AvailableFields.FirstOrDefault(); if (field != null) ColFields.Add(field); });
+            AddColCommand = new RelayCommand(_ => { var field = SelectedField ?? AvailableFields.FirstOrDefault(); if (field != null) ColFields.Add(field); });
             RemoveColCommand = new RelayCommand(p => { if (p is string s) ColFields.Remove(s); });
             AddValueCommand = new RelayCommand(_ => { var field = AvailableFields.FirstOrDefault(); if (field != null) Values.Add(new PivotValueFieldVM { Field = field }); });
             RemoveValueCommand = new RelayCommand(p => { if (p is PivotValueFieldVM v) Values.Remove(v); });
