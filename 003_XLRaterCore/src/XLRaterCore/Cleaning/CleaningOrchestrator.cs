@@ -88,7 +88,7 @@ namespace XLRaterCore.Cleaning
         }
 
         // Rows of a stage's output, or null when the stage had nothing to do.
-        private static List<Dictionary<string, object>> ToRows(CleanedData data)
+        public static List<Dictionary<string, object>> ToRows(CleanedData data)
         {
             if (data?.Columns == null || data.Columns.Count == 0 || data.Rows == null || data.Rows.Count == 0)
                 return null;

@@ -166,8 +166,7 @@ public partial class DataCleanerPanel : UserControl
                 {
                     ApplyRequested?.Invoke(result);
                     // the applied result becomes the rows a later Apply starts from
-                    _rows = result.CleanedData.Rows.Select(r => result.CleanedData.Columns.Zip(r, (c, v) => (c, v))
-                        .ToDictionary(x => x.c, x => (object?)x.v)).ToList();
+                    _rows = CleaningOrchestrator.ToRows(result.CleanedData) ?? new();
                     SetStatus("Cleaning applied successfully.");
                     PreviewGrid.ItemsSource = null;
                 }
