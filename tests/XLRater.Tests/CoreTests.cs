@@ -48,16 +48,16 @@ namespace XLRater.Tests
         }
 
         [Fact]
-        public async System.Threading.Tasks.Task Profile_counts_one_blank_in_nine_rows_as_one_null()
+        public async System.Threading.Tasks.Task Profile_counts_one_blank_in_25000_rows_as_one_null()
         {
             using (var orchestrator = new DataProfileOrchestrator())
             {
-                var rows = Enumerable.Range(1, 9).Select(i => new Dictionary<string, object>
+                var rows = Enumerable.Range(1, 25000).Select(i => new Dictionary<string, object>
                     { ["Product"] = i == 5 ? null : "Apple", ["Qty"] = (double)i }).ToList();
                 var product = (await orchestrator.RunAsync(rows, "blank")).Columns.Single(c => c.Name == "Product");
 
                 Assert.Equal(1, product.Nulls);
-                Assert.Equal(8, product.NonNulls);
+                Assert.Equal(24999, product.NonNulls);
             }
         }
 

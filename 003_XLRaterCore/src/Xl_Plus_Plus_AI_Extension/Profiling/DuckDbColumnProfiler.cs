@@ -120,6 +120,14 @@ namespace XLRaterCore.Profiling
                 profiles.Add(p);
             });
 
+            // exact null counts: SUMMARIZE's null_percentage is rounded to 2 decimals
+            foreach (var p in profiles)
+                Stream($"SELECT COUNT(*) - COUNT({Q(p.Name)}) FROM {Q(tableName)}", r =>
+                {
+                    p.Nulls = Convert.ToInt32(r[0]);
+                    p.NonNulls = p.RowCount - p.Nulls;
+                });
+
             return profiles;
         }
 
