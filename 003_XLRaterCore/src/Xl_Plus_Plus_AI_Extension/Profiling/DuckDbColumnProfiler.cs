@@ -100,11 +100,7 @@ namespace XLRaterCore.Profiling
 
                 if (double.TryParse(Safe(reader, "null_percentage"),
                         NumberStyles.Any, CultureInfo.InvariantCulture, out double np))
-                {
                     p.MissingPct = np;
-                    p.Nulls = (int)Math.Round(p.RowCount * np / 100.0);
-                    p.NonNulls = p.RowCount - p.Nulls;
-                }
 
                 if (double.TryParse(Safe(reader, "avg"),
                         NumberStyles.Any, CultureInfo.InvariantCulture, out double avg))
