@@ -77,22 +77,28 @@ namespace XLRater.Tests
         }
 
         [Fact]
-        public void ExportToExcel_WritesTheSourceCellsToANewXlsx()
+        public void ExportToExcel_WritesTheSourceCellsToANewXlsx_AndAMissingSourceSheetsErrorToItsMessageCell()
         {
             Excel.Worksheet data = _wb.Worksheets[1];
             data.Name = "Data";
             data.Range["A1:B3"].Value2 = new object[,] { { "Item", "Qty" }, { "pen", 3 }, { "ink", 7 } };
             string file = Path.Combine(_dir, "export.xlsx");
-            var config = new ExcelConfig(1, "Y", file, "Out", "", "Data", "", "");
+            Excel.Worksheet sheet = ConfigSheet(GlobalConstants.ExportConfig, GlobalConstants.RangeExport);
+            Export.ExcelConfigToJson.JsonToExcelExportConfig(JsonConvert.SerializeObject(new[] {
+                new ExcelConfig(1, "Y", file, "Out", "", "Data", "", ""),
+                new ExcelConfig(2, "Y", Path.Combine(_dir, "third.xlsx"), "Top", "A1", "NoSuchSheet", "A1:B2", "") }));
 
-            ExportData.ToExcel(JsonConvert.SerializeObject(new[] { config }));
+            ExportData.ToExcel(Export.ExcelConfigToJson.GetExportExcelConfigInJson());
+
+            Assert.Null(sheet.Range["G3"].Value2);
+            Assert.Contains("Object reference not set", (string)sheet.Range["G4"].Value2);
 
             using (var written = new XLWorkbook(file))
             {
-                var sheet = written.Worksheet("Out");
+                var @out = written.Worksheet("Out");
                 Assert.Equal(new object[] { "Item", "Qty", "pen", 3.0, "ink", 7.0 },
-                    new object[] { sheet.Cell("A1").GetString(), sheet.Cell("B1").GetString(), sheet.Cell("A2").GetString(),
-                        sheet.Cell("B2").GetDouble(), sheet.Cell("A3").GetString(), sheet.Cell("B3").GetDouble() });
+                    new object[] { @out.Cell("A1").GetString(), @out.Cell("B1").GetString(), @out.Cell("A2").GetString(),
+                        @out.Cell("B2").GetDouble(), @out.Cell("A3").GetString(), @out.Cell("B3").GetDouble() });
                 Assert.Equal(1, written.Worksheets.Count);
             }
         }

@@ -74,6 +74,7 @@ namespace XLRater.Export
                     config.ErrorLog = string.Format("triggered at  {0}\r\r\n{1}\r\r\n{2}", DateTime.Now, ex.Message, methodName);
                     activeWbk.Activate();
                 }
+                ExcelMethods.GetExcelNamedRange(GlobalConstants.RangeExport).Worksheet.Range[config.ErrorLogCellAddress].Value = config.ErrorLog;
             }
         }
 
