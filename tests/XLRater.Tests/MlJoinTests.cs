@@ -24,13 +24,13 @@ namespace XLRater.Tests
             var app = new Excel.Application();
             var wb = app.Workbooks.Add();
             Excel.Worksheet sheet = wb.Worksheets[1];
-            sheet.Name = "Sales";
+            sheet.Name = "Quarterly_Regional_Sales_2024";   // its profile sheet's name is cut to Excel's 31 characters
             sheet.Range["A1", "B4"].Value2 = new object[,] { { "Region", "Amount" }, { "North", 10.0 }, { "South", null }, { "East", 7.0 } };
             SessionStore<DataProfileResult>.Current.Clear();
 
             var excelThread = new PostedCallbacks();   // the profile is stored from a callback posted to Excel's thread
             System.Threading.SynchronizationContext.SetSynchronizationContext(excelThread);
-            try { DataProfileExecutionOrchestrator.RunDataProfile(app, "'Sales'!$A$1:$B$4").Wait(); }
+            try { DataProfileExecutionOrchestrator.RunDataProfile(app, "'Quarterly_Regional_Sales_2024'!$A$1:$B$4").Wait(); }
             finally { System.Threading.SynchronizationContext.SetSynchronizationContext(null); }
             excelThread.Run();
             ((Excel.Worksheet)wb.Worksheets.Add(After: sheet)).Activate();   // the cleaner is opened from another sheet
@@ -38,8 +38,9 @@ namespace XLRater.Tests
             var rows = DataProfileExecutionOrchestrator.ReadProfiledRange(app, SessionStore<DataProfileResult>.Current.Get(),
                 out string sheetName, out string rangeAddress);
 
-            Assert.Equal("Sales", sheetName);
-            Assert.Equal("Sales!$A$1:$B$4", rangeAddress);
+            Assert.Equal("Quarterly_Regional_Sales_2024", sheetName);
+            Assert.Equal("Quarterly_Regional_Sales_2024!$A$1:$B$4", rangeAddress);
+            Assert.Contains("Quarterly_Regional_Sale_Profile", wb.Worksheets.Cast<Excel.Worksheet>().Select(w => w.Name));
             Assert.Equal(new object[] { "North", "South", "East" }, rows.Select(r => r["Region"]).ToArray());
             Assert.Null(rows[1]["Amount"]);
         }

@@ -104,7 +104,7 @@ namespace XLRater.Orchestrators
             ProfileRangeHelper.Write(orig, rangeAddress, hasHeader, colCount, profileJson);
 
             // Human-readable profile sheet.
-            RenderProfileSheet(FindOrCreate(wb, orig, sheetName + "_Profile"), result);
+            RenderProfileSheet(FindOrCreate(wb, orig, (sheetName.Length > 23 ? sheetName.Substring(0, 23) : sheetName) + "_Profile"), result);
 
             // Register mapping so later stages (crossref / rules) can find the range.
             DatasetRegistry.Register(sheetName, new SheetRangeRef
