@@ -49,6 +49,15 @@ namespace XLRater.SharePoint
                     counter++;
                 }
             }
+
+            while (rangeName.Offset[counter, 0].Value != null)
+            {
+                rangeName.Offset[counter, 0].Value = null;
+                rangeName.Offset[counter, 1].Value = null;
+                rangeName.Offset[counter, 2].Value = null;
+                rangeName.Offset[counter, 3].Value = null;
+                counter++;
+            }
         }
     }
 }
