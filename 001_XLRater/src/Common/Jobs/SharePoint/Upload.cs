@@ -39,7 +39,8 @@ namespace XLRater.SharePoint
                         context.ExecuteQuery();
                         string myfolder = folder.ServerRelativeUrl;
 
-                        var fileStream = new System.IO.FileStream(filePath, System.IO.FileMode.Open, System.IO.FileAccess.Read);
+                        using (var fileStream = new System.IO.FileStream(filePath, System.IO.FileMode.Open, System.IO.FileAccess.Read))
+                        {
                         var ctx = new ClientContext(fullSharePointUrl);
 
                         var lib = $"{myfolder}{myFoldr}/{System.IO.Path.GetFileName(filePath)}";
@@ -55,6 +56,7 @@ namespace XLRater.SharePoint
                         var fil = site.GetFileByServerRelativeUrl(lib);
                         fil.CheckIn("File CheckIn by XLRater", CheckinType.MajorCheckIn);
                         context.ExecuteQuery();
+                        }
                     }
                     uploadRecord.ErrorLog = string.Format("SUCCESS - Uploaded on {0}", DateTime.Now);
                 }
