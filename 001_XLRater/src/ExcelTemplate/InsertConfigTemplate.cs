@@ -84,6 +84,8 @@ namespace XLRater.ExcelTemplate
             if (ExcelMethods.ContainsSheet(Globals.ThisAddIn.ActiveWbk, desiredSheetName))
             {
                 System.Windows.MessageBox.Show($"{desiredSheetName} is present in {Globals.ThisAddIn.ActiveWbk.Name}");
+                Globals.ThisAddIn.Application.ScreenUpdating = true;
+                Globals.ThisAddIn.ReleaseExcelObject();
                 return;
             }
             Excel.Workbook templateWorkbook = GetTemplateWorkbook();
