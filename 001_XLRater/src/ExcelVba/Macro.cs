@@ -13,7 +13,7 @@ namespace XLRater.ExcelVba
             string activeWorkbookFullName = Path.GetFileName(Globals.ThisAddIn.GetActiveWorkbook().FullName);
             try
             {
-                Run(Globals.ThisAddIn.Application, new object[] { $"{activeWorkbookFullName}!{procedureName}" });
+                Run(Globals.ThisAddIn.Application, new object[] { $"'{activeWorkbookFullName.Replace("'", "''")}'!{procedureName}" });
                 GC.Collect();
             }
             catch
