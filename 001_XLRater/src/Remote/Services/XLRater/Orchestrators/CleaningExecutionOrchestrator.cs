@@ -149,7 +149,14 @@ namespace XLRater.Orchestrators
             int cols = range.Columns.Count;
 
             // Read the first row of the range as the header row.
-            var topRow = range.Rows[1, Type.Missing].Resize[1, cols].Value2 as object[,];
+            object topValue = range.Rows[1, Type.Missing].Resize[1, cols].Value2;
+            var topRow = topValue as object[,];
+            if (topRow == null && topValue != null)
+            {
+                // A single cell returns a scalar; wrap it as a 1-based 1x1 array.
+                topRow = (object[,])Array.CreateInstance(typeof(object), new[] { 1, 1 }, new[] { 1, 1 });
+                topRow[1, 1] = topValue;
+            }
 
             if (topRow != null)
             {
