@@ -53,15 +53,24 @@ namespace XLRater.Cleaning
                 (used.Columns[col] as Range).Resize[nrows, 1].Value2 = data;
 
             if (preview)
-                (used.Cells[2, col] as Range)
-                       .Resize[nrows - 1, 1]
-                       .SpecialCells(XlCellType.xlCellTypeBlanks)
-                       .Interior.Color = System.Drawing.ColorTranslator.ToOle(Color.LightYellow);
+            {
+                try
+                {
+                    (used.Cells[2, col] as Range)
+                           .Resize[nrows - 1, 1]
+                           .SpecialCells(XlCellType.xlCellTypeBlanks)
+                           .Interior.Color = System.Drawing.ColorTranslator.ToOle(Color.LightYellow);
+                }
+                catch (System.Runtime.InteropServices.COMException)
+                {
+                    // no blank cells to highlight
+                }
+            }
         }
         private static object ConvertToSameType(string modeText, object sample)
         {
             if (sample == null) return modeText;
-            if (double.TryParse(modeText, out double dbl)) return dbl;
+            if (sample is double && double.TryParse(modeText, out double dbl)) return dbl;
             return modeText;
         }
          
