@@ -287,7 +287,7 @@ namespace XLRater.Orchestrators {
                         cellVal = null;
                     }
 
-                    if (cellVal == null || !cellVal.Equals(currentVal, StringComparison.Ordinal)) {
+                    if (cellVal == null || !cellVal.Equals(currentVal, StringComparison.Ordinal) || (col > 0 && ParentChanged(table, r - dataStartRow, col))) {
                         int mergeRows = r - mergeStart;
                         if (mergeRows > 1) {
                             Excel.Range mergeRange = ((Excel.Range)ws.Cells[mergeStart, excelCol]).Resize[mergeRows, 1];
@@ -326,6 +326,13 @@ namespace XLRater.Orchestrators {
             } catch {
 
             }
+        }
+
+        static bool ParentChanged(System.Data.DataTable table, int i, int col) {
+            for (int c = 0; c < col; c++)
+                if (!string.Equals(table.Rows[i][c]?.ToString() ?? "", table.Rows[i - 1][c]?.ToString() ?? "", StringComparison.Ordinal))
+                    return true;
+            return false;
         }
 
         static void ApplyNumberFormatting(Excel.Worksheet ws,
