@@ -10,11 +10,12 @@ namespace XLRater.ML.Helpers
         public static List<string> GetColumnNames(Range range)
         {
             int cols = range.Columns.Count;
-            object[,] header = range.Rows[1].Resize[1, cols].Value2 as object[,];
+            object headerValue = range.Rows[1].Resize[1, cols].Value2;
+            object[,] header = headerValue as object[,];
 
             List<string> result = new List<string>(cols);
             for (int i = 1; i <= cols; i++)
-                result.Add(header?[1, i]?.ToString() ?? $"col_{i}");
+                result.Add((header != null ? header[1, i] : headerValue)?.ToString() ?? $"col_{i}");
             return result;
         }
 
@@ -41,10 +42,11 @@ namespace XLRater.ML.Helpers
         public static int FindColumnIndex(Range usedRange, string columnName)
         {
             int cols = usedRange.Columns.Count;
-            object[,] header = usedRange.Rows[1].Resize[1, cols].Value2 as object[,];
+            object headerValue = usedRange.Rows[1].Resize[1, cols].Value2;
+            object[,] header = headerValue as object[,];
             for (int i = 1; i <= cols; i++)
             {
-                string hv = header?[1, i]?.ToString() ?? $"col_{i}";
+                string hv = (header != null ? header[1, i] : headerValue)?.ToString() ?? $"col_{i}";
                 if (string.Equals(hv, columnName, StringComparison.OrdinalIgnoreCase))
                     return i;
             }
