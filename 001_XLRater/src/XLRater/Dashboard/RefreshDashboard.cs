@@ -132,16 +132,33 @@ namespace XLRater.Dashboard
 
             if (config.Transpose)
             {
+                int width = 0;
+                bool isEmptyCol;
+                do
+                {
+                    width++;
+                    isEmptyCol = true;
+                    for (int rowNumber = 0; rowNumber < row; rowNumber++)
+                    {
+                        if (selectedDestination.Offset[rowNumber, width].Value != null &&
+                            selectedDestination.Offset[rowNumber, width].Value.ToString() != "")
+                        {
+                            isEmptyCol = false;
+                        }
+                    }
+                } while (!isEmptyCol);
+                width = Math.Max(width, col);
+
                 selectedDestination.Worksheet
                     .Range[
                         selectedDestination.Cells[1, 1],
-                        selectedDestination.Cells[1, 1].Offset[row, col - 1]
+                        selectedDestination.Cells[1, 1].Offset[row, width - 1]
                         ].ClearContents();
 
                 selectedDestination.Worksheet
                     .Range[
                         selectedDestination.Cells[1, 3],
-                        selectedDestination.Cells[1, 1].Offset[row, col - 1]
+                        selectedDestination.Cells[1, 1].Offset[row, width - 1]
                         ].ClearFormats();
             }
             else
