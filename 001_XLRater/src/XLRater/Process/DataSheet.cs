@@ -76,27 +76,32 @@ namespace XLRater.Process
             }
 
             var isSheetProtected = false;
-            if (dataSheetWks.ProtectContents)
+            try
             {
-                isSheetProtected = true;
-                Lock.ExcelConfigToJson.UnlockDataSheet(config.DataSheetName);
+                if (dataSheetWks.ProtectContents)
+                {
+                    Lock.ExcelConfigToJson.UnlockDataSheet(config.DataSheetName);
+                    isSheetProtected = true;
+                }
+
+                if (dataSheetWks.AutoFilterMode)
+                {
+                    dataSheetWks.AutoFilterMode = false;
+                }
+
+                dataSheetWks.Columns.EntireColumn.Hidden = false;
+
+                ClearDataSheet(config);
+                ExecuteQueryForDataSheet(config);
+
+                Globals.ThisAddIn.Application.CutCopyMode = 0;
             }
-
-            if (dataSheetWks.AutoFilterMode)
+            finally
             {
-                dataSheetWks.AutoFilterMode = false;
-            }
-
-            dataSheetWks.Columns.EntireColumn.Hidden = false;
-
-            ClearDataSheet(config);
-            ExecuteQueryForDataSheet(config);
-
-            Globals.ThisAddIn.Application.CutCopyMode = 0;
-
-            if (isSheetProtected)
-            {
-                Lock.ExcelConfigToJson.LockDataSheet(config.DataSheetName);
+                if (isSheetProtected)
+                {
+                    Lock.ExcelConfigToJson.LockDataSheet(config.DataSheetName);
+                }
             }
         }
 
@@ -175,6 +180,10 @@ namespace XLRater.Process
 
         private static void DragFormula(Range formulaRange, int startRow, int totalRecords, ProcessConfig config)
         {
+            if (totalRecords <= 0)
+            {
+                return;
+            }
             var wks = formulaRange.Worksheet;
             int startColumn = formulaRange.Cells[1, 1].Column;
             var rng = wks.Range[wks.Cells[startRow, startColumn], wks.Cells[startRow + totalRecords - 1,
@@ -260,6 +269,10 @@ namespace XLRater.Process
 
         private static void DragFormat(Range dataSheetRange, Range formulaRange, int totalRows, int totalDataColumns, int dataSheetNumber)
         {
+            if (totalRows <= 0)
+            {
+                return;
+            }
             if (formulaRange == null)
             {
                 formulaRange = Globals.ThisAddIn.Application.Range[GlobalConstants.RangeFormula + dataSheetNumber.ToString(), Type.Missing];
