@@ -59,6 +59,8 @@ namespace XLRater.Tasks
             Globals.ThisAddIn.Application.DisplayAlerts = false;
             Globals.ThisAddIn.Application.EnableEvents = false;
 
+            try
+            {
             foreach (var t in task.TaskList)
             {
                 if (t.StartsWith("Import"))
@@ -116,9 +118,13 @@ namespace XLRater.Tasks
                 }
             }
 
-            Globals.ThisAddIn.Application.ScreenUpdating = true;
-            Globals.ThisAddIn.Application.DisplayAlerts = true;
-            Globals.ThisAddIn.Application.EnableEvents = true;
+            }
+            finally
+            {
+                Globals.ThisAddIn.Application.ScreenUpdating = true;
+                Globals.ThisAddIn.Application.DisplayAlerts = true;
+                Globals.ThisAddIn.Application.EnableEvents = true;
+            }
         }
 
         private void RunImport(string task)
