@@ -454,6 +454,7 @@ namespace XLRater.ML
             // --- AI handler ---
             _pivotForm.OnAiRequested = async (prompt) =>
             {
+                var form = _pivotForm;
                 if (string.IsNullOrWhiteSpace(prompt)) return;
                 try
                 {
@@ -535,22 +536,23 @@ namespace XLRater.ML
                             CancellationToken.None);
 
                     string capturedResponse = response;
-                    _pivotForm.Invoke((Action)(() =>
+                    form.Invoke((Action)(() =>
                     {
-                        ApplyPivotAiResponse(_pivotForm.ViewModel, capturedResponse, cols);
+                        ApplyPivotAiResponse(form.ViewModel, capturedResponse, cols);
                         // Always auto-generate SQL from applied AI fields
                         try
                         {
-                            var reqSql = XLRaterCore.Analytics.DuckDbPivotEngine.BuildSql(_pivotForm.ViewModel.BuildRequest());
-                            _pivotForm.ViewModel.SetGeneratedSqlInternal(reqSql);
+                            var reqSql = XLRaterCore.Analytics.DuckDbPivotEngine.BuildSql(form.ViewModel.BuildRequest());
+                            form.ViewModel.SetGeneratedSqlInternal(reqSql);
                         }
                         catch { }
                     }));
                 }
                 catch (Exception ex)
                 {
-                    _pivotForm.Invoke((Action)(() =>
-                        _pivotForm.ViewModel.Status = $"AI error: {ex.Message}"));
+                    if (form != null && !form.IsDisposed)
+                        form.Invoke((Action)(() =>
+                            form.ViewModel.Status = $"AI error: {ex.Message}"));
                 }
             };
 
