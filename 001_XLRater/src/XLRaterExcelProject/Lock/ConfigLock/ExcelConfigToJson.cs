@@ -102,7 +102,7 @@ namespace XLRater.Lock
 
 
             MessageBox.Show(
-                "Configuration locked",
+                string.IsNullOrEmpty(errMsg) ? "Configuration locked" : "Configuration not fully locked:" + errMsg,
                 "Locked");
         }
 
