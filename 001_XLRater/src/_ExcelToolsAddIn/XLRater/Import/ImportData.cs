@@ -185,7 +185,7 @@ namespace XLRater.Import
         private static string GetFileType(string filePath)
         {
             //Return csv,txt or excel
-            return Path.GetExtension(filePath);
+            return Path.GetExtension(filePath).ToLowerInvariant();
         }
     }
 }
