@@ -22,13 +22,15 @@ namespace XLRaterCore.Analytics
         {
             if (!File.Exists(csvPath)) throw new FileNotFoundException("CSV not found.", csvPath);
             string dest = CachePath(csvPath, ".parquet");
-            if (File.Exists(dest)) return dest;
+            DateTime srcStamp = File.GetLastWriteTimeUtc(csvPath);
+            if (File.Exists(dest) && File.GetLastWriteTimeUtc(dest) == srcStamp) return dest;
             _python.Execute("ingest_preprocessor.py",
                 JsonConvert.SerializeObject(new {
                     input_path  = csvPath,
                     output_path = dest,
                     operation   = "csv_to_parquet"
                 }));
+            if (File.Exists(dest)) File.SetLastWriteTimeUtc(dest, srcStamp);
             return dest;
         }
 
