@@ -40,7 +40,9 @@ namespace XLRaterCore.AI
             if (root.TryGetProperty("Slides", out var slides))
                 foreach (var el in slides.EnumerateArray())
                 {
-                    var spec = System.Text.Json.JsonSerializer.Deserialize<AiSlideSpec>(el.GetRawText(), options) ?? new AiSlideSpec();
+                    var node = System.Text.Json.Nodes.JsonNode.Parse(el.GetRawText());
+                    if (node is System.Text.Json.Nodes.JsonObject obj) obj.Remove("Type");
+                    var spec = System.Text.Json.JsonSerializer.Deserialize<AiSlideSpec>(node?.ToJsonString() ?? "null", options) ?? new AiSlideSpec();
                     if (el.TryGetProperty("Type", out var tp))
                     {
                         string typeStr = (tp.GetString() ?? "").Replace(" ", "").Replace("_", "").ToLowerInvariant();
@@ -366,21 +368,21 @@ namespace XLRaterCore.AI
             numCache.Append(new AC.PointCount { Val = (uint)vals.Count });
             for (int i = 0; i < vals.Count; i++)
                 numCache.Append(new AC.NumericPoint { Index = (uint)i,
-                    NumericValue = new AC.NumericValue(vals[i].ToString("F0",
+                    NumericValue = new AC.NumericValue(vals[i].ToString("R",
                         System.Globalization.CultureInfo.InvariantCulture)) });
             numRef.Append(numCache);
             values.Append(numRef);
             ser.Append(values);
 
             // Data labels
-            ser.Append(new AC.DataLabels(
+            ser.InsertBefore(new AC.DataLabels(
+                new AC.NumberingFormat { FormatCode = "#,##0", SourceLinked = false },
                 new AC.ShowLegendKey { Val = false },
                 new AC.ShowValue { Val = true },
                 new AC.ShowCategoryName { Val = false },
                 new AC.ShowSeriesName { Val = false },
                 new AC.ShowPercent { Val = false },
-                new AC.ShowBubbleSize { Val = false },
-                new AC.NumberingFormat { FormatCode = "#,##0", SourceLinked = false }));
+                new AC.ShowBubbleSize { Val = false }), catData);
 
             barChart.Append(ser);
             barChart.Append(new AC.AxisId { Val = 1u });
@@ -408,8 +410,8 @@ namespace XLRaterCore.AI
             plotArea.Append(valAxis);
 
             chart.Append(plotArea);
-            chart.Append(new AC.DisplayBlanksAs { Val = AC.DisplayBlanksAsValues.Gap });
             chart.Append(new AC.PlotVisibleOnly { Val = true });
+            chart.Append(new AC.DisplayBlanksAs { Val = AC.DisplayBlanksAsValues.Gap });
             cs.Append(chart);
 
             var csPr = new AC.ShapeProperties(
