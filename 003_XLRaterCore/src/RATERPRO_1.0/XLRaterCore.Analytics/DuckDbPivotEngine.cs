@@ -88,7 +88,9 @@ namespace XLRaterCore.Analytics
             }
             else
             {
-                var values = GetDistinctValues(executor, request.TableName, request.ColumnField, request.MaxColumnValues, request.Filters);
+                var values = sourceTable == "__calc__"
+                    ? GetDistinctValuesWithCte(executor, sb.ToString(), request.ColumnField, request.MaxColumnValues, request.Filters)
+                    : GetDistinctValues(executor, request.TableName, request.ColumnField, request.MaxColumnValues, request.Filters);
                 BuildPivotSql(sb, request, values, sourceTable);
             }
 
@@ -124,7 +126,7 @@ namespace XLRaterCore.Analytics
         private static void BuildGroupBySql(StringBuilder sb, PivotRequest req, string source)
         {
             var colSql  = req.RowFields.Select(f => Q(f)).ToList();
-            var aggSql  = req.Values.Select(v => $"{v.Aggregation}(TRY_CAST({Q(v.Field)} AS DOUBLE)) AS {Q(v.Field)}").ToList();
+            var aggSql  = req.Values.Select(v => $"{v.Aggregation}(TRY_CAST({Q(v.Field)} AS DOUBLE)) AS {Q(v.EffectiveAlias)}").ToList();
 
             sb.Append("SELECT ");
             sb.Append(string.Join(", ", colSql));
@@ -180,6 +182,16 @@ namespace XLRaterCore.Analytics
             string where = filters != null && filters.Count > 0 ? " WHERE " + string.Join(" AND ", filters) + " AND " : " WHERE ";
             executor.ExecuteStreaming(
                 $"SELECT DISTINCT CAST({Q(columnField)} AS VARCHAR) FROM {Q(tableName)}{where}{Q(columnField)} IS NOT NULL ORDER BY 1 LIMIT {max}",
+                r => { values.Add(r[0]?.ToString() ?? ""); });
+            return values;
+        }
+
+        private static List<string> GetDistinctValuesWithCte(NativeDuckDbExecutor executor, string cteSql, string columnField, int max, List<string> filters)
+        {
+            var values = new List<string>();
+            string where = filters != null && filters.Count > 0 ? " WHERE " + string.Join(" AND ", filters) + " AND " : " WHERE ";
+            executor.ExecuteStreaming(
+                $"{cteSql}SELECT DISTINCT CAST({Q(columnField)} AS VARCHAR) FROM __calc__{where}{Q(columnField)} IS NOT NULL ORDER BY 1 LIMIT {max}",
                 r => { values.Add(r[0]?.ToString() ?? ""); });
             return values;
         }
