@@ -733,7 +733,7 @@ namespace XLRaterCore.AI
                 int count = Math.Min(firstCached.Categories.Count, 8);
                 for (int i = 0; i < count; i++)
                     slide.TableRows.Add(new[] { firstCached.Categories[i],
-                                               firstCached.Values[i].ToString("F0", System.Globalization.CultureInfo.InvariantCulture) });
+                                               firstCached.Values[i].ToString("R", System.Globalization.CultureInfo.InvariantCulture) });
 
                 Log(AgentLogLevel.Info, "Injected " + slide.TableRows.Count + " rows into: " + slide.Title);
             }
