@@ -35,8 +35,8 @@ namespace XLRaterCore.AI
                     if (TryParseNumber(data[r, c]?.ToString() ?? "", out _))
                         numCount++;
                 }
-                // If more than 30 sampled cells are numeric → numeric column
-                if (numCount > 30) numCols.Add(c);
+                // If more than 60% of sampled cells are numeric → numeric column
+                if (numCount > Math.Min(rowCount, 50) * 0.6) numCols.Add(c);
                 else catCols.Add(c);
             }
 
@@ -190,7 +190,7 @@ namespace XLRaterCore.AI
                         var last = ordered.Last().Value;
                         var prev = ordered[ordered.Count - 2].Value;
                         double change = prev > 0 ? (last - prev) / prev * 100.0 : 0;
-                        sb.AppendLine($"  Most recent month-over-month: {change:+0.1;-0.1}%");
+                        sb.AppendLine($"  Most recent month-over-month: {change:+0.0;-0.0}%");
                     }
                     sb.AppendLine();
                 }
