@@ -48,8 +48,8 @@ namespace XLRaterCore.AI
                     else if (DateTime.TryParse(cell, out dt)) dateCount++;
                 }
 
-                if (dateCount > 20) profile.DateColumns.Add(header);
-                else if (numCount > 30) profile.NumericColumns.Add(header);
+                if (dateCount * 5 > Math.Min(profile.RowCount, 50) * 2) profile.DateColumns.Add(header);
+                else if (numCount * 5 > Math.Min(profile.RowCount, 50) * 3) profile.NumericColumns.Add(header);
                 else profile.CategoricalColumns.Add(header);
 
                 if (TargetKeywords.Any(k => header.ToLowerInvariant().Contains(k)))
