@@ -22,8 +22,9 @@ namespace XLRaterCore.AI
                 lbl.Contains("share"))
                 return num < 0 ? num.ToString("0.#") + "%" : num.ToString("0.#") + "%";
 
-            if (lbl.Contains("mom") || lbl.Contains("yoy") || lbl.Contains("change") ||
-                lbl.Contains("delta") || lbl.Contains("vs "))
+            if ((lbl.Contains("mom") || lbl.Contains("yoy") || lbl.Contains("change") ||
+                lbl.Contains("delta") || lbl.Contains("vs ")) &&
+                !raw.Contains("$") && !raw.Contains("£") && !raw.Contains("€"))
                 return num >= 0 ? "+" + num.ToString("0.#") + "%" : num.ToString("0.#") + "%";
 
             if (lbl.Contains("count") || lbl.Contains("number") ||
