@@ -38,7 +38,12 @@ namespace XLRaterCore.Analytics
             for (int c = 1; c <= totalCols; c++)
             {
                 object hv = data[1, c];
-                headers[c - 1] = ResolveHeader(hv, c);
+                string name = ResolveHeader(hv, c);
+                string baseName = name;
+                int suffix = 2;
+                while (Array.IndexOf(headers, name, 0, c - 1) >= 0)
+                    name = $"{baseName}_{suffix++}";
+                headers[c - 1] = name;
             }
 
             for (int r = 2; r <= totalRows; r++)
