@@ -30,13 +30,16 @@ namespace XLRaterCore.Analytics
             if (connection == null) throw new ArgumentNullException(nameof(connection));
 
             const string sql = @"
-                SELECT table_name, column_name
+                SELECT table_name, column_name, table_schema
                 FROM   information_schema.columns
                 WHERE  table_schema NOT IN ('pg_catalog', 'information_schema')
-                ORDER  BY table_name, ordinal_position";
+                ORDER  BY table_name,
+                          array_position(current_schemas(false), table_schema::name),
+                          table_schema, ordinal_position";
 
             var result = new Dictionary<string, List<string>>(
-                StringComparer.OrdinalIgnoreCase);
+                StringComparer.Ordinal);
+            var owningSchema = new Dictionary<string, string>(StringComparer.Ordinal);
 
             using (var cmd = new NpgsqlCommand(sql, connection))
             using (var reader = cmd.ExecuteReader(System.Data.CommandBehavior.Default))
@@ -45,9 +48,15 @@ namespace XLRaterCore.Analytics
                 {
                     string table = reader.GetString(0);
                     string column = reader.GetString(1);
+                    string tableSchema = reader.GetString(2);
 
                     if (!result.ContainsKey(table))
+                    {
                         result[table] = new List<string>();
+                        owningSchema[table] = tableSchema;
+                    }
+                    else if (owningSchema[table] != tableSchema)
+                        continue;
 
                     result[table].Add(column);
                 }
@@ -71,7 +80,7 @@ namespace XLRaterCore.Analytics
                 ORDER  BY table_name, column_id";
 
             var result = new Dictionary<string, List<string>>(
-                StringComparer.OrdinalIgnoreCase);
+                StringComparer.Ordinal);
 
             using (var cmd = new OleDbCommand(sql, connection))
             using (var reader = cmd.ExecuteReader())
