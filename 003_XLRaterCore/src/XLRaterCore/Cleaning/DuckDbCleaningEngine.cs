@@ -288,7 +288,7 @@ namespace XLRaterCore.Cleaning
                     SET {Q(col)} = TRIM(REGEXP_REPLACE(
                         UPPER(SUBSTRING({Q(col)},1,1)) ||
                         LOWER(SUBSTRING({Q(col)},2)),
-                        '\s+', ' '))
+                        '\s+', ' ', 'g'))
                     WHERE {Q(col)} IS NOT NULL");
         }
 
