@@ -44,8 +44,9 @@ namespace XLRaterCore.Python
             using (var writer = new StreamWriter(process.StandardInput.BaseStream, new UTF8Encoding(false)))
                 writer.Write(inputJson ?? "{}");
 
+            var stderrTask = new StreamReader(process.StandardError.BaseStream,  new UTF8Encoding(false)).ReadToEndAsync();
             string stdout = new StreamReader(process.StandardOutput.BaseStream, new UTF8Encoding(false)).ReadToEnd();
-            string stderr = new StreamReader(process.StandardError.BaseStream,  new UTF8Encoding(false)).ReadToEnd();
+            string stderr = stderrTask.Result;
 
             process.WaitForExit();
 
