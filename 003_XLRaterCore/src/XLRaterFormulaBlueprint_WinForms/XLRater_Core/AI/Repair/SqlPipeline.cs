@@ -71,7 +71,8 @@ namespace XLRaterCore.AI.Repair
             Regex.Replace(sql, "```sql|```", "", RegexOptions.IgnoreCase);
 
         private static string NormalizeWhitespace(string sql) =>
-            Regex.Replace(sql, @"\s+", " ").Trim();
+            Regex.Replace(sql, @"'(?:[^']|'')*'|""(?:[^""]|"""")*""|--[^\r\n]*|\s+",
+                m => m.Value[0] == '\'' || m.Value[0] == '"' ? m.Value : m.Value.StartsWith("--") ? "" : " ").Trim();
 
         // Only fix the clearly wrong "TRY_TRY_CAST" typo; real nested casts are left alone.
         private static string RemoveDuplicateTryCast(string sql) =>
@@ -172,6 +173,8 @@ namespace XLRaterCore.AI.Repair
                 return sql;
 
             var alias = match.Groups[1].Value;
+            if (!Regex.IsMatch(alias, @"^[A-Za-z_]\w*$"))
+                return sql;
             return sql.Replace($"\"{alias}\"", alias);
         }
 
@@ -182,7 +185,7 @@ namespace XLRaterCore.AI.Repair
 
             // Don't add LIMIT to aggregated queries — it would silently drop summary rows.
             if (!Regex.IsMatch(sql, @"\bGROUP\s+BY\b", RegexOptions.IgnoreCase))
-                sql += " LIMIT 1000";
+                sql = sql.TrimEnd(' ', ';') + " LIMIT 1000";
 
             return sql;
         }
