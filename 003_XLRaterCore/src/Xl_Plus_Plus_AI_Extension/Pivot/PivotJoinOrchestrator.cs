@@ -58,6 +58,10 @@ namespace XLRaterCore.Pivot
 
             foreach (var col in t2Cols)
             {
+                // Semi and anti joins expose only left-side columns
+                if (joinType == "SEMI JOIN" || joinType == "ANTI JOIN")
+                    break;
+
                 // Skip the right-side key column if it's the same as left
                 if (col.Equals(table2Key, StringComparison.OrdinalIgnoreCase) &&
                     table1Key.Equals(table2Key, StringComparison.OrdinalIgnoreCase))
