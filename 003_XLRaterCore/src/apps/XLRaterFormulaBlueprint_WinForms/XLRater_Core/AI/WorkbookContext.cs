@@ -199,7 +199,13 @@ namespace XLRaterCore.AI
                 };
 
                 // Read header row (first row of the used range)
-                var headerValues = (used.Rows[1, Type.Missing] as Microsoft.Office.Interop.Excel.Range).Value2 as object[,];
+                var headerRaw = (used.Rows[1, Type.Missing] as Microsoft.Office.Interop.Excel.Range).Value2;
+                var headerValues = headerRaw as object[,];
+                if (headerValues == null && headerRaw != null)
+                {
+                    headerValues = new object[2, 2];
+                    headerValues[1, 1] = headerRaw;
+                }
 
                 for (int col = 1; col <= totalCols; col++)
                 {
