@@ -116,7 +116,7 @@ public partial class Dashboard
 
     private void ListBoxOrderBy_MouseDoubleClick(object sender, MouseButtonEventArgs e)
     {
-        if (ListBoxOrderBy.Items.Count <= 0)
+        if (ListBoxOrderBy.Items.Count <= 0 || ListBoxOrderBy.SelectedIndex < 0)
             return;
         var selectedIndex = ListBoxOrderBy.SelectedIndex;
         var textInListBox = ListBoxOrderBy.SelectedValue.ToString();
@@ -249,7 +249,7 @@ public partial class Dashboard
 
     private void ListBoxSelectedColumn_KeyDown(object sender, KeyEventArgs e)
     {
-        if (ListBoxSelectedColumn.Items.Count <= 0)
+        if (ListBoxSelectedColumn.Items.Count <= 0 || ListBoxSelectedColumn.SelectedIndex < 0)
             return;
         var selectedIndex = ListBoxSelectedColumn.SelectedIndex;
         var textInListBox = ListBoxSelectedColumn.SelectedValue.ToString();
