@@ -27,15 +27,15 @@ namespace XLRaterUI.Panels
         public ChartBuilderPanel()
         {
             InitializeComponent();
-            Loaded += (_, _) =>
+            Loaded += async (_, _) =>
             {
                 try
                 {
                     var userData = System.IO.Path.Combine(
                         System.IO.Path.GetTempPath(), "XLPlusPlus_WebView2");
                     System.IO.Directory.CreateDirectory(userData);
-                    var env = Microsoft.Web.WebView2.Core.CoreWebView2Environment
-                        .CreateAsync(null, userData).Result;
+                    var env = await Microsoft.Web.WebView2.Core.CoreWebView2Environment
+                        .CreateAsync(null, userData);
                     ChartBrowser.EnsureCoreWebView2Async(env).ContinueWith(t =>
                     {
                         Dispatcher.Invoke(() =>
