@@ -204,6 +204,7 @@ public partial class Import : Window
         {
             UpdateConfiguration();
             var index = ListBoxSelectedColumn.SelectedIndex;
+            if (ListBoxSelectedColumn.SelectedValue == null) return;
             var rowText = ListBoxSelectedColumn.SelectedValue.ToString();
 
             if (Keyboard.IsKeyDown(Key.Left) && Keyboard.IsKeyDown(Key.RightCtrl))
