@@ -442,6 +442,7 @@ namespace XLRaterUI.Forms
         {
             if (_isMinimized)
             {
+                MinimumSize = new Size(320, 450);
                 Size = new Size(Width, _restoredHeight);
                 _scroll.Visible = true;
                 _lblTyping.Visible = false;
@@ -459,6 +460,7 @@ namespace XLRaterUI.Forms
                 _inputPanel.Visible = false;
                 _providerBar.Visible = false;
                 _quickActionsPanel.Visible = false;
+                MinimumSize = new Size(320, 52);
                 Size = new Size(Width, 52);
                 _btnMinimize.Text = "+";
                 _isMinimized = true;
