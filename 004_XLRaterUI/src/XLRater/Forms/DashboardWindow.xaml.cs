@@ -250,8 +250,8 @@ namespace XLRaterUI.Forms
         {
             if (msg == WM_NCHITTEST && WindowState != WindowState.Maximized)
             {
-                int x = (short)(lParam.ToInt32() & 0xFFFF);
-                int y = (short)(lParam.ToInt32() >> 16);
+                int x = unchecked((short)(lParam.ToInt64() & 0xFFFF));
+                int y = unchecked((short)((lParam.ToInt64() >> 16) & 0xFFFF));
                 var pt = PointFromScreen(new System.Windows.Point(x, y));
                 double b = 6;
 
