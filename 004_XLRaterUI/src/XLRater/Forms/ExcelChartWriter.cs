@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using Excel = Microsoft.Office.Interop.Excel;
 using XLRaterCore.Analytics;
@@ -26,6 +27,9 @@ namespace XLRaterUI.Forms
             DataTable table = result.Table;
             if (table.Rows.Count == 0)
                 throw new Exception("No data returned for chart.");
+
+            if (!string.IsNullOrWhiteSpace(config.Series))
+                table = PivotSeries(table);
 
             // 1. Prepare hidden worksheet
             Excel.Workbook workbook = excel.ActiveWorkbook;
@@ -56,7 +60,7 @@ namespace XLRaterUI.Forms
             object[,] headers = new object[1, cols];
             for (int c = 0; c < cols; c++)
             {
-                headers[0, c] = table.Columns[c].ColumnName;
+                headers[0, c] = table.Columns[c].Caption;
             }
             wsData.Cells[1, 1].Resize(1, cols).Value2 = headers;
 
@@ -131,6 +135,38 @@ namespace XLRaterUI.Forms
                 base_ += $" WHERE {cfg.Filter}";
 
             return base_ + $" GROUP BY \"{xCol}\" ORDER BY \"{xCol}\"";
+        }
+
+        private static DataTable PivotSeries(DataTable src)
+        {
+            var wide = new DataTable();
+            wide.Columns.Add(src.Columns[0].ColumnName, typeof(object));
+            var seriesCols = new Dictionary<string, int>(StringComparer.Ordinal);
+            var rowsByX    = new Dictionary<object, DataRow>();
+
+            foreach (DataRow r in src.Rows)
+            {
+                string s = Convert.ToString(r[1]);
+                if (!seriesCols.TryGetValue(s, out int colIdx))
+                {
+                    var col = new DataColumn { DataType = typeof(object), Caption = s };
+                    wide.Columns.Add(col);
+                    colIdx = wide.Columns.Count - 1;
+                    seriesCols[s] = colIdx;
+                }
+
+                if (!rowsByX.TryGetValue(r[0], out DataRow wr))
+                {
+                    wr = wide.NewRow();
+                    wr[0] = r[0];
+                    wide.Rows.Add(wr);
+                    rowsByX[r[0]] = wr;
+                }
+
+                wr[colIdx] = r[2];
+            }
+
+            return wide;
         }
 
         private static Excel.XlChartType MapChartType(string type)
