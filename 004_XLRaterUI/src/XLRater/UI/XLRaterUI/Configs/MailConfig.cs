@@ -73,7 +73,7 @@ namespace XLRaterUI.Configs
 
             if (sendMailParameter != null && sendMailParameter.Count > 0)
             {
-                return new SendMailParameter() { SendMail = sendMailParameter[0].SendMail.ToLower(), SendIndividualMail = sendMailParameter[0].SendIndividualMail.ToLower(), BodyFormat = sendMailParameter[0].BodyFormat.ToLower().Trim() };
+                return new SendMailParameter() { SendMail = (sendMailParameter[0].SendMail ?? "no").ToLower(), SendIndividualMail = (sendMailParameter[0].SendIndividualMail ?? "no").ToLower(), BodyFormat = (sendMailParameter[0].BodyFormat ?? "text").ToLower().Trim() };
             }
             else
             {
