@@ -67,7 +67,7 @@ namespace XLRaterUI.Forms
             copyButton.Click += (s, e) =>
             {
                 if (_grid.SelectedRows.Count == 0) return;
-                int idx = _grid.SelectedRows[0].Index;
+                int idx = (int)_grid.SelectedRows[0].Tag;
                 if (idx >= 0 && idx < _history.Count)
                 {
                     string sql = _history[idx].Sql;
@@ -105,13 +105,14 @@ namespace XLRaterUI.Forms
 
             foreach (var entry in _history)
             {
-                _grid.Rows.Add(
+                int r = _grid.Rows.Add(
                     entry.RanAt.ToString("dd/MM/yyyy HH:mm"),
                     entry.Table,
                     entry.AiPrompt,
                     entry.RowCount.ToString("N0"),
                     entry.OutputSheet,
                     entry.Status);
+                _grid.Rows[r].Tag = r;
             }
 
             // Color rows
