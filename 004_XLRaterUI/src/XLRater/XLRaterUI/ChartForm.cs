@@ -80,7 +80,7 @@ namespace XLRaterUI
 
             for (var i = 1; i < _dataRange.Columns.Count + 1; i++)
             {
-                string fieldName = _dataRange.Cells[1, i].Value2;
+                string fieldName = Convert.ToString(_dataRange.Cells[1, i].Value2);
 
                 if (!String.IsNullOrEmpty(fieldName))
                     categoryNames.Add(fieldName);
@@ -121,7 +121,7 @@ namespace XLRaterUI
                 Range range = _excelApplication.Range[category].Offset[-1, 0]
                     .Resize[1, 1];
 
-                result.Add(range.Value2);
+                result.Add(Convert.ToString(range.Value2));
             }
 
             return result;
@@ -332,13 +332,13 @@ namespace XLRaterUI
 
         private static void CreateChartsFromNameSeries(string chartName)
         {
-            string categoryFieldName = _chart.ListBoxCategory.Items.Cast<string>().First() ?? string.Empty;
-            string categoryField = $"='{_workbook.Name}'!{GetFieldNamedRange(chartName, categoryFieldName)}";
+            string categoryFieldName = _chart.ListBoxCategory.Items.Cast<string>().FirstOrDefault();
+            string categoryField = categoryFieldName == null ? null : $"='{_workbook.Name}'!{GetFieldNamedRange(chartName, categoryFieldName)}";
 
             foreach (var seriesName in _chart.ListBoxSeries.Items.Cast<string>().Select(x => x).ToArray())
             {
                 int fieldColumn = GetFieldColumnNumber(seriesName);
-                string seriesNameFormula = $"={_dataRange.Worksheet.Name}!{(_dataRange.Cells[1, fieldColumn] as Range)?.Address}";
+                string seriesNameFormula = $"='{_dataRange.Worksheet.Name}'!{(_dataRange.Cells[1, fieldColumn] as Range)?.Address}";
 
                 string seriesField = $"='{_workbook.Name}'!{GetFieldNamedRange(chartName, seriesName)}";
                 AddNewNamedSeries(seriesNameFormula, seriesField, categoryField);
@@ -350,7 +350,7 @@ namespace XLRaterUI
             Series series = _excelChartObject.Chart.SeriesCollection().NewSeries();
             series.Name = name;
             series.Values = values;
-            series.XValues = xValues;
+            if (xValues != null) series.XValues = xValues;
         }
 
         private static string GetFieldNamedRange(string chartName, string text)
@@ -499,7 +499,7 @@ namespace XLRaterUI
             for (var i = 1; i <= _dataRange.Columns.Count; i++)
             {
 
-                string currentFieldName = _dataRange.Cells[1, i].Value2;
+                string currentFieldName = Convert.ToString(_dataRange.Cells[1, i].Value2);
                 if (currentFieldName == fieldName)
                     return i;
             }
@@ -538,7 +538,7 @@ namespace XLRaterUI
                 Range range = null;
                 range = _excelApplication.InputBox("", "Select Range", Type.Missing, Type.Missing,
                     Type.Missing, Type.Missing, Type.Missing, 8) as Range;
-                if (range != null) return $"{range.Worksheet.Name}!{range.AddressLocal[null, null, XlReferenceStyle.xlA1, null, null]}";
+                if (range != null) return $"'{range.Worksheet.Name}'!{range.AddressLocal[null, null, XlReferenceStyle.xlA1, null, null]}";
             }
             catch
             {
