@@ -30,7 +30,7 @@ namespace XLRaterUI
 				{
 					if (!Convert.IsDBNull(dr[i]))
 					{
-						string value = dr[i].ToString();
+						string value = dr[i].ToString().Replace("\"", "\"\"");
 						value = "\"" + value + "\"";
 						fileWriter.Write(value);
 					}
