@@ -154,7 +154,7 @@ namespace XLRaterUI.Forms
             {
                 try
                 {
-                    Microsoft.Office.Interop.Excel.Worksheet sheet = _xlApp.ActiveWorkbook.Worksheets[_selectedRange.Worksheet.Name];
+                    Microsoft.Office.Interop.Excel.Worksheet sheet = _selectedRange.Worksheet;
                     var rng   = sheet.Range[
                         _selectedRange.get_Address(true, true,
                             Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1, false)];
@@ -337,8 +337,8 @@ namespace XLRaterUI.Forms
 
             try
             {
-                Microsoft.Office.Interop.Excel.Worksheet targetSheet = _xlApp.ActiveWorkbook
-                    .Worksheets[_selectedRange.Worksheet.Name];
+                Microsoft.Office.Interop.Excel.Worksheet targetSheet = _selectedRange
+                    .Worksheet;
                 var targetRange = targetSheet
                     .Range[_selectedRange.get_Address(true, true,
                         Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1, false)];
