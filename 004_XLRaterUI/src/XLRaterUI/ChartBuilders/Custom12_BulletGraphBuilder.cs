@@ -71,6 +71,7 @@ namespace XLRaterUI.ChartBuilders
 
                 SetFill(sActual, colours.PrimaryHex);
                 HideLine(sActual);
+                try { sActual.AxisGroup = Excel.XlAxisGroup.xlSecondary; } catch { }
                 SetFill(sTarget, "2B2B2B");
                 HideLine(sTarget);
 
@@ -95,6 +96,9 @@ namespace XLRaterUI.ChartBuilders
                     valAxis.MaximumScale = zone3;
                     valAxis.TickLabels.NumberFormat = "#,##0";
                     valAxis.TickLabels.Font.Size = 8;
+                    var secAxis = (Excel.Axis)chart.Axes(Excel.XlAxisType.xlValue, Excel.XlAxisGroup.xlSecondary);
+                    secAxis.MinimumScale = valAxis.MinimumScale;
+                    secAxis.MaximumScale = zone3;
                 }
                 catch { }
 
