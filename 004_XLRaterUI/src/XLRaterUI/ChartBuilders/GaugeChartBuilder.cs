@@ -84,9 +84,9 @@ namespace XLRaterUI.ChartBuilders
 
                 double gaugeRange = gaugeMax - gaugeMin;
 
-                // The hidden spacer slice equals the whole range, so the zones fill a half circle
+                // The hidden spacer slice makes the ring total twice the range, as the needle's does, so the zones fill their share of the half circle
                 var staging = ChartStaging.GetOrCreateStagingSheet((Excel.Workbook)destinationSheet.Parent, "Gauge");
-                var chartData = WriteStagingZoneData(staging, zoneLabels, zoneSizes, gaugeRange);
+                var chartData = WriteStagingZoneData(staging, zoneLabels, zoneSizes, Math.Max(0, 2 * gaugeRange - zoneSizes.Sum()));
 
                 double chartW = 360;
                 double chartH = 230;
