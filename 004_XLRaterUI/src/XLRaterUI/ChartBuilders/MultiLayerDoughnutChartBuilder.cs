@@ -79,7 +79,7 @@ namespace XLRaterUI.ChartBuilders
                     .ChartObjects()).Add(50, 50, 420, 380);
                 var chart = chartObj.Chart;
                 chart.ChartType = Excel.XlChartType.xlDoughnut;
-                chart.SetSourceData(stagingRange);
+                chart.SetSourceData(stagingRange, Excel.XlRowCol.xlRows);
 
                 // Set hole size to allow inner rings
                 try { chart.ChartGroups(1).DoughnutHoleSize = 40; } catch { }
