@@ -44,7 +44,7 @@ namespace XLRaterUI.ChartBuilders
                         var s   = series.Item(i);
                         string hex = palette[(i - 1) % palette.Length];
                         s.XValues = sourceRange.Offset[1, 0].Resize[sourceRange.Rows.Count - 1, 1];   // Period column
-                        s.Smooth = true;
+                        try { s.Smooth = true; } catch { }
                         s.HasDataLabels = false;
                         s.Format.Fill.ForeColor.RGB = ChartStyler.HexToOle(hex);
                         try { s.Format.Fill.Transparency = 0.25f; } catch { }
