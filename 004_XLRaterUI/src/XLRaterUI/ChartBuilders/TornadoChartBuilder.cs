@@ -97,6 +97,7 @@ namespace XLRaterUI.ChartBuilders
                 var chart = chartObj.Chart;
                 chart.ChartType = Excel.XlChartType.xlBarClustered;
                 chart.SetSourceData(chartData);
+                try { ((Excel.ChartGroup)chart.ChartGroups(1)).Overlap = 100; } catch { }
 
                 // ── Style ──────────────────────────────────────────────────────
                 var srs = (Excel.SeriesCollection)chart.SeriesCollection();
