@@ -154,7 +154,7 @@ namespace XLRaterUI.ChartBuilders
                 Left: 50, Top: 50, Width: 500, Height: 320);
             var chart = chartObject.Chart;
             chart.ChartType = XlChartType.xlColumnStacked;
-            chart.SetSourceData(srcRange);
+            chart.SetSourceData(srcRange, XlRowCol.xlColumns);
 
             // Style each series
             // Series 1 = Base (make it invisible)
