@@ -37,6 +37,7 @@ namespace XLRaterUI
                     PasswordBoxConfirmPassword.Password = "";
                     TextBlockStatus.Visibility = Visibility.Visible;
                     TextBlockStatus.Text = "Password doesn't match!";
+                    return;
                 }
             }
             else
@@ -50,6 +51,7 @@ namespace XLRaterUI
                     PasswordBoxEnterPassword.Password = "";
                     TextBlockStatus.Visibility = Visibility.Visible;
                     TextBlockStatus.Text = $"Invalid credential\nEnter correct password\n{LockUnlockForm.GetLockDetails()}";
+                    return;
                 }
             }
             LockUnlockForm.FormClosedByLockButton();
