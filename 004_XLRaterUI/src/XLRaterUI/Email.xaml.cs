@@ -278,6 +278,7 @@ namespace XLRaterUI
 
         public static string PopulateForms(string json, int rw, List<string> sheets)
         {
+            _configs = null;
             try
             {
                 _email = new Email();
@@ -303,9 +304,10 @@ namespace XLRaterUI
                 _email.ShowDialog();
                 return JsonConvert.SerializeObject(_configs, Formatting.Indented);
             }
-            catch
+            catch (Exception ex)
             {
-                return JsonConvert.SerializeObject(_configs, Formatting.Indented);
+                MessageBox.Show(ex.Message, "Email", MessageBoxButton.OK, MessageBoxImage.Error);
+                return _configs is null ? json : JsonConvert.SerializeObject(_configs, Formatting.Indented);
             }
         }
 
