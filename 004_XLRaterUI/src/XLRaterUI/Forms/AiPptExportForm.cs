@@ -377,12 +377,11 @@ namespace XLRaterUI.Forms
                     Type.Missing, (object)8) as Excel.Range;
                 if (picked == null) return;
 
-                // Strip sheet name and quotes, keep just "A1:D15"
-                string addr = picked.Address[false, false, Excel.XlReferenceStyle.xlA1];
+                // Strip workbook name, keep the sheet-qualified address, e.g. "Sheet1!A1:D15"
+                string addr = picked.Address[false, false, Excel.XlReferenceStyle.xlA1, true];
                 int bang = addr.LastIndexOf(']');
                 if (bang >= 0) addr = addr.Substring(bang + 1);
-                if (addr.Length > 0 && addr[0] == '\'') addr = addr.Substring(1);
-                addr = addr.Replace("'!", "!");
+                if (addr.Length > 0 && addr[0] != '\'' && addr.Contains("'!")) addr = "'" + addr;
 
                 if (!_lstRanges.Items.Contains(addr))
                     _lstRanges.Items.Add(addr);
@@ -455,10 +454,10 @@ namespace XLRaterUI.Forms
                 try
                 {
                     var spec = await AiPptService.GenerateSpecAsync(enrichedPrompt, data, headers, provider, apiKey);
-                    BeginInvoke((Action)(() => SetBusy(true, "Building slide...")));
+                    SafeBeginInvoke((Action)(() => SetBusy(true, "Building slide...")));
                     AiPptService.BuildPptx(spec, data, headers, outPath, style, selectedScheme);
 
-                    BeginInvoke((Action)(() =>
+                    SafeBeginInvoke((Action)(() =>
                     {
                         SetBusy(false, "");
                         ShowStatus($"✓ Slide saved — {Path.GetFileName(outPath)}", false);
@@ -470,7 +469,7 @@ namespace XLRaterUI.Forms
                 }
                 catch (Exception ex)
                 {
-                    BeginInvoke((Action)(() =>
+                    SafeBeginInvoke((Action)(() =>
                     {
                         SetBusy(false, "");
                         ShowStatus($"Error: {ex.Message}", true);
@@ -526,7 +525,7 @@ namespace XLRaterUI.Forms
                 {
                     var plan = await AiDeckService.GenerateDeckPlanAsync(enrichedPrompt, data, headers, provider, apiKey);
 
-                    BeginInvoke((Action)(() =>
+                    SafeBeginInvoke((Action)(() =>
                     {
                         SetBusy(false, "");
                         var reviewForm = new AiDeckPlanForm(plan, data, headers, outPath, provider, apiKey);
@@ -535,13 +534,20 @@ namespace XLRaterUI.Forms
                 }
                 catch (Exception ex)
                 {
-                    BeginInvoke((Action)(() =>
+                    SafeBeginInvoke((Action)(() =>
                     {
                         SetBusy(false, "");
                         ShowStatus($"Error: {ex.Message}", true);
                     }));
                 }
             });
+        }
+
+        private void SafeBeginInvoke(Action action)
+        {
+            if (IsDisposed || !IsHandleCreated) return;
+            try { BeginInvoke(action); }
+            catch (InvalidOperationException) { }
         }
 
         private string GetVal(TextBox tb)
