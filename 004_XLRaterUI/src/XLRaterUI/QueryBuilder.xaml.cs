@@ -114,7 +114,7 @@ namespace XLRaterUI
                     ListBoxSelectedFields.SelectedItem = item;
                     ListBoxSelectedFields.ScrollIntoView(item);
                 }
-                if (args.Key == Key.NumPad2 && selectedIndex < ListBoxSelectedFields.Items.Count-1)
+                if (args.Key == Key.NumPad2 && selectedIndex >= 0 && selectedIndex < ListBoxSelectedFields.Items.Count-1)
                 {
                     var item = ListBoxSelectedFields.SelectedItem;
                     ListBoxSelectedFields.Items.Remove(item);
