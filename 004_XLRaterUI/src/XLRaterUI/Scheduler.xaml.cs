@@ -79,7 +79,7 @@ namespace XLRaterUI
 
         private void ListBoxWeeks_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            var selected = ListBoxWeeks.SelectedItems.Cast<string>().ToArray();
+            var selected = ListBoxWeeks.SelectedItems.Cast<ListBoxItem>().Select(itm => itm.Content.ToString()).ToArray();
             LabelDaysInWeeklyTab.Content = string.Join(",", selected);
         }
 
@@ -143,11 +143,10 @@ namespace XLRaterUI
 
         public static void UpdateConfig()
         {
-            _buttonAddTaskInSchedulerClicked = true;
             _schedulerConfig.TaskName = _scheduler.ComboBoxTask.Text;
             _schedulerConfig.SchedulerSetting = new List<string>();
 
-            var dToday = _scheduler.DatePickerStartDate.DisplayDate;
+            var dToday = _scheduler.DatePickerStartDate.SelectedDate ?? _scheduler.DatePickerStartDate.DisplayDate;
             int.TryParse(_scheduler.ComboBoxHour.Text, out var hour);
             int.TryParse(_scheduler.ComboBoxMinute.Text, out var minute);
             var startTime = new DateTime(dToday.Year, dToday.Month, dToday.Day, hour, minute,0);
@@ -214,6 +213,7 @@ namespace XLRaterUI
                 _schedulerConfig.SchedulerSetting.Add(_scheduler.LabelMonthsInMonthlyTab.Content.ToString());
                 _schedulerConfig.SchedulerSetting.Add(_scheduler.LabelDaysInMonthlyTab.Content.ToString());
             }
+            _buttonAddTaskInSchedulerClicked = true;
             _scheduler.Close();
         }
 
