@@ -106,7 +106,7 @@ namespace XLRaterUI
         {
             var directory = Path.GetDirectoryName(fullFileName) ?? String.Empty;
             var fileName = Path.GetFileName(fullFileName);
-            var extension = Path.GetExtension(fullFileName) ?? String.Empty;
+            var extension = (Path.GetExtension(fullFileName) ?? String.Empty).ToLowerInvariant();
             var hdr = hasHeader ? "True" : "False";
 
             using (
@@ -117,7 +117,8 @@ namespace XLRaterUI
                 {
                     sw.WriteLine("[" + fileName + "]");
                     sw.WriteLine("ColNameHeader=" + hdr);
-                    sw.WriteLine(GetEncoding(fullFileName).Equals(Encoding.ASCII) ? "CharacterSet = ANSI" : "CharacterSet = UNICODE");
+                    var encoding = GetEncoding(fullFileName);
+                    sw.WriteLine(encoding.Equals(Encoding.ASCII) ? "CharacterSet = ANSI" : encoding.Equals(Encoding.UTF8) ? "CharacterSet = " + Encoding.UTF8.CodePage : "CharacterSet = UNICODE");
 
                     if (delimiter.Trim() == "")
                     {
