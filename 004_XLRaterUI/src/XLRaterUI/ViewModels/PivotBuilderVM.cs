@@ -160,8 +160,8 @@ namespace XLRaterUI.ViewModels
             foreach (var f in Split(p.Columns)) ColFields.Add(f);
             foreach (var v in Split(p.Values))
             {
-                var parts = v.Split(' ');
-                Values.Add(new PivotValueFieldVM { Field = parts[0], Aggregation = parts.Length > 1 ? parts[1] : "SUM" });
+                var sp = v.LastIndexOf(' ');
+                Values.Add(new PivotValueFieldVM { Field = sp >= 0 ? v.Substring(0, sp).Trim() : v, Aggregation = sp >= 0 ? v.Substring(sp + 1) : "SUM" });
             }
             foreach (var entry in (p.Filters ?? "").Split(new[] { ";;" }, StringSplitOptions.RemoveEmptyEntries))
             {
