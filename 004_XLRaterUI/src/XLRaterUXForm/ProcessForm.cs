@@ -31,6 +31,7 @@ namespace XLRaterUI
 
         public static string PopulateForm(Excel.Application app, string json, int rw, string filePath)
         {
+            _configs = null;
             try
             {
                 _excelApplication = app;
@@ -65,9 +66,10 @@ namespace XLRaterUI
 
                 return JsonConvert.SerializeObject(_configs, Newtonsoft.Json.Formatting.Indented);
             }
-            catch
+            catch (Exception ex)
             {
-                return JsonConvert.SerializeObject(_configs, Newtonsoft.Json.Formatting.Indented);
+                MessageBox.Show(ex.Message);
+                return _configs is null ? json : JsonConvert.SerializeObject(_configs, Newtonsoft.Json.Formatting.Indented);
             }
         }
 
