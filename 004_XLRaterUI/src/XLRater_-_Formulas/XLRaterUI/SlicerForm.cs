@@ -83,7 +83,10 @@ namespace XLRaterUI
                     RemoveSlicer(table);
 
                     SlicerTable? tbl = _slicerTables.FirstOrDefault(t => t.FieldName == table);
-                    _selectedSlicerTables.Add(tbl);
+                    if (tbl != null)
+                    {
+                        _selectedSlicerTables.Add(tbl);
+                    }
                 }
             }
             PopulateSlicer();
