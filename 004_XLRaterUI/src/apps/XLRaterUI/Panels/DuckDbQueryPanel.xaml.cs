@@ -108,7 +108,7 @@ namespace XLRaterUI.Panels
             {
                 foreach (Excel.Worksheet ws in _excel.ActiveWorkbook.Worksheets)
                 {
-                    if (ws.Name.Equals(sheetName.Trim(), StringComparison.OrdinalIgnoreCase))
+                    if (Sanitize(ws.Name).Equals(Sanitize(sheetName.Trim()), StringComparison.OrdinalIgnoreCase))
                     {
                         string tableName = Sanitize(ws.Name);
                         var rows = ExcelRangeConverter.ToRows(ws.UsedRange);
@@ -227,7 +227,8 @@ namespace XLRaterUI.Panels
 
             // Prime the native connection with all registered tables so the AI
             // (and later Preview/Run) can see column schemas and physical types.
-            await Task.Run(() => _registry.PrimeIntoExecutor(_executor));
+            try { await Task.Run(() => _registry.PrimeIntoExecutor(_executor)); }
+            catch (Exception ex) { Err(ex.Message); return; }
 
             _cts?.Cancel();
             _cts = new CancellationTokenSource();
@@ -268,6 +269,7 @@ namespace XLRaterUI.Panels
                 ResultsGrid.ItemsSource = result.Table.DefaultView;
                 ResultsGrid.Visibility = Visibility.Visible;
             }
+            catch (Exception ex) { Err(ex.Message); }
             finally { SetBusy(false); }
         }
 
