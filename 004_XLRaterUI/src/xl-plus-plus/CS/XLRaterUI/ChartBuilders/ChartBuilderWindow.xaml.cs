@@ -13,6 +13,7 @@ namespace XLRaterUI.ChartBuilders
         // ✅ Strings captured the instant the picker returns, before any focus change
         private string _pickedSheetName;
         private string _pickedAddress;
+        private Excel.Workbook _pickedWorkbook;
 
         public bool ChartInserted { get; private set; }
 
@@ -40,6 +41,7 @@ namespace XLRaterUI.ChartBuilders
 
         private void CapturePickedRange(Excel.Range range)
         {
+            _pickedWorkbook = (Excel.Workbook)range.Worksheet.Parent;
             _pickedSheetName = range.Worksheet.Name;
             _pickedAddress = range.get_Address(true, true, Excel.XlReferenceStyle.xlA1, false);
             TextBoxSourceRange.Text = $"'{_pickedSheetName}'!{_pickedAddress}";
@@ -115,8 +117,8 @@ namespace XLRaterUI.ChartBuilders
             Excel.Range sourceRange;
             try
             {
-                sourceRange = (Excel.Range)((Excel.Worksheet)_excelApp
-                                                .ActiveWorkbook.Worksheets[_pickedSheetName])
+                sourceRange = (Excel.Range)((Excel.Worksheet)_pickedWorkbook
+                                                .Worksheets[_pickedSheetName])
                                                 .Range[_pickedAddress];
             }
             catch (Exception ex)
