@@ -160,9 +160,9 @@ namespace XLRater.Export
             if (sendMailParameters != null && sendMailParameters.Count > 0)
             {
                 return new SendMailParameter(){
-                    SendMail = sendMailParameters[0].SendMail.ToLower(),
-                    SendIndividualMail = sendMailParameters[0].SendIndividualMail.ToLower(),
-                    BodyFormat = sendMailParameters[0].BodyFormat.ToLower().Trim()
+                    SendMail = (sendMailParameters[0].SendMail ?? "no").ToLower(),
+                    SendIndividualMail = (sendMailParameters[0].SendIndividualMail ?? "no").ToLower(),
+                    BodyFormat = (sendMailParameters[0].BodyFormat ?? "text").ToLower().Trim()
                 };
             }
             return new SendMailParameter(){SendMail = text.ToLower(), SendIndividualMail = "no", BodyFormat = "text"};
