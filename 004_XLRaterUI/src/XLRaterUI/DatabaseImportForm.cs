@@ -29,6 +29,7 @@ namespace XLRaterUI
         public static string PopulateForms(Xl.Application app, string json, int rw)
         {
 
+            _configs = null;
             try
             {
                 _databaseImport = new DatabaseImport();
@@ -67,7 +68,7 @@ namespace XLRaterUI
             }
             catch
             {
-                return JsonConvert.SerializeObject(_configs, Formatting.Indented);
+                return _configs is null ? json : JsonConvert.SerializeObject(_configs, Formatting.Indented);
             }
         }
 

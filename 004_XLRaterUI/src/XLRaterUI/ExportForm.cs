@@ -14,6 +14,7 @@ namespace XLRaterUI
 
         public static string PopulateForms(string json, int rw, string fileName)
         {
+            _configs = null;
             try
             {
                 _export = new Export();
@@ -43,7 +44,7 @@ namespace XLRaterUI
             }
             catch
             {
-                return JsonConvert.SerializeObject(_configs, Formatting.Indented);
+                return _configs is null ? json : JsonConvert.SerializeObject(_configs, Formatting.Indented);
             }
         }
 

@@ -19,6 +19,7 @@ namespace XLRaterUI
 
         public static string PopulateForms(string json, int rw)
         {
+            _configs = null;
             try
             {
                 _import = new Import();
@@ -45,7 +46,7 @@ namespace XLRaterUI
             }
             catch 
             {
-                return JsonConvert.SerializeObject(_configs, Formatting.Indented);
+                return _configs is null ? json : JsonConvert.SerializeObject(_configs, Formatting.Indented);
               
             }
         }

@@ -14,6 +14,7 @@ namespace XLRaterUI
 
         public static string PopulateForm(string json, int rw)
         {
+            _configs = null;
             try
             {
                 _sftp = new Sftp();
@@ -47,7 +48,7 @@ namespace XLRaterUI
             }
             catch
             {
-                return JsonConvert.SerializeObject(_configs, Formatting.Indented);
+                return _configs is null ? json : JsonConvert.SerializeObject(_configs, Formatting.Indented);
             }
         }
 

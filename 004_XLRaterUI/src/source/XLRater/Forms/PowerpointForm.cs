@@ -22,6 +22,7 @@ namespace XLRaterUI
         #region user interface methods
         public static string PopulateForms(string json, int rw, string fileName)
         {
+            _configs = null;
             try
             {
                 _powerpoint = new Powerpoint();
@@ -57,7 +58,7 @@ namespace XLRaterUI
             }
             catch
             {
-                return JsonConvert.SerializeObject(_configs, Formatting.Indented);
+                return _configs is null ? json : JsonConvert.SerializeObject(_configs, Formatting.Indented);
             }
         }
 
