@@ -74,6 +74,9 @@ namespace XLRater.Import
 
                 row++;
             }
+
+            while (rangeInputConfig.Offset[row, 0].Value != null)
+                rangeInputConfig.Offset[row++, 0].Resize[1, 8].ClearContents();
         }
 
         private static string GetCondition(InputConfig config)
@@ -214,6 +217,9 @@ namespace XLRater.Import
                 }
                 row++;
             }
+
+            while (rangeDatabaseImportConfig.Offset[row, 0].Value != null)
+                rangeDatabaseImportConfig.Offset[row++, 0].Resize[1, 5].ClearContents();
 
             UpdateCredentialsInExcelConfig(credentials);
         }

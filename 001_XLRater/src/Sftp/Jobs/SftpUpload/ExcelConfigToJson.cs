@@ -55,6 +55,9 @@ namespace XLRater.Sftp
                     counter++;
                 }
             }
+
+            while (rangeName.Offset[counter, 0].Value != null)
+                rangeName.Offset[counter++, 0].Resize[1, 7].ClearContents();
         }
     }
 }

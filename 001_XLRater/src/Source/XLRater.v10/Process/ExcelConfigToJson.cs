@@ -63,7 +63,7 @@ namespace XLRater.Process
                 // exit when get empty row
                 if (p.DataSheetName == null || p.DataSheetName.Trim() == "")
                 {
-                    return;
+                    break;
                 }
                 processConfigRange.Offset[i,0].Value = p.DataSheetName;
                 processConfigRange.Offset[i, 1].Value = p.Query;
@@ -74,6 +74,9 @@ namespace XLRater.Process
                 processConfigRange.Offset[i, 3].Value = p.ClearMethod;
                 i++;
             }
+
+            while (processConfigRange.Offset[i, 0].Value != null)
+                processConfigRange.Offset[i++, 0].Resize[1, 5].ClearContents();
         }
     }
 }

@@ -116,6 +116,9 @@ namespace XLRater.Export
                     count++;
                 }
             }
+
+            while (range.Offset[count, 0].Value != null)
+                range.Offset[count++, 0].Resize[1, 7].ClearContents();
         }
 
         /// <summary>Read Json config and write to PowerPoint named ranges.</summary>
@@ -145,6 +148,9 @@ namespace XLRater.Export
                     count++;
                 }
             }
+
+            while (range.Offset[count, 0].Value != null)
+                range.Offset[count++, 0].Resize[1, 11].ClearContents();
         }
 
         /// <summary>Read Json config and write to Mail named ranges.</summary>
@@ -180,6 +186,9 @@ namespace XLRater.Export
                     count++;
                 }
             }
+
+            while (range.Offset[count, 0].Value != null)
+                range.Offset[count++, 0].Resize[1, 9].ClearContents();
         }
     }
 }
