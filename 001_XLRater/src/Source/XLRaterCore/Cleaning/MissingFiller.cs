@@ -77,10 +77,11 @@ namespace XLRater.Cleaning
         private static int FindColumnIndex(Range used, string colName)
         {
             int cols = used.Columns.Count;
-            object[,] first = used.Rows[1].Resize[1, cols].Value2 as object[,];
+            object top = used.Rows[1].Resize[1, cols].Value2;
+            object[,] first = top as object[,];
             for (int c = 1; c <= cols; c++)
             {
-                object v = first[1, c];
+                object v = first != null ? first[1, c] : top;
                 if (v != null && string.Equals(v.ToString(), colName, StringComparison.OrdinalIgnoreCase))
                     return c;
             }
