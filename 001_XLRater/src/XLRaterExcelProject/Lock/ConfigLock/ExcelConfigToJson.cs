@@ -164,7 +164,7 @@ namespace XLRater.Lock
 
 
             MessageBox.Show(
-            "Configuration unlocked",
+            string.IsNullOrEmpty(errMsg) ? "Configuration unlocked" : "Configuration not fully unlocked:" + errMsg,
             "Unlocked");
         }
 
