@@ -73,7 +73,7 @@ namespace XLRater.Import
 
             var fileName = Path.GetFileName(fullFileName);
             var extension = Path.GetExtension(fullFileName);
-            extension = extension ?? string.Empty;
+            extension = (extension ?? string.Empty).ToLowerInvariant();
 
             var columnHeader = hasHeader ? "True" : "False";
 

@@ -149,7 +149,7 @@ namespace XLRaterUI
                 {
                     EnableGridBasedOnFileType(config.FilePath);
                     _import.TextBoxFilePath.Text = config.FilePath;
-                    if (Path.GetExtension(config.FilePath).Contains("xls"))
+                    if (Path.GetExtension(config.FilePath).ToLowerInvariant().Contains("xls"))
                     {
                         GetAllExcelSheetName(config.FilePath);
                         _import.ComboBoxSheetName.Text = config.SheetName;
@@ -182,7 +182,7 @@ namespace XLRaterUI
 
         private static void GetAllExcelSheetName(string filePath)
         {
-            string extension = Path.GetExtension(filePath);
+            string extension = Path.GetExtension(filePath)?.ToLowerInvariant();
             if (extension != null && extension.Contains("xls"))
             {
                 string[] sheetNames = Connection.GetExcelSheetNames(filePath);
@@ -230,7 +230,7 @@ namespace XLRaterUI
             _import.GridExcel.Visibility = Visibility.Collapsed;
             _import.GridText.Visibility = Visibility.Collapsed;
 
-            string extn = Path.GetExtension(filePath);
+            string extn = Path.GetExtension(filePath)?.ToLowerInvariant();
             if (extn != null && extn.Contains("xls"))
             {
                 _import.GridExcel.Visibility = Visibility.Visible;
@@ -294,7 +294,7 @@ namespace XLRaterUI
         public static void GetAvailableColumnName(string filePath, string sheetName, string range,
                                                 string delimiter, bool importAsText, string hasHeader)
         {
-            string extn = Path.GetExtension(filePath);
+            string extn = Path.GetExtension(filePath)?.ToLowerInvariant();
 
             _import.ListViewAvailableColumn.ItemsSource = null;
 
@@ -343,7 +343,7 @@ namespace XLRaterUI
             if (filePathChanged)
             {
                 EnableGridBasedOnFileType(filePath);
-                if (Path.GetExtension(filePath).Contains("xls"))
+                if (Path.GetExtension(filePath).ToLowerInvariant().Contains("xls"))
                 {
                     _enableEvent = false;
                     GetAllExcelSheetName(filePath);
@@ -353,7 +353,7 @@ namespace XLRaterUI
             string hasHeader = ((System.Windows.Controls.ComboBoxItem)_import.ComboBoxHasHeader.SelectedItem).Content.ToString();
             string sheetName = string.Empty;
 
-            if (Path.GetExtension(filePath).Contains("xls"))
+            if (Path.GetExtension(filePath).ToLowerInvariant().Contains("xls"))
             {
                 sheetName = _import.ComboBoxSheetName.SelectedItem.ToString();
             }
