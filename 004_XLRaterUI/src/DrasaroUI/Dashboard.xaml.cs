@@ -144,7 +144,7 @@ public partial class Dashboard
             ListBoxOrderBy.ScrollIntoView(item);
         }
 
-        if (e.Key == Key.NumPad2 && selectedIndex < ListBoxOrderBy.Items.Count - 1)
+        if (e.Key == Key.NumPad2 && selectedIndex >= 0 && selectedIndex < ListBoxOrderBy.Items.Count - 1)
         {
             var item = ListBoxOrderBy.SelectedItem;
             ListBoxOrderBy.Items.Remove(item);
@@ -237,7 +237,7 @@ public partial class Dashboard
             ListBoxGroupBy.ScrollIntoView(item);
         }
 
-        if (e.Key == Key.NumPad2 && selectedIndex < ListBoxGroupBy.Items.Count - 1)
+        if (e.Key == Key.NumPad2 && selectedIndex >= 0 && selectedIndex < ListBoxGroupBy.Items.Count - 1)
         {
             var item = ListBoxGroupBy.SelectedItem;
             ListBoxGroupBy.Items.Remove(item);
