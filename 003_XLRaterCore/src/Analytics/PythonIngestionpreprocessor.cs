@@ -46,13 +46,15 @@ namespace XLRaterCore.Analytics
             if (!File.Exists(pdfPath))
                 throw new FileNotFoundException("PDF not found.", pdfPath);
             string dest = CachePath(pdfPath, "_tables.parquet");
-            if (File.Exists(dest)) return dest;
+            DateTime srcStamp = File.GetLastWriteTimeUtc(pdfPath);
+            if (File.Exists(dest) && File.GetLastWriteTimeUtc(dest) == srcStamp) return dest;
             _python.Execute("ingest_preprocessor.py",
                 JsonConvert.SerializeObject(new {
                     input_path  = pdfPath,
                     output_path = dest,
                     operation   = "pdf_table_to_parquet"
                 }));
+            if (File.Exists(dest)) File.SetLastWriteTimeUtc(dest, srcStamp);
             return dest;
         }
 
