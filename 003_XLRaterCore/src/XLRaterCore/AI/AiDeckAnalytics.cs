@@ -161,7 +161,7 @@ namespace XLRaterCore.AI
                 {
                     if (DateTime.TryParse(data[r, c]?.ToString(), out _)) dateCount++;
                 }
-                if (dateCount > 10) { dateCol = c; break; }
+                if (dateCount > Math.Min(rowCount, 20) * 0.5) { dateCol = c; break; }
             }
 
             if (dateCol >= 0 && numCols.Count > 0)
