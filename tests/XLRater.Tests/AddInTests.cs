@@ -118,6 +118,11 @@ namespace XLRater.Tests
 
             Assert.StartsWith("SUCCESS", (string)sheet.Range["D3"].Value2);
             Assert.Equal("a,b\n1,2\n", File.ReadAllText(Path.Combine(library, "report.csv")));
+
+            SharePoint.ExcelConfigToJson.JsonToExcelExportConfig(JsonConvert.SerializeObject(new[] { config, config, config }));
+            var removed = new SharePointConfig(2, "", "http://localhost/sites/team", "Documents/Reports", "", "D4");
+            SharePoint.ExcelConfigToJson.JsonToExcelExportConfig(JsonConvert.SerializeObject(new[] { config, removed, config }));
+            Assert.Equal(2, JsonConvert.DeserializeObject<List<SharePointConfig>>(SharePoint.ExcelConfigToJson.GetSharePointConfigInJson()).Count);
         }
 
         [Fact]

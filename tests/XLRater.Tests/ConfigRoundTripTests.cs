@@ -34,13 +34,17 @@ namespace XLRater.Tests
         [Fact]
         public void Mail_HtmlBodyFormatSurvivesTheSheet()
         {
-            ConfigSheet(GlobalConstants.MailConfig, GlobalConstants.RangeMail);
+            Excel.Worksheet sheet = ConfigSheet(GlobalConstants.MailConfig, GlobalConstants.RangeMail);
             var mail = new Ui.MailConfig(1) { To = "ann@example.com", Subject = "Report", Body = "<b>hi</b>", SendMail = true, IsHtmlBody = true };
 
             Export.ExcelConfigToJson.JsonToExcelMailConfig(JsonConvert.SerializeObject(new[] { mail }));
             var row = Assert.Single(JsonConvert.DeserializeObject<List<Ui.MailConfig>>(Export.ExcelConfigToJson.GetMailConfigInJson()));
 
             Assert.Equal(("ann@example.com", true, true, false), (row.To, row.IsHtmlBody, row.SendMail, row.SendIndividualMail));
+
+            sheet.Range["H3"].Value2 = "[ {\"Send Mail\":\"Yes\"} ]";
+            row = Assert.Single(JsonConvert.DeserializeObject<List<Ui.MailConfig>>(Export.ExcelConfigToJson.GetMailConfigInJson()));
+            Assert.Equal((false, true, false), (row.IsHtmlBody, row.SendMail, row.SendIndividualMail));
         }
 
         [Fact]

@@ -39,6 +39,11 @@ namespace XLRater.Tests
 
             Assert.Equal(new object[] { 1.0, 0.0, 1.0 }, Column("B2:B4"));
             Assert.Equal(new object[] { "Yes", "No", "Yes" }, Column("A2:A4"));
+
+            _sheet.Range["A1:B4"].Clear();
+            Data(new object[,] { { "Paid" }, { "Yes" }, { "No" } }, "A2");
+            new Ribbon().BinaryEncode();
+            Assert.Equal(new object[] { 1.0, 0.0 }, Column("A2:A3"));
         }
 
         [Fact]
@@ -61,6 +66,11 @@ namespace XLRater.Tests
 
             Assert.Equal(new object[] { "Rome", "Oslo", "Oslo", "Oslo" }, Column("B2:B5"));
             Assert.Null(_sheet.Range["A3"].Value2);
+
+            _sheet.Range["A1:B5"].Clear();
+            Data(new object[,] { { "City" }, { "Rome" }, { null }, { "Rome" } }, "A2");
+            new Ribbon().FillMissing();
+            Assert.Equal(new object[] { "Rome", "Rome", "Rome" }, Column("A2:A4"));
         }
 
         [Fact]
