@@ -40,6 +40,15 @@ namespace XLRater.Tests
                         while (r.Read()) rows.Add(r.GetString(0) + "=" + Convert.ToDouble(r.GetValue(1)));
                 }
                 Assert.Equal(new[] { "North=30", "South=5" }, rows);
+
+                rows.Clear();
+                using (var cmd = conn.CreateCommand())
+                {
+                    cmd.CommandText = XLRaterCore.AI.Repair.SqlPipeline.Process("SELECT region, amount -- pick\nFROM sales;");
+                    using (var r = cmd.ExecuteReader())
+                        while (r.Read()) rows.Add(r.GetString(0) + "=" + r.GetString(1));
+                }
+                Assert.Equal(new[] { "North=10", "North=20", "South=5" }, rows.OrderBy(x => x));
             }
         }
 

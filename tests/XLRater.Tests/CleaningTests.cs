@@ -108,6 +108,12 @@ namespace XLRater.Tests
             using var cmd = con.CreateCommand();
             cmd.CommandText = $"SELECT CAST(SUM(Units) AS BIGINT) FROM read_parquet('{parquet}')";
             Assert.Equal(17L, Convert.ToInt64(cmd.ExecuteScalar()));
+
+            File.WriteAllText(csv, "Region,Units\nNorth,10\nSouth,7\nEast,5\n");
+            File.SetLastWriteTimeUtc(csv, DateTime.UtcNow.AddMinutes(1));
+            parquet = new PythonIngestionPreprocessor(Python(), Path.Combine(dir, "cache")).PreprocessCsv(csv);
+            cmd.CommandText = $"SELECT CAST(SUM(Units) AS BIGINT) FROM read_parquet('{parquet}')";
+            Assert.Equal(22L, Convert.ToInt64(cmd.ExecuteScalar()));
             Directory.Delete(dir, true);
         }
 

@@ -83,6 +83,18 @@ namespace XLRater.Tests
                 Assert.DoesNotContain(null, values);
                 Assert.True(values.Max(Convert.ToDouble) < 1000);
             }
+
+            using (var engine = new DuckDbCleaningEngine())
+            {
+                var names = engine.Execute(
+                    new List<Dictionary<string, object>> { new Dictionary<string, object> { ["Name"] = "ann   lee  smith" } },
+                    new List<ColumnCleaningRecommendation> { new ColumnCleaningRecommendation
+                        { ColumnName = "Name", IsSelected = true, SelectedStrategy = CleaningStrategy.TextClean } },
+                    CleaningMode.Apply);
+
+                Assert.True(names.IsSuccess, names.Error);
+                Assert.Equal("Ann lee smith", names.CleanedData.Rows[0][0]);
+            }
         }
 
         [Fact]
@@ -107,6 +119,19 @@ namespace XLRater.Tests
                 double expected = rows.Where(r => (string)r["Region"] == "North" && (string)r["Quarter"] == "Q2")
                                       .Sum(r => (double?)r["Sales"] ?? 0);
                 Assert.Equal(expected, Convert.ToDouble(north[q2Column]));
+
+                var calc = DuckDbPivotEngine.Execute(executor, new DuckDbPivotEngine.PivotRequest
+                {
+                    TableName = "sales",
+                    RowFields = { "Region" },
+                    ColumnField = "Late",
+                    CalcFields = { new DuckDbPivotEngine.CalcField { Name = "Late", Expression = "\"Sales\" > 12" } },
+                    Values = { new DuckDbPivotEngine.ValueField { Field = "Sales", Aggregation = "SUM" } }
+                });
+
+                Assert.True(calc.IsSuccess, calc.Error);
+                var lateNorth = calc.Table.Rows.Cast<System.Data.DataRow>().Single(r => (string)r["Region"] == "North");
+                Assert.Equal(expected, Convert.ToDouble(lateNorth["true_Sales"]));
             }
         }
 
