@@ -125,6 +125,7 @@ namespace XLRater.Tests
                         chart.Descendants<Charts.StringPoint>().Select(p => p.NumericValue.Text));
                     Assert.Equal(new[] { "30.00", "5.00" },
                         chart.Descendants<Charts.NumericPoint>().Select(p => p.NumericValue.Text));
+                    Assert.Empty(new DocumentFormat.OpenXml.Validation.OpenXmlValidator().Validate(slide.ChartParts.Single()));
                 }
             }
             finally { File.Delete(file); }

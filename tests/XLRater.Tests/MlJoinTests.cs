@@ -43,6 +43,12 @@ namespace XLRater.Tests
             Assert.Contains("Quarterly_Regional_Sale_Profile", wb.Worksheets.Cast<Excel.Worksheet>().Select(w => w.Name));
             Assert.Equal(new object[] { "North", "South", "East" }, rows.Select(r => r["Region"]).ToArray());
             Assert.Null(rows[1]["Amount"]);
+
+            Excel.Worksheet other = app.ActiveSheet;
+            other.Range["A1", "C2"].Value2 = new object[,] { { "Region", "Sales", "Sales" }, { "North", 1.0, 2.0 } };
+            var row = ExcelRangeConverter.ToRows(other.Range["A1", "C2"]).Single();
+            Assert.Equal(new[] { "Region", "Sales", "Sales_2" }, row.Keys);
+            Assert.Equal(new object[] { "North", 1.0, 2.0 }, row.Values);
         }
 
         [Fact]
@@ -55,6 +61,10 @@ namespace XLRater.Tests
             Assert.Equal("North leads", plan.DeckTitle);
             Assert.Equal(new[] { SlideType.Title, SlideType.KpiDashboard }, plan.Slides.Select(s => s.Type).ToArray());
             Assert.Equal("$2.1M", plan.Slides[1].Kpis.Single().Value);
+
+            var alias = AiDeckService.ParseDeckPlan("{\"Slides\":[{\"Type\":\"kpi\",\"Title\":\"KPIs\"}]}");
+            Assert.Equal(SlideType.KpiDashboard, alias.Slides.Single().Type);
+            Assert.Equal("KPIs", alias.Slides.Single().Title);
         }
 
         [Fact]
@@ -77,6 +87,17 @@ namespace XLRater.Tests
                     Assert.Equal(3, slides.Count);
                     Assert.Contains("Actual vs Target", slides[1]);
                     Assert.Contains("DATA SOURCES", slides[2]);   // SmartAppendixBuilder's methodology text
+                }
+
+                var share = new AiDeckPlan { DeckTitle = "Share" };
+                share.Slides.Add(new AiSlideSpec { Type = SlideType.Chart, Title = "Share", TableRows = { new[] { "North", "0.25" } } });
+                AiDeckService.BuildDeck(share, new string[,] { { "North", "0.25" } }, new[] { "Region", "Share" },
+                    path, DeckColourScheme.All[0]);
+                using (var doc = PresentationDocument.Open(path, false))
+                {
+                    var chartPart = doc.PresentationPart.SlideParts.SelectMany(p => p.ChartParts).Single();
+                    Assert.Equal("0.25", chartPart.ChartSpace.Descendants<DocumentFormat.OpenXml.Drawing.Charts.NumericPoint>().Single().NumericValue.Text);
+                    Assert.Empty(new DocumentFormat.OpenXml.Validation.OpenXmlValidator().Validate(chartPart));
                 }
             }
             finally { File.Delete(path); }
@@ -132,6 +153,10 @@ namespace XLRater.Tests
 
             Assert.Equal(new[] { "Product" }, vm.RowFields);
             Assert.Equal(new[] { "Region" }, vm.ColFields);
+
+            vm.LoadFromSaved(new XLRaterContracts.Models.Pivot.SavedPivot { Rows = "Region", Values = "Unit Price AVG, Qty" });
+            Assert.Equal(new[] { "Unit Price", "Qty" }, vm.Values.Select(v => v.Field));
+            Assert.Equal(new[] { "AVG", "SUM" }, vm.Values.Select(v => v.Aggregation));
         }
 
         // A one-page PDF showing one line of Helvetica text, with a correct xref table.

@@ -80,6 +80,22 @@ namespace XLRater.Tests
         }
 
         [Fact]
+        public void CustomChartGallery_WaterfallOfThreeRowsStacksBaseIncreaseDecreaseAndTotal()
+        {
+            var app = new Excel.Application();
+            Excel.Worksheet sheet = app.Workbooks.Add().Worksheets[1];
+            sheet.Range["A1:C3"].Value2 = new object[,] { { "Start", 1000.0, "TRUE" }, { "Sales", 450.0, null }, { "End", 1450.0, "TRUE" } };
+
+            var result = ChartBuilderRegistry.FindByName("Waterfall Chart").Build(sheet.Range["A1:C3"], sheet, "E2", ChartColourOptions.Default);
+
+            Assert.True(result.Success, result.Error);
+            var series = ((Excel.SeriesCollection)result.Chart.SeriesCollection()).Cast<Excel.Series>().ToList();
+            Assert.Equal(new[] { "Base", "Increase", "Decrease", "Total" }, series.Select(s => s.Name));
+            Assert.Equal(new object[] { 0.0, 1000.0, 0.0 }, (object[])series[0].Values);
+            Assert.Equal(new object[] { 1000.0, 0.0, 1450.0 }, (object[])series[3].Values);
+        }
+
+        [Fact]
         public void ChartStyler_HonoursLegendGridlineLabelGreyscaleAndOrientationOptions()
         {
             var app = new Excel.Application();
@@ -156,6 +172,26 @@ namespace XLRater.Tests
             Excel.Series series = chart.SeriesCollection(1);
             Assert.Equal("amount", series.Name);
             Assert.Equal(new object[] { 30.0, 5.0 }, (object[])series.Values);
+
+            using (var conn = new DuckDBConnection("DataSource=:memory:"))
+            {
+                conn.Open();
+                var executor = new NativeDuckDbExecutor(conn);
+                executor.LoadRows("sales", new List<Dictionary<string, object>>
+                {
+                    new Dictionary<string, object> { ["region"] = "North", ["quarter"] = "Q1", ["amount"] = "10" },
+                    new Dictionary<string, object> { ["region"] = "North", ["quarter"] = "Q2", ["amount"] = "20" },
+                    new Dictionary<string, object> { ["region"] = "South", ["quarter"] = "Q1", ["amount"] = "5" }
+                });
+                ExcelChartWriter.Write(app, executor, new ChartConfig
+                {
+                    Table = "sales", ChartType = "line", XColumn = "region", YColumn = "amount", Series = "quarter"
+                });
+            }
+            var bySeries = ((Excel.SeriesCollection)app.ActiveChart.SeriesCollection()).Cast<Excel.Series>().ToList();
+            Assert.Equal(new[] { "Q1", "Q2" }, bySeries.Select(s => s.Name).OrderBy(n => n));
+            Assert.Equal(new object[] { "North", "South" }, (object[])bySeries[0].XValues);
+            Assert.Equal(new object[] { 10.0, 5.0 }, (object[])bySeries.Single(s => s.Name == "Q1").Values);
         }
     }
 }
