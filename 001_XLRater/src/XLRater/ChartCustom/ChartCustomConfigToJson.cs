@@ -17,16 +17,16 @@ namespace XLRater.ChartCustom
             Range configurationVariablesRange = ((Worksheet)chartWorkbook.Worksheets["config"]).Cells[2, 1] as Range;
             for (int row = 0; configurationVariablesRange != null && configurationVariablesRange.Offset[row, 0].Value2 != ""; row++)
             {
-                dynamic dataRange = configurationVariablesRange.Offset[row, 0].Value2;
+                dynamic sheetName = configurationVariablesRange.Offset[row, 0].Value2;
                 dynamic chartName = configurationVariablesRange.Offset[row, 1].Value2;
-                dynamic seriesNames = configurationVariablesRange.Offset[row, 2].Value2;
+                dynamic rangeAddress = configurationVariablesRange.Offset[row, 2].Value2;
 
-                ChartModule.CreateChartImage(chartWorkbook, dataRange, chartName);
-                if (dataRange == null)
+                ChartModule.CreateChartImage(chartWorkbook, sheetName, chartName);
+                if (sheetName == null)
                 {
                     break;
                 }
-                ChartCustomConfig chartCustomConfig = new ChartCustomConfig(dataRange, chartName, seriesNames);
+                ChartCustomConfig chartCustomConfig = new ChartCustomConfig(sheetName, chartName, rangeAddress);
                 chartConfigurationList.Add(chartCustomConfig);
             }
             chartWorkbook.Close(false, Type.Missing, Type.Missing);
