@@ -22,39 +22,39 @@ namespace XLRater.SharePoint
                 string filePath = uploadRecord.FilePath;
                 string fullSharePointUrl = uploadRecord.URL;
                 List<string> sharePointFolder = uploadRecord.LibraryPath.Split('/').Where(x => x.Trim() != string.Empty).ToList();
-                string siteRelativeUrl = sharePointFolder.First();
-                string myFolder = string.Join("/", sharePointFolder);
-                string myFoldr = "";
-                if (myFolder.Contains("/"))
+                string libraryTitle = sharePointFolder.First();
+                string libraryPath = string.Join("/", sharePointFolder);
+                string subFolder = "";
+                if (libraryPath.Contains("/"))
                 {
-                    myFoldr = myFolder.Substring(myFolder.IndexOf('/'));
+                    subFolder = libraryPath.Substring(libraryPath.IndexOf('/'));
                 }
                 try
                 {
                     using (ClientContext context = new ClientContext(fullSharePointUrl))
                     {
                         Web site = context.Web;
-                        var folder = site.Lists.GetByTitle(siteRelativeUrl).RootFolder;
+                        var folder = site.Lists.GetByTitle(libraryTitle).RootFolder;
                         context.Load(folder, f => f.ServerRelativeUrl);
                         context.ExecuteQuery();
-                        string myfolder = folder.ServerRelativeUrl;
+                        string libraryRootUrl = folder.ServerRelativeUrl;
 
                         using (var fileStream = new System.IO.FileStream(filePath, System.IO.FileMode.Open, System.IO.FileAccess.Read))
                         {
                         var ctx = new ClientContext(fullSharePointUrl);
 
-                        var lib = $"{myfolder}{myFoldr}/{System.IO.Path.GetFileName(filePath)}";
+                        var fileUrl = $"{libraryRootUrl}{subFolder}/{System.IO.Path.GetFileName(filePath)}";
                         try
                         {
-                            var existingFileToDelete = site.GetFileByServerRelativeUrl(lib);
+                            var existingFileToDelete = site.GetFileByServerRelativeUrl(fileUrl);
                             existingFileToDelete.DeleteObject();
                             context.ExecuteQuery();
                         }
                         catch { }
 
-                        Microsoft.SharePoint.Client.File.SaveBinaryDirect(ctx, lib, fileStream, true);
-                        var fil = site.GetFileByServerRelativeUrl(lib);
-                        fil.CheckIn("File CheckIn by XLRater", CheckinType.MajorCheckIn);
+                        Microsoft.SharePoint.Client.File.SaveBinaryDirect(ctx, fileUrl, fileStream, true);
+                        var uploadedFile = site.GetFileByServerRelativeUrl(fileUrl);
+                        uploadedFile.CheckIn("File CheckIn by XLRater", CheckinType.MajorCheckIn);
                         context.ExecuteQuery();
                         }
                     }
