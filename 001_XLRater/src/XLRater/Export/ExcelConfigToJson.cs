@@ -1,5 +1,5 @@
 using Newtonsoft.Json;
-using Office = Microsoft.Office.Interop.Excel;
+using Excel = Microsoft.Office.Interop.Excel;
 using System.Collections.Generic;
 using XLRater.Common;
 
@@ -11,7 +11,7 @@ namespace XLRater.Export
         /// <returns>A JSON configuration string</returns>
         public static string GetExportExcelConfigInJson()
         {
-            Office.Range range = ExcelMethods.GetExcelNamedRange(GlobalConstants.RangeExport);
+            Excel.Range range = ExcelMethods.GetExcelNamedRange(GlobalConstants.RangeExport);
 
             List<ExcelConfig> excelConfigList = new List<ExcelConfig>();
 
@@ -39,7 +39,7 @@ namespace XLRater.Export
         /// <returns>A JSON configuration string</returns>
         public static string GetPptConfigInJson()
         {
-            Office.Range range = ExcelMethods.GetExcelNamedRange(GlobalConstants.RangePpt);
+            Excel.Range range = ExcelMethods.GetExcelNamedRange(GlobalConstants.RangePpt);
 
             List<PowerpointConfig> powerpointConfigList = new List<PowerpointConfig>();
 
@@ -70,7 +70,7 @@ namespace XLRater.Export
         /// <returns>A JSON configuration string</returns>
         public static string GetMailConfigInJson()
         {
-            Office.Range range = ExcelMethods.GetExcelNamedRange(GlobalConstants.RangeMail);
+            Excel.Range range = ExcelMethods.GetExcelNamedRange(GlobalConstants.RangeMail);
 
             List<MailConfig> mailConfigList = new List<MailConfig>();
 
@@ -99,7 +99,7 @@ namespace XLRater.Export
         /// <param name="json">Json to be read.</param>
         public static void JsonToExcelExportConfig(string json)
         {
-            Office.Range range = ExcelMethods.GetExcelNamedRange(GlobalConstants.RangeExport);
+            Excel.Range range = ExcelMethods.GetExcelNamedRange(GlobalConstants.RangeExport);
             List<ExcelConfig> excelConfigList = JsonConvert.DeserializeObject<List<ExcelConfig>>(json);
 
             int count = 1;
@@ -125,7 +125,7 @@ namespace XLRater.Export
         /// <param name="json">Json to be read.</param>
         public static void JsonToExcelPowerPointConfig(string json)
         {
-            Office.Range range = ExcelMethods.GetExcelNamedRange(GlobalConstants.RangePpt);
+            Excel.Range range = ExcelMethods.GetExcelNamedRange(GlobalConstants.RangePpt);
             List<PowerpointConfig> powerpointConfigList = JsonConvert.DeserializeObject<List<PowerpointConfig>>(json);
 
             int count = 1;
@@ -157,7 +157,7 @@ namespace XLRater.Export
         /// <param name="json">Json to be read.</param>
         public static void JsonToExcelMailConfig(string json)
         {
-            Office.Range range = ExcelMethods.GetExcelNamedRange(GlobalConstants.RangeMail);
+            Excel.Range range = ExcelMethods.GetExcelNamedRange(GlobalConstants.RangeMail);
             List<MailConfig> mailConfigList = JsonConvert.DeserializeObject<List<MailConfig>>(json);
 
 

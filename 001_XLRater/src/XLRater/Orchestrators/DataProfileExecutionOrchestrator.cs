@@ -9,7 +9,7 @@ using XLRaterCore.Analytics;
 using XLRaterCore.Profiling;
 using XLRaterCore.Stores;
 using Newtonsoft.Json;
-using Xlns = Microsoft.Office.Interop.Excel;
+using Excel = Microsoft.Office.Interop.Excel;
 
 namespace XLRater.Orchestrators
 {
@@ -24,7 +24,7 @@ namespace XLRater.Orchestrators
         /// including sheet prefix or just the range). Runs the pipeline on a background
         /// thread and marshals results back to Excel's STA on completion.
         /// </summary>
-        public static Task RunDataProfile(Xlns.Application app, string rangeAddress)
+        public static Task RunDataProfile(Excel.Application app, string rangeAddress)
         {
             Worksheet active = (Worksheet)app.ActiveSheet;
 
@@ -75,7 +75,7 @@ namespace XLRater.Orchestrators
         /// and that range's rows; null when the profile names no range.
         /// </summary>
         public static List<Dictionary<string, object>> ReadProfiledRange(
-            Xlns.Application app, DataProfileResult profile, out string sheetName, out string rangeAddress)
+            Excel.Application app, DataProfileResult profile, out string sheetName, out string rangeAddress)
         {
             rangeAddress = profile?.Dataset?.Source;
             int bang = rangeAddress?.LastIndexOf('!') ?? -1;
@@ -86,7 +86,7 @@ namespace XLRater.Orchestrators
         }
 
         private static void PersistAndRender(
-            Xlns.Application app,
+            Excel.Application app,
             string           wbFullName,
             string           sheetName,
             string           rangeAddress,
@@ -193,7 +193,7 @@ namespace XLRater.Orchestrators
         // -----------------------------------------------------------------
         // COM workbook / worksheet helpers
         // -----------------------------------------------------------------
-        private static Workbook FindWorkbook(Xlns.Application app, string full)
+        private static Workbook FindWorkbook(Excel.Application app, string full)
         {
             foreach (Workbook wb in app.Workbooks)
                 if (wb.FullName == full) return wb;
