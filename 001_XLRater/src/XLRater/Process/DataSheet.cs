@@ -322,18 +322,18 @@ namespace XLRater.Process
         {
             const int maxNumberOfColumn = 25;
             var rng = Globals.ThisAddIn.Application.Range[GlobalConstants.RangeFormula + dataSheetNumber.ToString(), Type.Missing];
-            var rngForCells = rng.Row;
-            rng = rng.Columns.Count < 10 ? rng.Worksheet.Range[rng.Cells[1, 1], rng.Worksheet.Cells[rngForCells, maxNumberOfColumn]] : rng;
+            var formulaRow = rng.Row;
+            rng = rng.Columns.Count < 10 ? rng.Worksheet.Range[rng.Cells[1, 1], rng.Worksheet.Cells[formulaRow, maxNumberOfColumn]] : rng;
 
             var lstColumn = rng.Worksheet.Cells.SpecialCells(XlCellType.xlCellTypeLastCell).Column;
-            while ((string)rng.Worksheet.Cells[rngForCells, lstColumn].Text == "" && lstColumn != 1)
+            while ((string)rng.Worksheet.Cells[formulaRow, lstColumn].Text == "" && lstColumn != 1)
             {
                 lstColumn--;
             }
 
             if (rng.Count < lstColumn)
             {
-                rng = rng.Worksheet.Range[rng.Cells[1, 1], rng.Worksheet.Cells[rngForCells, lstColumn]];
+                rng = rng.Worksheet.Range[rng.Cells[1, 1], rng.Worksheet.Cells[formulaRow, lstColumn]];
             }
 
             Range frmRange = null;
