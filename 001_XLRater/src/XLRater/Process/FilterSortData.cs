@@ -133,14 +133,14 @@ namespace XLRater.Process
             List<FilterSortConfig> filterSortConfigs = new List<FilterSortConfig>();
             if (dataSheetNumber != 0)
             {
-                Excel.Range processConfigRange = Globals.ThisAddIn.Application.Range[Common.GlobalConstants.RangeFilterSort + dataSheetNumber.ToString()];
+                Excel.Range filterSortRange = Globals.ThisAddIn.Application.Range[Common.GlobalConstants.RangeFilterSort + dataSheetNumber.ToString()];
                 int i = 1;
-                while (processConfigRange.Offset[0, i].Value != null && processConfigRange.Offset[0, i].Value != "")
+                while (filterSortRange.Offset[0, i].Value != null && filterSortRange.Offset[0, i].Value != "")
                 {
-                    var processconfig = new FilterSortConfig(processConfigRange.Offset[0, i].Value?.ToString() ?? string.Empty,
-                        processConfigRange.Offset[1, i].Value?.ToString() ?? string.Empty,
-                        processConfigRange.Offset[2, i].Value?.ToString() ?? string.Empty);
-                    filterSortConfigs.Add(processconfig);
+                    var filterSortConfig = new FilterSortConfig(filterSortRange.Offset[0, i].Value?.ToString() ?? string.Empty,
+                        filterSortRange.Offset[1, i].Value?.ToString() ?? string.Empty,
+                        filterSortRange.Offset[2, i].Value?.ToString() ?? string.Empty);
+                    filterSortConfigs.Add(filterSortConfig);
 
                     i = i + 1;
                 }
