@@ -116,7 +116,6 @@ namespace XLRater.ML
             _cleanerForm.BringToFront();
 
             var sheetName = _activeSheetName;
-            var cellAddrCap = cellAddr;
 
             Task.Run(() =>
             {
@@ -132,7 +131,7 @@ namespace XLRater.ML
                         {
                             var wb = app.ActiveWorkbook;
                             var ws = (Microsoft.Office.Interop.Excel.Worksheet)wb.Worksheets[sheetName];
-                            var range = ws.Range[cellAddrCap];
+                            var range = ws.Range[cellAddr];
                             rows = XLRaterCore.Analytics.ExcelRangeConverter.ToRows(range);
                         }
                         catch { }
@@ -278,9 +277,8 @@ namespace XLRater.ML
             // Register the picked range in DatasetRegistry under the sheet name.
             string sheetName    = ws.Name;
             string rangeAddress = range.get_Address(ReferenceStyle: Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1);
-            string canonical    = sheetName;
 
-            DatasetRegistry.Register(canonical, new SheetRangeRef
+            DatasetRegistry.Register(sheetName, new SheetRangeRef
             {
                 Workbook     = ((Microsoft.Office.Interop.Excel.Workbook)ws.Parent).FullName,
                 Sheet        = sheetName,
@@ -535,10 +533,9 @@ namespace XLRater.ML
                             systemPrompt,
                             CancellationToken.None);
 
-                    string capturedResponse = response;
                     form.Invoke((Action)(() =>
                     {
-                        ApplyPivotAiResponse(form.ViewModel, capturedResponse, cols);
+                        ApplyPivotAiResponse(form.ViewModel, response, cols);
                         // Always auto-generate SQL from applied AI fields
                         try
                         {
@@ -674,22 +671,22 @@ namespace XLRater.ML
             _pivotForm.OnSaveTemplate = (templateName) =>
             {
                 if (string.IsNullOrWhiteSpace(templateName)) return;
-                var vm2 = _pivotForm.ViewModel;
+                var vm = _pivotForm.ViewModel;
                 XLRaterCore.Pivot.PivotTemplateStore.Save(new XLRaterCore.Pivot.PivotTemplateStore.PivotTemplate
                 {
                     Name        = templateName,
-                    Table       = vm2.SelectedTable,
-                    Rows        = vm2.SerialiseRows(),
-                    Columns     = vm2.SerialiseColumns(),
-                    Values      = vm2.SerialiseValues(),
-                    Filters     = vm2.SerialiseFilters(),
-                    AiPrompt    = vm2.AiPrompt ?? "",
-                    OutputSheet = vm2.OutputSheet,
-                    GeneratedSql = vm2.GeneratedSql ?? ""
+                    Table       = vm.SelectedTable,
+                    Rows        = vm.SerialiseRows(),
+                    Columns     = vm.SerialiseColumns(),
+                    Values      = vm.SerialiseValues(),
+                    Filters     = vm.SerialiseFilters(),
+                    AiPrompt    = vm.AiPrompt ?? "",
+                    OutputSheet = vm.OutputSheet,
+                    GeneratedSql = vm.GeneratedSql ?? ""
                 });
                 _pivotForm.Invoke((Action)(() =>
                 {
-                    vm2.Status = $"Template '{templateName}' saved.";
+                    vm.Status = $"Template '{templateName}' saved.";
                     _pivotForm.RefreshTemplates(XLRaterCore.Pivot.PivotTemplateStore.LoadAll());
                 }));
             };
@@ -697,7 +694,7 @@ namespace XLRater.ML
             _pivotForm.OnLoadTemplate = (template) =>
             {
                 if (template == null) return;
-                var vm2 = _pivotForm.ViewModel;
+                var vm = _pivotForm.ViewModel;
                 var sp = new XLRaterContracts.Models.Pivot.SavedPivot
                 {
                     Table = template.Table,
@@ -711,10 +708,10 @@ namespace XLRater.ML
                 };
                 _pivotForm.Invoke((Action)(() =>
                 {
-                    vm2.LoadFromSaved(sp);
+                    vm.LoadFromSaved(sp);
                     if (!string.IsNullOrWhiteSpace(template.GeneratedSql))
-                        vm2.SetGeneratedSqlInternal(template.GeneratedSql);
-                    vm2.Status = $"Template '{template.Name}' loaded.";
+                        vm.SetGeneratedSqlInternal(template.GeneratedSql);
+                    vm.Status = $"Template '{template.Name}' loaded.";
                 }));
             };
 
@@ -830,11 +827,10 @@ namespace XLRater.ML
             _pivotForm.Show(new WindowWrapper(Process.GetCurrentProcess().MainWindowHandle));
 
             // load sheets into DuckDB off main thread, then update status
-            var capturedSheetData = sheetData;
             var capturedForm = _pivotForm;
             Task.Run(() =>
             {
-                foreach (var (name, rows) in capturedSheetData)
+                foreach (var (name, rows) in sheetData)
                 {
                     try
                     {
@@ -850,7 +846,7 @@ namespace XLRater.ML
                     {
                         capturedForm.ViewModel.TableChanged(capturedForm.ViewModel.SelectedTable);
                         if (capturedForm.ViewModel.Status == "Loading sheets...")
-                            capturedForm.ViewModel.Status = $"Ready — {capturedSheetData.Count} sheet(s) loaded.";
+                            capturedForm.ViewModel.Status = $"Ready — {sheetData.Count} sheet(s) loaded.";
                     }));
             });
         }
@@ -1078,11 +1074,10 @@ namespace XLRater.ML
             _chartForm.Show(new WindowWrapper(Process.GetCurrentProcess().MainWindowHandle));
 
             // Load data into DuckDB off main thread
-            var capturedData = sheetData;
             var capturedForm = _chartForm;
             Task.Factory.StartNew(() =>
             {
-                foreach (var (name, rows) in capturedData)
+                foreach (var (name, rows) in sheetData)
                 {
                     try { executor.InvalidateTable(name); executor.LoadRows(name, rows); }
                     catch { }
