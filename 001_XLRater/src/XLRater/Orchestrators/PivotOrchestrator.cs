@@ -29,7 +29,7 @@ namespace XLRater.Orchestrators {
         public static Excel.Worksheet EnsureSheet(Excel.Application app) {
             var wb = app.ActiveWorkbook;
             foreach (Excel.Worksheet ws in wb.Worksheets)
-                if ((string)ws.Name == SheetName) return ws;
+                if (ws.Name == SheetName) return ws;
             var nw = (Excel.Worksheet)wb.Worksheets.Add(After: wb.Worksheets[wb.Worksheets.Count]);
             nw.Name = SheetName;
             WriteConfigHeaders(nw);
@@ -74,7 +74,7 @@ namespace XLRater.Orchestrators {
             title.Font.Bold = true;
             string[] headers = new[] { "ID", "Table", "Rows", "Columns", "Values", "Filters", "Output Sheet", "Last Run", "Row Count", "Logs", "AI Prompt", "Join Table1", "Join Table2", "Join Type", "Join Key1", "Join Key2", "Join SQL" };
             for (int c = 0; c < headers.Length; c++) {
-                var cell = (Excel.Range)ws.Cells[2, c + 1];
+                var cell = (Excel.Range)ws.Cells[HeaderRow, c + 1];
                 cell.Value2 = headers[c];
                 cell.Font.Bold = true;
                 cell.Font.Color = System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.White);
@@ -121,25 +121,25 @@ namespace XLRater.Orchestrators {
             var ws = EnsureSheet(app);
             int wsRow = pivot.RowNumber > 0 ? pivot.RowNumber : NextEmptyRow(ws);
             if (pivot.Id <= 0) pivot.Id = (wsRow - DataStart) + 1;
-            ws.Cells[wsRow, 1] = pivot.Id;
-            ws.Cells[wsRow, 2] = pivot.Table;
-            ws.Cells[wsRow, 3] = pivot.Rows;
-            ws.Cells[wsRow, 4] = pivot.Columns;
-            ws.Cells[wsRow, 5] = pivot.Values;
-            ws.Cells[wsRow, 6] = pivot.Filters;
-            ws.Cells[wsRow, 7] = pivot.OutputSheet;
-            ws.Cells[wsRow, 8] = DateTime.Now.ToString("dd/MM/yyyy HH:mm");
-            ws.Cells[wsRow, 9] = resultRowCount;
-            ws.Cells[wsRow, 10] = status;
-            ws.Cells[wsRow, 11] = pivot.AiPrompt ?? "";
-            ws.Cells[wsRow, 12] = pivot.JoinTable1 ?? "";
-            ws.Cells[wsRow, 13] = pivot.JoinTable2 ?? "";
-            ws.Cells[wsRow, 14] = pivot.JoinType ?? "";
-            ws.Cells[wsRow, 15] = pivot.JoinKey1 ?? "";
-            ws.Cells[wsRow, 16] = pivot.JoinKey2 ?? "";
-            ws.Cells[wsRow, 17] = pivot.JoinSql ?? "";
+            ws.Cells[wsRow, ColId] = pivot.Id;
+            ws.Cells[wsRow, ColTable] = pivot.Table;
+            ws.Cells[wsRow, ColRows] = pivot.Rows;
+            ws.Cells[wsRow, ColColumns] = pivot.Columns;
+            ws.Cells[wsRow, ColValues] = pivot.Values;
+            ws.Cells[wsRow, ColFilters] = pivot.Filters;
+            ws.Cells[wsRow, ColOutputSheet] = pivot.OutputSheet;
+            ws.Cells[wsRow, ColLastRun] = DateTime.Now.ToString("dd/MM/yyyy HH:mm");
+            ws.Cells[wsRow, ColRowCount] = resultRowCount;
+            ws.Cells[wsRow, ColLogs] = status;
+            ws.Cells[wsRow, ColAiPrompt] = pivot.AiPrompt ?? "";
+            ws.Cells[wsRow, ColJoinTable1] = pivot.JoinTable1 ?? "";
+            ws.Cells[wsRow, ColJoinTable2] = pivot.JoinTable2 ?? "";
+            ws.Cells[wsRow, ColJoinType] = pivot.JoinType ?? "";
+            ws.Cells[wsRow, ColJoinKey1] = pivot.JoinKey1 ?? "";
+            ws.Cells[wsRow, ColJoinKey2] = pivot.JoinKey2 ?? "";
+            ws.Cells[wsRow, ColJoinSql] = pivot.JoinSql ?? "";
 
-            ((Excel.Range)ws.Cells[wsRow, 10]).Interior.Color = status.StartsWith("SUCCESS")
+            ((Excel.Range)ws.Cells[wsRow, ColLogs]).Interior.Color = status.StartsWith("SUCCESS")
                 ? System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(198, 224, 180))
                 : System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(255, 199, 206));
 
@@ -427,7 +427,7 @@ namespace XLRater.Orchestrators {
             // Check if sheet exists
             var wb = app.ActiveWorkbook;
             foreach (Excel.Worksheet ws in wb.Worksheets)
-                if (string.Equals((string)ws.Name, sheetName, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(ws.Name, sheetName, StringComparison.OrdinalIgnoreCase))
                     return ws;
 
             // Create new sheet at end
@@ -452,13 +452,13 @@ namespace XLRater.Orchestrators {
 
         static Excel.Worksheet FindSheet(Excel.Application app) {
             foreach (Excel.Worksheet ws in app.ActiveWorkbook.Worksheets)
-                if ((string)ws.Name == SheetName) return ws;
+                if (ws.Name == SheetName) return ws;
             return null;
         }
 
         static int NextEmptyRow(Excel.Worksheet ws) {
             int row = DataStart;
-            while (ws.Cells[row, 1]?.Value2 != null)
+            while (ws.Cells[row, ColId]?.Value2 != null)
                 row++;
             return row;
         }
