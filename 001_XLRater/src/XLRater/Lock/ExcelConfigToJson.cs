@@ -112,7 +112,7 @@ namespace XLRater.Lock
             var password = DecryptPassword(sheet.Range["A2"].Value2 ?? string.Empty);
             if (enteredPassword.Equals((string)password))
             {
-                UnProtectConfigSheets((string)enteredPassword);
+                UnProtectConfigSheets(enteredPassword);
 
                 sheet = LockSheet.GetLockSheet();
 
