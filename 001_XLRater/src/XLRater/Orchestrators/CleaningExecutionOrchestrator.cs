@@ -34,7 +34,7 @@ namespace XLRater.Orchestrators
                 return;
 
             var sheet = (Worksheet)app.ActiveWorkbook.Worksheets[info.Sheet];
-            var orig = ((_Worksheet)sheet).Range[info.RangeAddress];
+            var orig = sheet.Range[info.RangeAddress];
 
             using (new ExcelScope(app))
                 WriteBack(orig, sheet, result);
@@ -55,7 +55,7 @@ namespace XLRater.Orchestrators
                 return null;
 
             var sheet = (Worksheet)app.ActiveWorkbook.Worksheets[info.Sheet];
-            var orig = ((_Worksheet)sheet).Range[info.RangeAddress];
+            var orig = sheet.Range[info.RangeAddress];
             return ExcelRangeConverter.ToRows(orig);
         }
 
@@ -220,8 +220,6 @@ namespace XLRater.Orchestrators
             _Application app)
         {
             if (result == null || !result.IsSuccess) return;
-
-            var headerMap = BuildHeaderIndex(orig);
 
             using (new ExcelScope(app))
                 WriteBack(orig, sheet, result);
