@@ -138,8 +138,7 @@ namespace XLRater.Import
             }
             else if (fileType.Contains("txt") || fileType.Contains("csv"))
             {
-                string sheetName = config.SheetName;
-                dt = Connection.GetDataFromTextFile(config.FilePath, query, sheetName, config.ImportAsText, config.TotalColumnsToImportAsText, hasHeader);
+                dt = Connection.GetDataFromTextFile(config.FilePath, query, config.SheetName, config.ImportAsText, config.TotalColumnsToImportAsText, hasHeader);
             }
 
             return dt;
