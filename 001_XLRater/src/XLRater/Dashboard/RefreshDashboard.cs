@@ -39,9 +39,9 @@ namespace XLRater.Dashboard
             var selectCol = string.Join(",", config.SelectedColumns);
             var groupBy = string.Join(",", config.GroupBy);
             var orderBy = ConvertToOrderByFormat(config.OrderBy);
-            var whereCondition = string.IsNullOrWhiteSpace(@config.Where) ? @"" : $@" WHERE {@config.Where}";
-            bool transpose = @config.Transpose;
-            string top = string.IsNullOrWhiteSpace(@config.Top) ? @"" : $@"TOP {@config.Top}";
+            var whereCondition = string.IsNullOrWhiteSpace(config.Where) ? @"" : $@" WHERE {config.Where}";
+            bool transpose = config.Transpose;
+            string top = string.IsNullOrWhiteSpace(config.Top) ? @"" : $@"TOP {config.Top}";
 
 
             //generate sql
@@ -106,7 +106,7 @@ namespace XLRater.Dashboard
             }
 
             return string.IsNullOrWhiteSpace(query) ?
-                "" : $" WHERE {@query}";
+                "" : $" WHERE {query}";
         }
 
         private static void ClearOldData(DashboardConfig config)
