@@ -2,7 +2,7 @@ namespace XLRaterContracts.Models.Cleaning
 {
     public enum CleaningStrategy
     {
-        // ── Basic fill (handled by DuckDB — B1) ─────────────────────────────
+        // ── Basic fill (handled by DuckDB) ──────────────────────────────────
         Mean,
         Median,
         Mode,
