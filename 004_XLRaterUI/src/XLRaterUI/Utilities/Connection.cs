@@ -299,10 +299,10 @@ namespace XLRaterUI
         public static string[] GetAccessTableNames(string dataSource)
         {
             string[] tableNames = { };
-            const string jet4 = "Provider=Microsoft.ACE.OLEDB.12.0; Data Source = {0};";
-            var connStrign = String.Format(jet4, dataSource);
+            const string aceConnectionFormat = "Provider=Microsoft.ACE.OLEDB.12.0; Data Source = {0};";
+            var connString = String.Format(aceConnectionFormat, dataSource);
 
-            using (var connection = new OleDbConnection(connStrign))
+            using (var connection = new OleDbConnection(connString))
             {
                 connection.Open();
                 var tables = connection.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, null);
