@@ -379,8 +379,8 @@ namespace XLRaterUI.Forms
 
                 // Strip workbook name, keep the sheet-qualified address, e.g. "Sheet1!A1:D15"
                 string addr = picked.Address[false, false, Excel.XlReferenceStyle.xlA1, true];
-                int bang = addr.LastIndexOf(']');
-                if (bang >= 0) addr = addr.Substring(bang + 1);
+                int bookEnd = addr.LastIndexOf(']');
+                if (bookEnd >= 0) addr = addr.Substring(bookEnd + 1);
                 if (addr.Length > 0 && addr[0] != '\'' && addr.Contains("'!")) addr = "'" + addr;
 
                 if (!_lstRanges.Items.Contains(addr))
