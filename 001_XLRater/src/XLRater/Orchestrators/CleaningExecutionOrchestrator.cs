@@ -151,18 +151,12 @@ namespace XLRater.Orchestrators
             // Read the first row of the range as the header row.
             object topValue = range.Rows[1, Type.Missing].Resize[1, cols].Value2;
             var topRow = topValue as object[,];
-            if (topRow == null && topValue != null)
-            {
-                // A single cell returns a scalar; wrap it as a 1-based 1x1 array.
-                topRow = (object[,])Array.CreateInstance(typeof(object), new[] { 1, 1 }, new[] { 1, 1 });
-                topRow[1, 1] = topValue;
-            }
 
-            if (topRow != null)
+            if (topValue != null)
             {
                 for (int i = 1; i <= cols; i++)
                 {
-                    var cell = topRow[1, i];
+                    var cell = topRow != null ? topRow[1, i] : topValue;   // a single cell reads as a scalar
                     if (cell == null) continue;
 
                     string name;

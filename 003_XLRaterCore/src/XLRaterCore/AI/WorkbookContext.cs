@@ -201,16 +201,12 @@ namespace XLRaterCore.AI
                 // Read header row (first row of the used range)
                 var headerRaw = (used.Rows[1, Type.Missing] as Microsoft.Office.Interop.Excel.Range).Value2;
                 var headerValues = headerRaw as object[,];
-                if (headerValues == null && headerRaw != null)
-                {
-                    headerValues = new object[2, 2];
-                    headerValues[1, 1] = headerRaw;
-                }
 
                 for (int col = 1; col <= totalCols; col++)
                 {
-                    string colName = headerValues != null && headerValues[1, col] != null
-                        ? headerValues[1, col].ToString().Trim()
+                    object header = headerValues != null ? headerValues[1, col] : headerRaw;   // a single cell reads as a scalar
+                    string colName = header != null
+                        ? header.ToString().Trim()
                         : $"Column{col}";
 
                     if (string.IsNullOrEmpty(colName)) continue;
