@@ -51,13 +51,7 @@ namespace XLRater.SharePoint
             }
 
             while (rangeName.Offset[counter, 0].Value != null)
-            {
-                rangeName.Offset[counter, 0].Value = null;
-                rangeName.Offset[counter, 1].Value = null;
-                rangeName.Offset[counter, 2].Value = null;
-                rangeName.Offset[counter, 3].Value = null;
-                counter++;
-            }
+                rangeName.Offset[counter++, 0].Resize[1, 4].ClearContents();
         }
     }
 }
