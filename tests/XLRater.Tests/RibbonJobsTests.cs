@@ -55,13 +55,16 @@ namespace XLRater.Tests
                     cmd.ExecuteNonQuery();
             }
             Excel.Worksheet orders = Sheet("Orders", new object[,] { { "old" } });
+            Excel.Worksheet kept = Sheet("Kept", new object[,] { { "kept" } });
             Excel.Worksheet config = ConfigSheet(GlobalConstants.DatabaseConfig, GlobalConstants.RangeDatabaseImport,
                 GlobalConstants.RangeDatabaseImportFlag, "E1");
             var row = new Ui.DatabaseImportConfig(1) { DataBase = "postgres", DataSource = db, UserId = "xlrater", Password = "xlrater",
                 Query = "SELECT region, amount FROM ribbon_orders ORDER BY region", OutputSheet = "Orders" };
             var append = new Ui.DatabaseImportConfig(2) { DataBase = "postgres", DataSource = db, UserId = "xlrater", Password = "xlrater",
                 Query = row.Query, OutputSheet = "NewAppend", AppendData = true };
-            Import.ExcelConfigToJson.JsonToExcelDatabaseInputConfig(JsonConvert.SerializeObject(new[] { row, append }));
+            var failing = new Ui.DatabaseImportConfig(3) { DataBase = "postgres", DataSource = db, UserId = "xlrater", Password = "xlrater",
+                Query = "SELECT nothing FROM ribbon_orders", OutputSheet = "Kept" };
+            Import.ExcelConfigToJson.JsonToExcelDatabaseInputConfig(JsonConvert.SerializeObject(new[] { row, append, failing }));
             config.Activate();
 
             new Ribbon().DatabaseImportRun();
@@ -79,6 +82,8 @@ namespace XLRater.Tests
                 ((object[,])((Excel.Worksheet)_wb.Worksheets["NewAppend"]).Range["A1:C4"].Value2).Cast<object>().ToArray());
             Assert.StartsWith("SUCCESS - 2 Row(s) x 2 Column(s)", (string)config.Range["E3"].Value2);
             Assert.StartsWith("SUCCESS - 2 Row(s) x 2 Column(s)", (string)config.Range["E4"].Value2);
+            Assert.Contains("nothing", (string)config.Range["E5"].Value2);   // a failed query leaves the sheet's data
+            Assert.Equal("kept", kept.Range["A1"].Value2);
         }
 
         [Fact]

@@ -24,14 +24,14 @@ namespace XLRater.Import
                     if (!importConfig.Import)
                         continue;
 
+                    var data = GetDataFromSource(importConfig);
+
                     var outputSheet = ExcelMethods.GetExcelWorksheet(Globals.ThisAddIn.Application.ActiveWorkbook, importConfig.OutputSheet);
                     if (!importConfig.AppendData)
                     {
                         outputSheet.Cells.Clear();
                     }
                     var destinationRange = ExcelMethods.GetDestinationRange(outputSheet, importConfig.AppendData);
-
-                    var data = GetDataFromSource(importConfig);
 
                     if (!importConfig.AppendData)
                     {

@@ -24,15 +24,15 @@ namespace XLRater.Import
                 {
                     if (!config.Import)
                         continue;
+                    string query = BuildQuery(config);
+
+                    DataTable data = GetDataFromFile(config, query);
                     Workbook workbook = Globals.ThisAddIn.Application.ActiveWorkbook;
                     Worksheet outputWorkSheet = ExcelMethods.GetExcelWorksheet(workbook, config.OutputSheet);
                     if (!config.AppendData)
                         outputWorkSheet.Cells.Clear();
 
                     Range destinationRange = ExcelMethods.GetDestinationRange(outputWorkSheet, config.AppendData);
-                    string query = BuildQuery(config);
-
-                    DataTable data = GetDataFromFile(config, query);
                     if (!config.AppendData)
                         DataTableExtension.GetHeadersFromDataTable(data, destinationRange.Offset[0, 1]);
 
