@@ -24,7 +24,7 @@ namespace Microsoft.Office.Interop.Excel
     public enum XlFileFormat
     {
         xlCSV = 6, xlUnicodeText = 42, xlXMLSpreadsheet = 46, xlExcel12 = 50, xlOpenXMLWorkbook = 51,
-        xlOpenXMLWorkbookMacroEnabled = 52
+        xlOpenXMLWorkbookMacroEnabled = 52, xlExcel8 = 56
     }
     public enum XlFindLookIn { xlFormulas = -4123, xlValues = -4163 }
     public enum XlHAlign { xlHAlignCenter = -4108, xlHAlignGeneral = 1, xlHAlignLeft = -4131 }

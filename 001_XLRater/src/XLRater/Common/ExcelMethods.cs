@@ -82,7 +82,7 @@ namespace XLRater.Common
             switch (Path.GetExtension(fullFileName)?.ToLower())
             {
                 case ".xls":
-                    return XlFileFormat.xlXMLSpreadsheet;
+                    return XlFileFormat.xlExcel8;
                 case ".csv":
                     return XlFileFormat.xlCSV;
                 case ".txt":
@@ -138,11 +138,11 @@ namespace XLRater.Common
             {
                 FileStream stream = File.Open(fullFileName, FileMode.Open, FileAccess.Read, FileShare.None);
                 stream.Close();
-                return true;
+                return false;
             }
             catch (Exception)
             {
-                return false;
+                return true;
             }
         }
 
@@ -161,7 +161,8 @@ namespace XLRater.Common
         public static Range GetLastRange(this Worksheet wks)
         {
             var lastRow = wks.Cells.Find("*", Missing.Value, XlFindLookIn.xlFormulas, XlLookAt.xlWhole,
-                XlSearchOrder.xlByRows, XlSearchDirection.xlPrevious, false, Missing.Value, Missing.Value).Row;
+                XlSearchOrder.xlByRows, XlSearchDirection.xlPrevious, false, Missing.Value, Missing.Value)?.Row;
+            if (lastRow == null) return null;
             var lastColumn = wks.Cells.Find("*", Missing.Value, XlFindLookIn.xlFormulas, Missing.Value,
                 XlSearchOrder.xlByColumns, XlSearchDirection.xlPrevious, false, Missing.Value, Missing.Value).Column;
             var lastCell = wks.Cells[lastRow, lastColumn];
