@@ -132,6 +132,16 @@ namespace XLRater.Tests
                 Assert.True(calc.IsSuccess, calc.Error);
                 var lateNorth = calc.Table.Rows.Cast<System.Data.DataRow>().Single(r => (string)r["Region"] == "North");
                 Assert.Equal(expected, Convert.ToDouble(lateNorth["true_Sales"]));
+
+                executor.LoadRows("Regional Sales", rows);   // a sheet's name, with a space and capitals
+                var grouped = DuckDbPivotEngine.Execute(executor, new DuckDbPivotEngine.PivotRequest
+                {
+                    TableName = "Regional Sales",
+                    RowFields = { "Region" },
+                    Values = { new DuckDbPivotEngine.ValueField { Field = "Sales", Aggregation = "SUM" } }
+                });
+                Assert.True(grouped.IsSuccess, grouped.Error);
+                Assert.Equal(3, grouped.Table.Rows.Count);
             }
         }
 

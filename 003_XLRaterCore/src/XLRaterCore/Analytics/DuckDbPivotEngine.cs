@@ -132,7 +132,7 @@ namespace XLRaterCore.Analytics
             sb.Append(string.Join(", ", colSql));
             sb.Append(", ");
             sb.Append(string.Join(", ", aggSql));
-            sb.Append(" FROM " + source);
+            sb.Append(" FROM " + Q(source));
 
             if (req.Filters != null && req.Filters.Count > 0)
                 sb.Append(" WHERE " + string.Join(" AND ", req.Filters));
@@ -167,7 +167,7 @@ namespace XLRaterCore.Analytics
                 sb.Append(string.Join(", ", pivotCols));
             }
 
-            sb.Append(" FROM " + source);
+            sb.Append(" FROM " + Q(source));
 
             if (req.Filters.Count > 0)
                 sb.Append(" WHERE " + string.Join(" AND ", req.Filters));
