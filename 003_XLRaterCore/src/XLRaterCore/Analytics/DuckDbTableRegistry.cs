@@ -74,6 +74,10 @@ namespace XLRaterCore.Analytics
             _tables[idx] = replacement;
         }
 
+        /// <summary>Drop the entry with this name (case-insensitive), if there is one.</summary>
+        public void Remove(string name) =>
+            _tables.RemoveAll(t => t.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+
         // ─────────────────────────────────────────────────
         // GENERIC REGISTRATION
         // ─────────────────────────────────────────────────

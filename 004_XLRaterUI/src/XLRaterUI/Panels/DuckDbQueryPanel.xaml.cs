@@ -215,6 +215,7 @@ namespace XLRaterUI.Panels
             if ((sender as FrameworkElement)?.DataContext is SourceItem item)
             {
                 _sources.Remove(item);
+                _registry.Remove(item.Name);
                 UpdateCurrentQueryDatasets();
             }
         }
