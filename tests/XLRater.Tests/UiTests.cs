@@ -80,6 +80,20 @@ namespace XLRater.Tests
         }
 
         [Fact]
+        public void CustomChartGallery_TornadoWithoutAHeaderRowChartsItsFirstRowToo()
+        {
+            var app = new Excel.Application();
+            Excel.Worksheet sheet = app.Workbooks.Add().Worksheets[1];
+            sheet.Range["A1:C2"].Value2 = new object[,] { { "Product A", 4200.0, 5100.0 }, { "Product B", 3100.0, 2900.0 } };
+
+            var result = ChartBuilderRegistry.FindByName("Tornado Chart").Build(sheet.Range["A1:C2"], sheet, "E2", ChartColourOptions.Default);
+
+            Assert.True(result.Success, result.Error);
+            var series = ((Excel.SeriesCollection)result.Chart.SeriesCollection()).Cast<Excel.Series>().ToList();
+            Assert.Equal(new object[] { "Product B", "Product A" }, (object[])series[0].XValues);
+        }
+
+        [Fact]
         public void CustomChartGallery_WaterfallOfThreeRowsStacksBaseIncreaseDecreaseAndTotal()
         {
             var app = new Excel.Application();

@@ -56,10 +56,10 @@ namespace XLRaterUI.ChartBuilders
 
                 int dataStart = 1;
 
-                // Row 1: check if header (non-numeric value in col 1 or col 2; year headers are numbers)
+                // Row 1: check if header (non-numeric value in col 2, or year titles in cols 2 and 3)
                 var r1c2 = sourceRange.Cells[1, 2].Value2;
 
-                if ((!IsNumeric(sourceRange.Cells[1, 1].Value2) || !IsNumeric(r1c2)) && sourceRange.Rows.Count >= 2)
+                if ((!IsNumeric(r1c2) || IsYear(r1c2) && IsYear(sourceRange.Cells[1, 3].Value2)) && sourceRange.Rows.Count >= 2)
                 {
                     leftLabel  = r1c2?.ToString() ?? leftLabel;
                     rightLabel = sourceRange.Cells[1, 3].Value2?.ToString() ?? rightLabel;
@@ -191,6 +191,12 @@ namespace XLRaterUI.ChartBuilders
             if (v == null) return false;
             if (v is double) return true;
             return double.TryParse(v.ToString(), out _);
+        }
+
+        private static bool IsYear(object v)
+        {
+            double d = SafeDouble(v);
+            return IsNumeric(v) && d >= 1900 && d <= 2100 && d == Math.Floor(d);
         }
 
         private static double SafeDouble(object v)
