@@ -49,6 +49,9 @@ namespace XLRater.Tests
             var row = ExcelRangeConverter.ToRows(other.Range["A1", "C2"]).Single();
             Assert.Equal(new[] { "Region", "Sales", "Sales_2" }, row.Keys);
             Assert.Equal(new object[] { "North", 1.0, 2.0 }, row.Values);
+            // numbers in the header row stay numbers, a date cell's header is its date
+            other.Range["A4", "C5"].Value2 = new object[,] { { 2.0, 10000.0, new DateTime(2026, 3, 1) }, { "x", 1.0, 2.0 } };
+            Assert.Equal(new[] { "2", "10000", "2026-03-01" }, ExcelRangeConverter.ToRows(other.Range["A4", "C5"]).Single().Keys);
         }
 
         [Fact]

@@ -244,6 +244,7 @@ namespace XLRater.ML
                 // Excel returns numeric headers as doubles in Value2;
                 // ResolveHeader turns them into clean column names.
                 object raw = range.Cells[1, col].Value2;
+                if (raw is double && !(range.Cells[1, col].Value is DateTime)) raw = raw.ToString();   // a number, not a date
                 string header = ResolveHeader(raw);
                 if (string.IsNullOrWhiteSpace(header)) continue;
 
@@ -349,7 +350,7 @@ namespace XLRater.ML
                 try
                 {
                     var dt = DateTime.FromOADate(d);
-                    return dt.ToString("yyyy-MM-dd");
+                    return dt.Month == 1 && dt.Day == 1 ? dt.Year.ToString() : dt.ToString("yyyy-MM-dd");
                 }
                 catch { /* fall through to plain text */ }
                 return d.ToString();

@@ -157,6 +157,7 @@ namespace XLRater.Orchestrators
                 for (int i = 1; i <= cols; i++)
                 {
                     var cell = topRow != null ? topRow[1, i] : topValue;   // a single cell reads as a scalar
+                    if (cell is double && !(range.Cells[1, i].Value is DateTime)) cell = cell.ToString();   // a number, not a date
                     if (cell == null) continue;
 
                     string name;
@@ -172,7 +173,8 @@ namespace XLRater.Orchestrators
                         {
                             try
                             {
-                                name = DateTime.FromOADate(d).ToString("yyyy-MM-dd");
+                                var dt = DateTime.FromOADate(d);
+                                name = dt.Month == 1 && dt.Day == 1 ? dt.Year.ToString() : dt.ToString("yyyy-MM-dd");
                             }
                             catch
                             {

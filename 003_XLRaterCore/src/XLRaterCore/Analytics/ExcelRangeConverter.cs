@@ -38,6 +38,7 @@ namespace XLRaterCore.Analytics
             for (int c = 1; c <= totalCols; c++)
             {
                 object hv = data[1, c];
+                if (hv is double && !(range.Cells[1, c].Value is DateTime)) hv = hv.ToString();   // a number, not a date
                 string name = ResolveHeader(hv, c);
                 string baseName = name;
                 int suffix = 2;
