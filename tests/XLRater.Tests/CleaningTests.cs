@@ -55,6 +55,20 @@ namespace XLRater.Tests
             var gap = result.Preview.Samples.Single(s => s.Row == 4).Changes["Qty"];
             Assert.Null(gap.Before);
             Assert.Equal(4.0, Convert.ToDouble(gap.After));        // mean Qty of the 5 nearest prices
+
+            // an IQR remove drops the outlier's row (here the first); the rows after it are still matched to their own
+            var reversed = Rows(); reversed.Reverse();
+            var removeAndFill = new List<ColumnCleaningRecommendation> {
+                new ColumnCleaningRecommendation { ColumnName = "Price", IsSelected = true, SelectedOutlierStrategy = CleaningStrategy.IqrRemove },
+                new ColumnCleaningRecommendation { ColumnName = "Qty", IsSelected = true, SelectedStrategy = CleaningStrategy.Median } };
+            var removed = await new CleaningOrchestrator(Python()).RunAsync(reversed, removeAndFill, null, CleaningMode.Preview);
+            using (var engine = new DuckDbCleaningEngine())
+                foreach (var preview in new[] { removed.Preview, engine.Execute(reversed, removeAndFill, CleaningMode.Preview).Preview })
+                {
+                    var only = Assert.Single(preview.Samples);
+                    Assert.Equal(7, only.Row);
+                    Assert.Equal(new[] { "Qty" }, only.Changes.Keys);
+                }
         }
 
         [Fact]

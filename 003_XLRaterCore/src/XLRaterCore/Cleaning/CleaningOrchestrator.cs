@@ -50,7 +50,8 @@ namespace XLRaterCore.Cleaning
             if (needsPython && _runner == null)
                 return Error("A selected strategy needs Python, but no Python runtime is available.");
 
-            var current = rows;
+            // in a preview each row carries its place through the DuckDB phase, which may remove rows
+            var current = mode == CleaningMode.Preview ? rows.Select((r, i) => new Dictionary<string, object>(r) { ["__row__"] = (double)i }).ToList() : rows;
 
             // DuckDB phase (fill, encoding, IQR, Z-Score, Winsorize)
             using (var engine = new DuckDbCleaningEngine())
@@ -59,6 +60,8 @@ namespace XLRaterCore.Cleaning
                 if (duck.IsError) return duck;
                 current = ToRows(duck.CleanedData) ?? current;
             }
+            var places = current.Select((r, i) => r.TryGetValue("__row__", out var place) ? Convert.ToInt32(place) : i).ToList();
+            current.ForEach(r => r.Remove("__row__"));
 
             // Python phase (AI imputation, Isolation Forest, LOF)
             if (needsPython)
@@ -69,7 +72,7 @@ namespace XLRaterCore.Cleaning
             }
 
             if (mode == CleaningMode.Preview)
-                return new CleaningResult { Status = "ok", Preview = BuildPreview(rows, current, selected.Select(a => a.ColumnName).ToList()) };
+                return new CleaningResult { Status = "ok", Preview = BuildPreview(rows, current, selected.Select(a => a.ColumnName).ToList(), places) };
 
             return new CleaningResult
             {
@@ -104,15 +107,16 @@ namespace XLRaterCore.Cleaning
         private static CleaningPreview BuildPreview(
             List<Dictionary<string, object>> before,
             List<Dictionary<string, object>> after,
-            List<string> columns)
+            List<string> columns,
+            List<int> places)
         {
             var preview = new CleaningPreview { ColumnsChanged = new List<string>() };
-            for (int r = 0; r < Math.Min(before.Count, after.Count); r++)
+            for (int r = 0; r < after.Count; r++)
             {
-                var sample = new CleaningPreviewSample { Row = r + 2 };
+                var sample = new CleaningPreviewSample { Row = places[r] + 2 };
                 foreach (var kv in after[r].Where(kv => columns.Contains(kv.Key)))
                 {
-                    before[r].TryGetValue(kv.Key, out var old);
+                    before[places[r]].TryGetValue(kv.Key, out var old);
                     if (Text(old) == Text(kv.Value)) continue;
                     sample.Changes[kv.Key] = new CellChange { Before = old, After = kv.Value };
                     if (!preview.ColumnsChanged.Contains(kv.Key)) preview.ColumnsChanged.Add(kv.Key);

@@ -45,7 +45,7 @@ namespace XLRaterCore.Cleaning
                 foreach (var action in selected)
                     if (HasDuckOutlier(action)) ApplyOutlier(action);
 
-                var result = _executor.Execute($"SELECT * FROM {Q(WorkTable)}");
+                var result = _executor.Execute($"SELECT {(mode == CleaningMode.Preview ? "rowid AS __row__, " : "")}* FROM {Q(WorkTable)}");
                 if (!result.IsSuccess) return Error(result.Error);
 
                 var cleanedData = TableToCleanedData(result.Table);
@@ -485,15 +485,16 @@ namespace XLRaterCore.Cleaning
             var cols = cleaned.Columns.Select((c, i) => (c, i))
                 .ToDictionary(x => x.c, x => x.i);
 
-            for (var r = 0; r < Math.Min(original.Count, cleaned.Rows.Count); r++)
+            for (var i = 0; i < cleaned.Rows.Count; i++)
             {
+                var r = Convert.ToInt32(cleaned.Rows[i][cols["__row__"]]);   // the row's place before any row was removed
                 var s = new CleaningPreviewSample { Row = r + 2, Changes = new() };
                 var changed = false;
                 foreach (var colName in columnsChanged)
                 {
                     if (!cols.ContainsKey(colName)) continue;
                     var before = original[r].ContainsKey(colName) ? original[r][colName] : null;
-                    var after = cleaned.Rows[r][cols[colName]];
+                    var after = cleaned.Rows[i][cols[colName]];
                     if ((before?.ToString() ?? "") != (after?.ToString() ?? ""))
                     {
                         s.Changes[colName] = new CellChange { Before = before, After = after };
