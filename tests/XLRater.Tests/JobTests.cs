@@ -126,6 +126,11 @@ namespace XLRater.Tests
                     Assert.Equal(new[] { "30.00", "5.00" },
                         chart.Descendants<Charts.NumericPoint>().Select(p => p.NumericValue.Text));
                     Assert.Empty(new DocumentFormat.OpenXml.Validation.OpenXmlValidator().Validate(slide.ChartParts.Single()));
+                    var master = doc.PresentationPart.SlideMasterParts.Single();
+                    Assert.NotNull(master.ThemePart);
+                    Assert.Same(master.ThemePart, doc.PresentationPart.ThemePart);
+                    Assert.Same(master.SlideLayoutParts.Single(), slide.SlideLayoutPart);
+                    Assert.Empty(new DocumentFormat.OpenXml.Validation.OpenXmlValidator().Validate(doc).Select(e => e.Description));
                 }
             }
             finally { File.Delete(file); }

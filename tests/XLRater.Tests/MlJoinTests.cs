@@ -90,6 +90,11 @@ namespace XLRater.Tests
                     Assert.Equal(3, slides.Count);
                     Assert.Contains("Actual vs Target", slides[1]);
                     Assert.Contains("DATA SOURCES", slides[2]);   // SmartAppendixBuilder's methodology text
+                    var master = doc.PresentationPart.SlideMasterParts.Single();
+                    Assert.NotNull(master.ThemePart);
+                    Assert.Same(master.ThemePart, doc.PresentationPart.ThemePart);
+                    Assert.All(doc.PresentationPart.SlideParts, p => Assert.Same(master.SlideLayoutParts.Single(), p.SlideLayoutPart));
+                    Assert.Empty(new DocumentFormat.OpenXml.Validation.OpenXmlValidator().Validate(doc).Select(e => e.Description));
                 }
 
                 var share = new AiDeckPlan { DeckTitle = "Share" };

@@ -83,11 +83,13 @@ namespace XLRaterCore.AI
                 { Cx = 9144000, Cy = 5143500 };
                 var noteSize = new APres.NotesSize { Cx = 6858000, Cy = 9144000 };
                 pp.Presentation.Append(sldIdList, sldSize, noteSize);
+                var layoutPart = AiPptService.AddSlideMaster(pp);
 
                 uint id = 256;
                 foreach (var spec in plan.Slides)
                 {
                     var slidePart = pp.AddNewPart<SlidePart>();
+                    slidePart.AddPart(layoutPart);
                     BuildSlide(slidePart, spec, plan, data, headers, scheme);
                     string titlePartId = pp.GetIdOfPart(slidePart);
                     sldIdList.Append(new APres.SlideId { Id = id++, RelationshipId = titlePartId });
