@@ -188,7 +188,7 @@ namespace XLRater.Orchestrators {
                     .ToList();
 
                 sb.Append("SELECT " + string.Join(", ", selects) +
-                          " FROM " + queryTable);
+                          " FROM " + QuoteIdent(queryTable));
                 if (request.Filters != null && request.Filters.Count > 0)
                     sb.Append(" WHERE " + string.Join(" AND ", request.Filters));
 
